@@ -92,6 +92,13 @@ public static partial class ShapeParameters
         return char.ToUpperInvariant(m.Groups["kind"].Value[0]) + m.Groups["n"].Value;
     }
 
+    /// <summary>The field's trimmed text when it is a plain invariant number, else null.</summary>
+    private static string? PlainNumber(ShapeDef shape, string field)
+    {
+        var text = Get(shape, field).Trim();
+        return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out _) ? text : null;
+    }
+
     /// <summary>
     /// The rotation as whole quarter-turns, or null for anything but a plain number that
     /// is one.

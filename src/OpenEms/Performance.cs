@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Numerics;
-using OriginalCircuit.Eda.Abstractions;
 
 namespace AntennaCore.OpenEms;
 

@@ -1,3 +1,5 @@
+using AntennaCore.Geometry;
+using AntennaCore.Model;
 using AntennaCore.OpenEms;
 
 namespace AntennaCore.Remote;
@@ -18,6 +20,11 @@ public sealed class RemoteGpuRunner(string server, string key)
         using var api = new RemoteGpuApi(server, key);
         return await api.AgentsAsync(ct);
     }
+
+    /// <summary>Runs the model on the server's agents and reads the result back as the local runner does.</summary>
+    public Task<OpenEmsRun> RunAsync(EvaluatedModel model, SimulationSettings settings, string dir, string name,
+        IProgress<SimulationProgress>? progress, CancellationToken ct, AntennaProject project) =>
+        throw new NotImplementedException("issue 5: remote GPU");
 
     /// <summary>
     /// Progress is all or nothing: 1 once the phase is Done, otherwise 0.

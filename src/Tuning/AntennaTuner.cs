@@ -172,8 +172,7 @@ public sealed class AntennaTuner
             // only spend runs on the same point.
             if (Math.Abs(next - x) < 1e-6)
                 throw new TunerLimitException(
-                    Inv($"{p} is at its {(next <= settings.LengthMin ? "minimum" : "maximum")} ({next:0.###}) " +
-                    $"and the resonance is still at ") +
+                    Inv($"{p} is at its {(next <= settings.LengthMin ? "minimum" : "maximum")} ({next:0.###}) and the resonance is still at ") +
                     Inv($"{current.ResonanceHz / 1e9:0.###} GHz: widen the bounds of {p}."));
             // Rounding to 4 places matches the rounding in TuneMatch, so repeated values compare
             // equal.
