@@ -51,8 +51,13 @@ public static class GeometryBuilder
     {
         var errors = new List<string>();
         var scope = new ParameterScope(project.Parameters.Select(p => KeyValuePair.Create(p.Name, p.Expression)));
-        foreach (var (name, message) in scope.EvaluateAll())
-            errors.Add($"Parameter \"{name}\": " + (message.StartsWith(name + ": ", StringComparison.Ordinal) ? message[(name.Length + 2)..] : message));
+        // Not EvaluateAll: a function given too few arguments throws more than ExpressionException.
+        foreach (var name in project.Parameters.Select(p => p.Name).Distinct())
+            try { scope.Get(name); }
+            catch (Exception ex)
+            {
+                errors.Add($"Parameter \"{name}\": " + (ex.Message.StartsWith(name + ": ", StringComparison.Ordinal) ? ex.Message[(name.Length + 2)..] : ex.Message));
+            }
 
         var m = new EvaluatedModel();
         string item = "";
@@ -94,6 +99,7 @@ public static class GeometryBuilder
             z += t;
         }
 
+        // Feeds and vias end at a layer's bottom: metal is a sheet of no thickness in the solver.
         // A layer whose own fields failed is already reported, so an item on it is only left out.
         double Height(string field, string layer)
         {
