@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Text.RegularExpressions;
 using Clipper2Lib;
 
 namespace AntennaCore.Import;
@@ -8,13 +10,93 @@ public sealed record ExcellonHole(PointD At, double Diameter, bool? Plated);
 /// <summary>What a drill file holds: the holes, how many slots it skipped, and warnings.</summary>
 public sealed class ExcellonDrill
 {
+    /// <summary>The drilled holes, in mm.</summary>
     public List<ExcellonHole> Holes { get; } = [];
+    /// <summary>The routed (M15…M16) and G85 slots, which are counted but not read.</summary>
     public int Slots { get; set; }
+    /// <summary>What could not be read.</summary>
     public List<string> Warnings { get; } = [];
 }
 
 /// <summary>Reads an Excellon drill file.</summary>
 public static class ExcellonReader
 {
-    public static ExcellonDrill Read(string text) => throw new NotImplementedException("issue 6: Gerber import");
+    /// <summary>
+    /// Reads the header's tools and units (METRIC/INCH with LZ/TZ and an optional digit format)
+    /// and the holes. A hole is plated or not by its tool's X2 attribute, else the file's, else
+    /// a TYPE=PLATED / NON_PLATED comment; otherwise Plated stays null.
+    /// </summary>
+    public static ExcellonDrill Read(string text)
+    {
+        var drill = new ExcellonDrill();
+        var tools = new Dictionary<int, (double diameter, bool? plated)>();
+        bool inch = false, trailingKept = false, routing = false;
+        int intDigits = 3, dec = 3;
+        bool? filePlated = null, toolPlated = null;
+        double scale = 1, x = 0, y = 0;
+        int tool = -1;
+
+        double Coord(string v)
+        {
+            if (v.Contains('.')) return double.Parse(v, CultureInfo.InvariantCulture) * scale;
+            string digits = v.TrimStart('+', '-');
+            // TZ keeps the trailing zeros, so the leading ones are missing and the digits are
+            // aligned on the right; LZ keeps the leading ones and drops the trailing ones.
+            if (!trailingKept) digits = digits.PadRight(intDigits + dec, '0');
+            double n = double.Parse(digits, CultureInfo.InvariantCulture) / Math.Pow(10, dec);
+            return (v.StartsWith('-') ? -n : n) * scale;
+        }
+        static bool? Plating(string s) =>
+            Regex.IsMatch(s, @"NonPlated|NON_PLATED|NPTH", RegexOptions.IgnoreCase) ? false
+            : Regex.IsMatch(s, @"\bPlated|PLATED|PTH", RegexOptions.IgnoreCase) ? true : null;
+
+        foreach (var raw in text.Split('\n'))
+        {
+            string line = raw.Trim();
+            if (line.Length == 0) continue;
+            if (line.StartsWith(';'))
+            {
+                if (line.Contains("TF.FileFunction")) filePlated = Plating(line);
+                else if (line.Contains("TA.AperFunction")) toolPlated = Plating(line);
+                else if (Regex.IsMatch(line, @"TYPE=(NON_)?PLATED", RegexOptions.IgnoreCase)) filePlated = Plating(line);
+                continue;
+            }
+            var unit = Regex.Match(line, @"^(METRIC|INCH)(?:,(LZ|TZ))?(?:,(0+)\.(0+))?");
+            if (unit.Success)
+            {
+                inch = unit.Groups[1].Value == "INCH";
+                scale = inch ? 25.4 : 1;
+                trailingKept = unit.Groups[2].Value == "TZ";
+                (intDigits, dec) = unit.Groups[3].Success ? (unit.Groups[3].Length, unit.Groups[4].Length) : inch ? (2, 4) : (3, 3);
+                continue;
+            }
+            if (line is "M71") { scale = 1; continue; }
+            if (line is "M72") { scale = 25.4; continue; }
+            var def = Regex.Match(line, @"^T(\d+)(?:[FSBH][\d.]+)*C([\d.]+)");
+            if (def.Success)
+            {
+                tools[int.Parse(def.Groups[1].Value)] = (double.Parse(def.Groups[2].Value, CultureInfo.InvariantCulture) * scale, toolPlated);
+                toolPlated = null;
+                continue;
+            }
+            var sel = Regex.Match(line, @"^T(\d+)$");
+            if (sel.Success) { tool = int.Parse(sel.Groups[1].Value); continue; }
+            if (line.StartsWith("M15")) { routing = true; drill.Slots++; continue; }
+            if (line.StartsWith("M16") || line.StartsWith("M17")) { routing = false; continue; }
+            bool route = Regex.IsMatch(line, @"^G0?[0-3]\b|^G0?[0-3]X");
+            var xm = Regex.Match(line, @"X([+-]?[\d.]+)");
+            var ym = Regex.Match(line, @"Y([+-]?[\d.]+)");
+            if (!xm.Success && !ym.Success) continue;
+            // A coordinate missing from a hole line keeps its last value.
+            if (xm.Success) x = Coord(xm.Groups[1].Value);
+            if (ym.Success) y = Coord(ym.Groups[1].Value);
+            if (line.Contains("G85")) { drill.Slots++; continue; }
+            if (routing || route) continue;                      // positioning and routing moves are no holes
+            if (!tools.TryGetValue(tool, out var t)) { Warn(drill, $"Holes with the undefined tool T{tool} were left out"); continue; }
+            drill.Holes.Add(new ExcellonHole(new PointD(x, y), t.diameter, t.plated ?? filePlated));
+        }
+        return drill;
+    }
+
+    private static void Warn(ExcellonDrill drill, string w) { if (!drill.Warnings.Contains(w)) drill.Warnings.Add(w); }
 }
