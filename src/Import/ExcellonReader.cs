@@ -22,7 +22,7 @@ public sealed class ExcellonDrill
 public static class ExcellonReader
 {
     /// <summary>
-    /// Reads the header's tools and units (METRIC/INCH with LZ/TZ and an optional digit format)
+    /// Reads the header's tools and units (METRIC/INCH or M71/M72, LZ/TZ, and the digit format)
     /// and the holes. A hole is plated or not by its tool's X2 attribute, else the file's, else
     /// a TYPE=PLATED / NON_PLATED comment; otherwise Plated stays null.
     /// </summary>
@@ -33,19 +33,12 @@ public static class ExcellonReader
         bool inch = false, trailingKept = false, routing = false;
         int intDigits = 3, dec = 3;
         bool? filePlated = null, toolPlated = null;
+        (int, int)? format = null;                                // an Altium-style ;FILE_FORMAT=2:5 comment
         double scale = 1, x = 0, y = 0;
         int tool = -1;
 
-        double Coord(string v)
-        {
-            if (v.Contains('.')) return double.Parse(v, CultureInfo.InvariantCulture) * scale;
-            string digits = v.TrimStart('+', '-');
-            // TZ keeps the trailing zeros, so the leading ones are missing and the digits are
-            // aligned on the right; LZ keeps the leading ones and drops the trailing ones.
-            if (!trailingKept) digits = digits.PadRight(intDigits + dec, '0');
-            double n = double.Parse(digits, CultureInfo.InvariantCulture) / Math.Pow(10, dec);
-            return (v.StartsWith('-') ? -n : n) * scale;
-        }
+        // TZ keeps the trailing zeros (the leading ones are missing, digits align right); LZ the leading ones.
+        double Coord(string v) => GerberReader.Number(v, !trailingKept, intDigits, dec) * scale;
         static bool? Plating(string s) =>
             Regex.IsMatch(s, @"NonPlated|NON_PLATED|NPTH", RegexOptions.IgnoreCase) ? false
             : Regex.IsMatch(s, @"\bPlated|PLATED|PTH", RegexOptions.IgnoreCase) ? true : null;
@@ -59,6 +52,7 @@ public static class ExcellonReader
                 if (line.Contains("TF.FileFunction")) filePlated = Plating(line);
                 else if (line.Contains("TA.AperFunction")) toolPlated = Plating(line);
                 else if (Regex.IsMatch(line, @"TYPE=(NON_)?PLATED", RegexOptions.IgnoreCase)) filePlated = Plating(line);
+                else if (Regex.Match(line, @"FILE_FORMAT=(\d):(\d)") is { Success: true } ff) format = (int.Parse(ff.Groups[1].Value), int.Parse(ff.Groups[2].Value));
                 continue;
             }
             var unit = Regex.Match(line, @"^(METRIC|INCH)(?:,(LZ|TZ))?(?:,(0+)\.(0+))?");
@@ -67,11 +61,16 @@ public static class ExcellonReader
                 inch = unit.Groups[1].Value == "INCH";
                 scale = inch ? 25.4 : 1;
                 trailingKept = unit.Groups[2].Value == "TZ";
-                (intDigits, dec) = unit.Groups[3].Success ? (unit.Groups[3].Length, unit.Groups[4].Length) : inch ? (2, 4) : (3, 3);
+                (intDigits, dec) = unit.Groups[3].Success ? (unit.Groups[3].Length, unit.Groups[4].Length) : format ?? (inch ? (2, 4) : (3, 3));
                 continue;
             }
-            if (line is "M71") { scale = 1; continue; }
-            if (line is "M72") { scale = 25.4; continue; }
+            if (line is "M71" or "M72")
+            {
+                inch = line == "M72";
+                (scale, intDigits, dec) = inch ? (25.4, 2, 4) : (1, 3, 3);
+                if (format is { } f) (intDigits, dec) = f;
+                continue;
+            }
             var def = Regex.Match(line, @"^T(\d+)(?:[FSBH][\d.]+)*C([\d.]+)");
             if (def.Success)
             {

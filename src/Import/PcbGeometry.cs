@@ -153,13 +153,14 @@ public static class PcbGeometry
     private static IEnumerable<PolyPathD> Children(PolyPathBase node) => node.Cast<PolyPathD>();
 
     /// <summary>
-    /// Cuts along the vertical line through the first hole: every piece of that hole then opens
-    /// onto the cut, so each step removes a hole and the recursion ends.
+    /// Cuts along the vertical line through the middle hole (by x): every piece of that hole then
+    /// opens onto the cut, so each step removes a hole and the recursion ends; cutting in the
+    /// middle halves the holes each side, so a plane with many clearances splits quickly.
     /// </summary>
     private static void Split(PathD outer, PathsD holes, PathsD pieces)
     {
         if (holes.Count == 0) { pieces.Add(outer); return; }
-        var hb = Clipper.GetBounds(holes[0]);
+        var hb = holes.Select(Clipper.GetBounds).OrderBy(h => h.left + h.right).ElementAt(holes.Count / 2);
         var ob = Clipper.GetBounds(outer);
         double cx = (hb.left + hb.right) / 2;
         foreach (var half in new[] { new RectD(ob.left - 1, ob.top - 1, cx, ob.bottom + 1), new RectD(cx, ob.top - 1, ob.right + 1, ob.bottom + 1) })
