@@ -1,8 +1,339 @@
+using System.Text.RegularExpressions;
+using AntennaCore.Model;
+using Clipper2Lib;
+
 namespace AntennaCore.Import;
 
-/// <summary>Builds a project from an KiCad .kicad_pcb board.</summary>
+/// <summary>
+/// Builds a project from a KiCad .kicad_pcb board (format of KiCad 6 to 8): the copper of every
+/// copper layer (tracks, filled zones, copper graphics, footprint pads), the Edge.Cuts outline,
+/// vias, non-plated holes, the physical stackup and the feed pad, as the Gerber importer does.
+/// </summary>
 public static class KiCadBoardImporter
 {
-    public static ImportResult ImportFile(string path) =>
-        throw new NotImplementedException("issue 8: KiCad import");
+    /// <summary>Reads one board file; text that is not an S-expression is refused with the reader's message.</summary>
+    public static ImportResult ImportFile(string path)
+    {
+        var root = SExpr.Parse(File.ReadAllText(path));
+        if (root.Head != "kicad_pcb") throw new InvalidDataException($"not a KiCad board: the file starts with ({root.Head}, not (kicad_pcb");
+        var project = new AntennaProject
+        {
+            Name = Path.GetFileNameWithoutExtension(path),
+            Description = "Imported from a KiCad board (copper, vias, holes, outline)",
+        };
+        project.Feeds.Clear();
+        var result = new ImportResult { Project = project };
+        var warnings = result.Warnings;
+
+        // Stack order by name, not by the layer numbers: KiCad 9 numbers B.Cu before the inner layers.
+        var cu = (root["layers"]?.Items ?? []).Select(l => l.S(1)).OfType<string>().Where(n => n.EndsWith(".Cu", StringComparison.Ordinal))
+            .OrderBy(n => n == "F.Cu" ? 0 : n == "B.Cu" ? int.MaxValue : int.TryParse(Regex.Match(n, @"^In(\d+)\.Cu$").Groups[1].Value, out var k) ? k : int.MaxValue - 1)
+            .ToList();
+        if (cu.Count == 0) throw new InvalidDataException("The board has no copper layers.");
+        int count = Math.Max(2, cu.Count);
+        var names = Enumerable.Range(0, count).Select(i => i == 0 ? "Top" : i == count - 1 ? "Bottom" : $"Inner{i}").ToList();
+        var layerOf = cu.Select((n, i) => (n, i)).ToDictionary(p => p.n, p => names[p.i]);
+        // A pad or via on "*.Cu" (or the older "F&B.Cu") is on every copper layer / both outer ones.
+        List<string> On(SExpr? layers) => (layers?.Atoms ?? []).SelectMany(a => a == "*.Cu" ? cu : a == "F&B.Cu" ? ["F.Cu", "B.Cu"] : [a])
+            .Where(layerOf.ContainsKey).Select(a => layerOf[a]).Distinct().ToList();
+
+        var copper = names.ToDictionary(n => n, _ => new PathsD());
+        var outlines = new List<List<PointD>>();
+        var vias = new List<(PointD at, double diameter, int from, int to)>();
+        var unplated = new List<(PointD at, double diameter)>();
+        var candidates = new List<(string label, string layer, PointD at, int score)>();
+
+        // A graphic item or track, given about a footprint's origin (fx, fy) turned by fa.
+        void Graphic(SExpr g, double fx, double fy, double fa)
+        {
+            var layer = g["layer"]?.S(1);
+            if (layer == "Edge.Cuts" && Trace(g) is { Count: > 1 } path) outlines.Add(Place([path], fx, fy, fa)[0]);
+            else if (layer != null && layerOf.TryGetValue(layer, out var n)) copper[n].AddRange(Place(Copper(g), fx, fy, fa));
+        }
+
+        foreach (var item in root.Items)
+            switch (item.Head)
+            {
+                case "gr_line" or "gr_arc" or "gr_circle" or "gr_rect" or "gr_poly" or "segment" or "arc":
+                    Graphic(item, 0, 0, 0);
+                    break;
+                case "via":
+                    var span = On(item["layers"]).Select(n => names.IndexOf(n)).DefaultIfEmpty(0).ToList();
+                    var (vx, vy) = (item["at"]?.D(1) ?? 0, item["at"]?.D(2) ?? 0);
+                    int from = span.Min(), to = span.Count > 1 ? span.Max() : count - 1;
+                    // The via's ring is copper on each layer it passes, as a Gerber plot shows it.
+                    for (int i = from; i <= to; i++) copper[names[i]].AddRange(Place([PcbGeometry.Circle(0, 0, (item["size"]?.D(1) ?? 0) / 2, 32)], vx, vy, 0));
+                    vias.Add((new PointD(vx, -vy), Drill(item), from, to));
+                    break;
+                case "zone":
+                    foreach (var fill in item.All("filled_polygon"))
+                        if (fill["layer"]?.S(1) is { } zl && layerOf.TryGetValue(zl, out var zn))
+                            copper[zn].AddRange(Place([Points(fill["pts"])], 0, 0, 0));
+                    if (item["filled_polygon"] is null && item["keepout"] is null)
+                        warnings.Add($"Zone {item["net_name"]?.S(1)} on {string.Join(", ", On(item["layers"] ?? item["layer"]))} is not filled, so its copper is missing: fill the zones in KiCad (B) and save again");
+                    break;
+                case "footprint":
+                    var at = item["at"];
+                    double fx = at?.D(1) ?? 0, fy = at?.D(2) ?? 0, fa = at?.D(3) ?? 0;
+                    // KiCad 8 keeps the reference as a property, KiCad 6 and 7 as an fp_text.
+                    var refDes = item.All("property").FirstOrDefault(p => p.S(1) == "Reference")?.S(2)
+                                 ?? item.All("fp_text").FirstOrDefault(p => p.S(1) == "reference")?.S(2);
+                    foreach (var g in item.Items.Where(g => g.Head is "fp_line" or "fp_arc" or "fp_circle" or "fp_rect" or "fp_poly"))
+                        Graphic(g, fx, fy, fa);
+                    foreach (var pad in item.All("pad"))
+                    {
+                        // The pad's position is in the footprint's frame, but its angle is already the
+                        // board's (it includes the footprint's turn).
+                        var t = Turn(pad["at"]?.D(1) ?? 0, pad["at"]?.D(2) ?? 0, fa);
+                        double px = fx + t.x, py = fy + t.y;
+                        var centre = new PointD(px, -py);
+                        if (pad.S(2) == "np_thru_hole") { unplated.Add((centre, Drill(pad))); continue; }
+                        var layers = On(pad["layers"]);
+                        var shape = Place(PadShape(pad), px, py, pad["at"]?.D(3) ?? 0);
+                        foreach (var l in layers) copper[l].AddRange(shape);
+                        if (pad.S(2) == "thru_hole" && Drill(pad) > 0) vias.Add((centre, Drill(pad), 0, count - 1));
+                        if (layers.Count == 0) continue;
+                        string pin = pad.S(1) ?? "", net = pad["net"] is { } ns ? ns.S(ns.Items.Count - 1) ?? "" : "";
+                        var pinName = pad["pinfunction"]?.S(1) is { Length: > 0 } pf ? pf : null;
+                        // Lower score is better, as in the Gerber import: a pad named as a feed pin, a
+                        // non-ground pin of an AE/ANT part, a pad on a feed-like net.
+                        int score = (pinName ?? pin) switch
+                        {
+                            var p when PcbGeometry.IsFeedPadName(p) => 0,
+                            _ when refDes != null && Regex.IsMatch(refDes, @"^(AE|ANT)\d", RegexOptions.IgnoreCase) && !IsGround(net) => 1,
+                            _ when net.Length > 0 && PcbGeometry.IsFeedPadName(net.TrimStart('/')) => 2,
+                            _ => -1,
+                        };
+                        if (score >= 0)
+                            candidates.Add(((refDes ?? "pad") + "." + pin + (pinName != null ? " " + pinName : "") + (net.Length > 0 ? " (net " + net + ")" : ""),
+                                layers[0], centre, score));
+                    }
+                    break;
+            }
+
+        var copperByLayer = new Dictionary<string, PathsD>();
+        foreach (var (n, paths) in copper)
+            if (Clipper.Union(paths, new PathsD(), FillRule.NonZero, 4) is { Count: > 0 } merged) copperByLayer[n] = merged;
+        var platedHoles = vias.Select(v => v.at).ToList();
+
+        var (closed, open) = PcbGeometry.ChainOutline(outlines);
+        var board = PcbGeometry.BoardRegion(closed);
+        if (board.Count > 0 && open > 0) warnings.Add($"{open} open line(s) on Edge.Cuts were left out");
+        if (board.Count == 0)
+        {
+            board = PcbGeometry.FallbackBoard(outlines, copperByLayer.Select(u => new CopperItem { Layer = u.Key, Paths = u.Value }), platedHoles);
+            warnings.Add(board.Count > 0 ? PcbGeometry.FallbackBoardWarning(outlines.Count > 0 ? "the Edge.Cuts layer" : "the copper (nothing on Edge.Cuts)", board)
+                : "No board shape: the dielectric is missing");
+        }
+        if (unplated.Count > 0) warnings.Add($"{unplated.Count} non-plated hole(s): shown in 3D, but not cut out of the dielectric in the simulation");
+        PcbGeometry.ClipToBoard(copperByLayer, board, warnings);
+
+        // The board's corner is the lowest x and, since y is negated, KiCad's largest y.
+        var final = Clipper.GetBounds(board.Count > 0 ? board : new PathsD(copperByLayer.Values.SelectMany(p => p)));
+        double ox = final.left, oy = final.top;
+        PathsD Translated(PathsD p) => Clipper.TranslatePaths(p, -ox, -oy);
+        warnings.Add($"Coordinates: x = KiCad x − {PcbGeometry.Num(ox)} mm, y = {PcbGeometry.Num(-oy)} mm − KiCad y (board corner at 0, 0)");
+
+        var dielectrics = Dielectrics(root["setup"]?["stackup"], count);
+        if (dielectrics is null)
+        {
+            double mm = root["general"]?["thickness"]?.D(1) is double th && th > 0 ? th : 1.6;
+            dielectrics = Enumerable.Repeat((mm / (count - 1), 4.4, (double?)null, false), count - 1).ToList();
+            warnings.Add("No physical stackup in the board file: " + PcbGeometry.Num(mm)
+                + " mm of FR-4 (εr 4.4, tanδ 0.02) split evenly between the copper layers. Set the real stackup.");
+        }
+        else
+        {
+            var defaulted = new List<string>();
+            if (dielectrics.Any(d => !d.hasEpsilonR)) defaulted.Add("εr (FR-4's 4.4 is used)");
+            if (dielectrics.Any(d => d.lossTangent is null)) defaulted.Add("tanδ (0.02 is used)");
+            warnings.Add("Stackup from the board's physical stackup" + (defaulted.Count > 0
+                ? ", which does not give every " + string.Join(" or ", defaulted) : "") + ". Check it.");
+        }
+        project.Stackup.Clear();
+        for (int i = 0; i < count; i++)
+        {
+            project.Stackup.Add(new StackLayer { Name = names[i], Kind = StackKind.Metal });
+            if (i < dielectrics.Count)
+                project.Stackup.Add(new StackLayer { Name = $"Dielectric{i + 1}", Kind = StackKind.Dielectric,
+                    Thickness = PcbGeometry.Num(Math.Round(dielectrics[i].thickness, 4)),
+                    EpsilonR = PcbGeometry.Num(Math.Round(dielectrics[i].epsilonR, 4)),
+                    LossTangent = PcbGeometry.Num(Math.Round(dielectrics[i].lossTangent ?? 0.02, 5)) });
+        }
+
+        if (board.Count > 0) PcbGeometry.AddShapes(project, "Board", Translated(board), "Board");
+        var translatedByLayer = new Dictionary<string, PathsD>();
+        foreach (var n in names)
+            if (copperByLayer.TryGetValue(n, out var paths))
+            {
+                translatedByLayer[n] = Translated(paths);
+                PcbGeometry.AddShapes(project, n, translatedByLayer[n], n);
+            }
+        int j = 0;
+        foreach (var v in vias)
+            project.Vias.Add(new ViaDef
+            {
+                Name = $"Via{++j}", X = PcbGeometry.Num(v.at.x - ox), Y = PcbGeometry.Num(v.at.y - oy),
+                FromLayer = names[v.from], ToLayer = names[v.to], Diameter = PcbGeometry.Num(v.diameter),
+            });
+        PcbGeometry.DropViasOutside(project, Translated(board), warnings);
+        PcbGeometry.AddHoles(project, unplated.Select(h => PcbGeometry.Circle(h.at.x, h.at.y, h.diameter / 2, 32)), ox, oy);
+
+        PcbGeometry.RegisterFeedAtPoint(result, names, translatedByLayer);
+        if (candidates.Count > 0)
+        {
+            var ranked = candidates.OrderBy(p => p.score).ToList();
+            PcbGeometry.RegisterFeeds(result, ranked
+                .Select(p => (p.label, p.layer, PcbGeometry.Snap(p.at.x - ox), PcbGeometry.Snap(p.at.y - oy))).ToList(),
+                names, translatedByLayer);
+            result.PlaceFeed!(0, warnings);
+            var alternatives = ranked.Where(p => p.score == ranked[0].score).Select(p => p.label).Distinct().ToList();
+            if (alternatives.Count > 1)
+                warnings.Add("Several feed-like pads (" + string.Join(", ", alternatives.Take(8)) + "); the first one is used");
+        }
+        else
+            warnings.Add("No feed pad found (pin named ANT/RF/FEED, on an AE*/ANT* part, or on an ANT/RF net): add the feed port in 'Feeds & vias'");
+
+        project.Simulation = new SimulationSettings { FineResolution = 0.25, FarFieldGHz = 0 };
+        return result;
+    }
+
+    /// <summary>
+    /// The dielectric between each pair of copper layers from setup/stackup, or null when the
+    /// board has none or it does not match the copper layers.
+    /// </summary>
+    private static List<(double thickness, double epsilonR, double? lossTangent, bool hasEpsilonR)>? Dielectrics(SExpr? stackup, int count)
+    {
+        if (stackup is null) return null;
+        // One list per copper layer of the dielectric sub-layers under it ("addsublayer" starts a
+        // new one, each with its own thickness first).
+        var gaps = new List<List<(double t, double? er, double? tan)>>();
+        foreach (var layer in stackup.All("layer"))
+            if (layer["type"]?.S(1) == "copper") gaps.Add([]);
+            else if (gaps.Count > 0 && layer["type"]?.S(1) is "core" or "prepreg")
+                foreach (var item in layer.Items)
+                    if (item.Head == "thickness") gaps[^1].Add((item.D(1), null, null));
+                    else if (gaps[^1].Count == 0) continue;
+                    else if (item.Head == "epsilon_r") gaps[^1][^1] = gaps[^1][^1] with { er = item.D(1) };
+                    else if (item.Head == "loss_tangent") gaps[^1][^1] = gaps[^1][^1] with { tan = item.D(1) };
+        if (gaps.Count != count || gaps.Take(count - 1).Any(g => !(g.Sum(s => s.t) > 0))) return null;
+        // Sub-layers lie in series for the field across the board, so their εr combine as
+        // capacitors do: the thickness over the sum of thickness / εr.
+        return gaps.Take(count - 1).Select(g =>
+        {
+            double t = g.Sum(s => s.t);
+            return (t, t / g.Sum(s => s.t / (s.er ?? 4.4)),
+                g.All(s => s.tan != null) ? g.Sum(s => s.t * s.tan!.Value) / t : (double?)null, g.All(s => s.er != null));
+        }).ToList();
+    }
+
+    /// <summary>The drill of a via or pad: its first number, so "(drill oval 1 2)" gives 1.</summary>
+    private static double Drill(SExpr item) =>
+        item["drill"] is { } d ? Enumerable.Range(1, d.Items.Count - 1).Select(i => d.D(i, double.NaN)).FirstOrDefault(double.IsFinite) : 0;
+
+    /// <summary>
+    /// The path an item draws, in its own frame: open for a line or arc, closed (first point
+    /// repeated) for a circle, rectangle or polygon. Tracks are read as the line or arc they are.
+    /// </summary>
+    private static PathD Trace(SExpr g)
+    {
+        PointD P(string tag) => new(g[tag]?.D(1) ?? 0, g[tag]?.D(2) ?? 0);
+        PathD path = Kind(g) switch
+        {
+            "line" => [P("start"), P("end")],
+            "arc" => Arc(P("start"), P("mid"), P("end")),
+            "circle" => PcbGeometry.Circle(P("center").x, P("center").y, Math.Sqrt(Math.Pow(P("end").x - P("center").x, 2) + Math.Pow(P("end").y - P("center").y, 2)), 64),
+            "rect" => [P("start"), new(P("end").x, P("start").y), P("end"), new(P("start").x, P("end").y)],
+            "poly" => Points(g["pts"]),
+            _ => [],
+        };
+        if (Kind(g) is "circle" or "rect" or "poly" && path.Count > 0) path.Add(path[0]);
+        return path;
+    }
+
+    private static string Kind(SExpr g) => g.Head switch { "segment" => "line", var h when h.StartsWith("gr_") || h.StartsWith("fp_") => h[3..], var h => h };
+
+    /// <summary>
+    /// The copper of a graphic item or track in its own frame: the filled shape, grown by half the
+    /// line width, or the stroke along it.
+    /// </summary>
+    private static PathsD Copper(SExpr g)
+    {
+        var path = Trace(g);
+        double half = ((g["stroke"] ?? g)["width"]?.D(1) ?? 0) / 2;
+        bool closed = Kind(g) is "circle" or "rect" or "poly";
+        // Polygons are filled unless they say otherwise; KiCad 6/7 write (fill solid), 8 (fill yes).
+        if (closed && (g["fill"]?.S(1) is { } f ? f is "solid" or "yes" : Kind(g) == "poly"))
+            return half > 0 ? Clipper.InflatePaths([path], half, JoinType.Round, EndType.Polygon, 2, 4) : [path];
+        return half > 0 ? Clipper.InflatePaths([path], half, JoinType.Round, closed ? EndType.Joined : EndType.Round, 2, 4) : [];
+    }
+
+    /// <summary>
+    /// A pad's copper about its centre, unturned: rect (and trapezoid), roundrect, circle, oval,
+    /// or a custom pad's anchor with its primitives. Rounded corners are the two cross rectangles
+    /// and a circle at each corner.
+    /// </summary>
+    private static PathsD PadShape(SExpr pad)
+    {
+        double w = pad["size"]?.D(1) ?? 0, h = pad["size"]?.D(2) ?? w;
+        var shape = pad.S(3) == "custom" ? pad["options"]?["anchor"]?.S(1) ?? "rect" : pad.S(3);
+        double r = shape switch
+        {
+            "circle" or "oval" => Math.Min(w, h) / 2,
+            "roundrect" => Math.Min(w, h) * (pad["roundrect_rratio"]?.D(1) ?? 0.25),
+            _ => 0,
+        };
+        var paths = new PathsD { PcbGeometry.Rect(0, 0, w, h - 2 * r, 0), PcbGeometry.Rect(0, 0, w - 2 * r, h, 0) };
+        if (r > 0)
+            foreach (var (sx, sy) in new[] { (-1, -1), (1, -1), (1, 1), (-1, 1) })
+                paths.Add(PcbGeometry.Circle(sx * (w / 2 - r), sy * (h / 2 - r), r, 32));
+        foreach (var g in pad["primitives"]?.Items.Skip(1) ?? []) paths.AddRange(Copper(g));
+        return Clipper.Union(paths, new PathsD(), FillRule.NonZero, 4);
+    }
+
+    /// <summary>The points of a (pts (xy x y) ... (arc (start) (mid) (end))) list.</summary>
+    private static PathD Points(SExpr? pts)
+    {
+        var path = new PathD();
+        foreach (var p in pts?.Items.Skip(1) ?? [])
+            if (p.Head == "xy") path.Add(new PointD(p.D(1), p.D(2)));
+            else if (p.Head == "arc")
+                path.AddRange(Arc(new(p["start"]?.D(1) ?? 0, p["start"]?.D(2) ?? 0), new(p["mid"]?.D(1) ?? 0, p["mid"]?.D(2) ?? 0), new(p["end"]?.D(1) ?? 0, p["end"]?.D(2) ?? 0)));
+        return path;
+    }
+
+    /// <summary>The arc from a through m to b, in steps of at most 5.625°; a straight line when the three are in line.</summary>
+    private static PathD Arc(PointD a, PointD m, PointD b)
+    {
+        double d = 2 * (a.x * (m.y - b.y) + m.x * (b.y - a.y) + b.x * (a.y - m.y));
+        if (Math.Abs(d) < 1e-12) return [a, b];
+        double a2 = a.x * a.x + a.y * a.y, m2 = m.x * m.x + m.y * m.y, b2 = b.x * b.x + b.y * b.y;
+        double cx = (a2 * (m.y - b.y) + m2 * (b.y - a.y) + b2 * (a.y - m.y)) / d;
+        double cy = (a2 * (b.x - m.x) + m2 * (a.x - b.x) + b2 * (m.x - a.x)) / d;
+        double r = Math.Sqrt((a.x - cx) * (a.x - cx) + (a.y - cy) * (a.y - cy)), t0 = Math.Atan2(a.y - cy, a.x - cx);
+        double Sweep(PointD p) => (Math.Atan2(p.y - cy, p.x - cx) - t0 + 4 * Math.PI) % (2 * Math.PI);
+        // The arc runs the way that passes m.
+        double sweep = Sweep(m) < Sweep(b) ? Sweep(b) : Sweep(b) - 2 * Math.PI;
+        int n = Math.Max(2, (int)Math.Ceiling(Math.Abs(sweep) / (Math.PI / 32)));
+        var path = new PathD(Enumerable.Range(0, n).Select(i => new PointD(cx + r * Math.Cos(t0 + sweep * i / n), cy + r * Math.Sin(t0 + sweep * i / n))));
+        path.Add(b);
+        return path;
+    }
+
+    /// <summary>A point turned by deg the way KiCad turns: counter-clockwise as seen on screen, where y grows downward.</summary>
+    private static PointD Turn(double x, double y, double deg)
+    {
+        double a = deg * Math.PI / 180, c = Math.Cos(a), s = Math.Sin(a);
+        return new PointD(x * c + y * s, y * c - x * s);
+    }
+
+    /// <summary>
+    /// Paths given about an origin at KiCad's (ox, oy) turned by deg, in board coordinates: y is
+    /// negated, so the board reads as on screen rather than mirrored.
+    /// </summary>
+    private static PathsD Place(PathsD local, double ox, double oy, double deg) =>
+        new(local.Select(p => new PathD(p.Select(q => Turn(q.x, q.y, deg)).Select(t => new PointD(ox + t.x, -(oy + t.y))))));
+
+    /// <summary>The optional "/" matches hierarchical net names; \b keeps "GNDA" from matching "GND".</summary>
+    private static bool IsGround(string net) => Regex.IsMatch(net, @"^/?(GND|AGND|DGND|VSS|0V)\b", RegexOptions.IgnoreCase);
 }
