@@ -16,6 +16,10 @@ public static class KiCadBoardImporter
     {
         var root = SExpr.Parse(File.ReadAllText(path));
         if (root.Head != "kicad_pcb") throw new InvalidDataException($"not a KiCad board: the file starts with ({root.Head}, not (kicad_pcb");
+        // KiCad 5 wrote footprints as (module) and arcs by centre and angle: read as they are, they
+        // would lose their pads and arcs without a word.
+        if (root["version"]?.D(1) is < 20211014 and var version)
+            throw new InvalidDataException($"The board is in KiCad 5's format (version {version}): open it in KiCad 6 or newer and save it again.");
         var project = new AntennaProject
         {
             Name = Path.GetFileNameWithoutExtension(path),
