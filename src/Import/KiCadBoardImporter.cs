@@ -117,7 +117,7 @@ public static class KiCadBoardImporter
 
         var copperByLayer = new Dictionary<string, PathsD>();
         foreach (var (n, paths) in copper)
-            if (Clipper.Union(paths, new PathsD(), FillRule.NonZero, 4) is { Count: > 0 } merged) copperByLayer[n] = merged;
+            if (Clipper.Union(paths, new PathsD(), FillRule.NonZero, PcbGeometry.Precision) is { Count: > 0 } merged) copperByLayer[n] = merged;
         var platedHoles = vias.Select(v => v.at).ToList();
 
         var (closed, open) = PcbGeometry.ChainOutline(outlines);
@@ -266,10 +266,10 @@ public static class KiCadBoardImporter
         var path = Trace(g);
         double half = ((g["stroke"] ?? g)["width"]?.D(1) ?? 0) / 2;
         bool closed = Kind(g) is "circle" or "rect" or "poly";
-        // Polygons are filled unless they say otherwise; KiCad 6/7 write (fill solid), 8 (fill yes).
+        // Polygons are filled unless they say otherwise; older files write (fill solid), newer (fill yes).
         if (closed && (g["fill"]?.S(1) is { } f ? f is "solid" or "yes" : Kind(g) == "poly"))
-            return half > 0 ? Clipper.InflatePaths([path], half, JoinType.Round, EndType.Polygon, 2, 4) : [path];
-        return half > 0 ? Clipper.InflatePaths([path], half, JoinType.Round, closed ? EndType.Joined : EndType.Round, 2, 4) : [];
+            return half > 0 ? Clipper.InflatePaths([path], half, JoinType.Round, EndType.Polygon, 2, PcbGeometry.Precision) : [path];
+        return half > 0 ? Clipper.InflatePaths([path], half, JoinType.Round, closed ? EndType.Joined : EndType.Round, 2, PcbGeometry.Precision) : [];
     }
 
     /// <summary>
@@ -292,7 +292,7 @@ public static class KiCadBoardImporter
             foreach (var (sx, sy) in new[] { (-1, -1), (1, -1), (1, 1), (-1, 1) })
                 paths.Add(PcbGeometry.Circle(sx * (w / 2 - r), sy * (h / 2 - r), r, 32));
         foreach (var g in pad["primitives"]?.Items.Skip(1) ?? []) paths.AddRange(Copper(g));
-        return Clipper.Union(paths, new PathsD(), FillRule.NonZero, 4);
+        return Clipper.Union(paths, new PathsD(), FillRule.NonZero, PcbGeometry.Precision);
     }
 
     /// <summary>The points of a (pts (xy x y) ... (arc (start) (mid) (end))) list.</summary>
