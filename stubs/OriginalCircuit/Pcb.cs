@@ -40,6 +40,10 @@ namespace OriginalCircuit.Altium.Models.Pcb
     public sealed class PcbPad
     {
         public string Designator { get; set; } = "";
+        /// <summary>On a board: the designator of the component the pad belongs to, and its net.</summary>
+        public string Component { get; set; } = "";
+        public string Net { get; set; } = "";
+        public double Rotation { get; set; }
         public CoordPoint Location { get; set; }
         public int Layer { get; set; }
         public CoordPoint SizeTop { get; set; }
