@@ -24,9 +24,9 @@ public sealed class ExportGeometry
         var outline = model.On("Board").SelectMany(s => s.Polygon).ToList();
         if (outline.Count == 0) outline = model.Shapes.SelectMany(s => s.Polygon).ToList();
         var corner = outline.Count == 0 ? new Point2(0, 0) : new Point2(outline.Min(p => p.X), outline.Min(p => p.Y));
-        // The feed's start height names its layer: the metal nearest to it.
+        // The feed's start height is its layer's bottom: the metal nearest to it is its layer.
         int feedMetal = model.Feeds.Count == 0 || metals.Count == 0 ? 0
-            : metals.MinBy(l => Math.Abs((l.ZTop + l.ZBottom) / 2 - model.Feeds[0].Z1))!.MetalIndex;
+            : metals.MinBy(l => Math.Abs(l.Z - model.Feeds[0].Z1))!.MetalIndex;
         return new ExportGeometry { MetalCount = metals.Count, FeedMetalIndex = feedMetal, Corner = corner };
     }
 
