@@ -42,7 +42,7 @@ public static class AltiumBoardImporter
         int count = ids.Count;
         var names = Enumerable.Range(0, count).Select(i => i == 0 ? "Top" : i == count - 1 ? "Bottom" : $"Inner{i}").ToList();
 
-        // ---- copper per layer, in board mm -----------------------------------------------------
+        // copper per layer, in board mm
         var drawn = ids.ToDictionary(id => id, _ => new PathsD());
         var cutouts = ids.ToDictionary(id => id, _ => new PathsD());
         void Put(int layer, PathsD paths) { if (drawn.TryGetValue(layer, out var c)) c.AddRange(paths); }
@@ -51,7 +51,8 @@ public static class AltiumBoardImporter
         foreach (var r in doc.Regions)
             if (r.RegionKind == RegionKind.Cutout) { if (cutouts.TryGetValue(r.Layer, out var c)) c.Add(new PathD(r.Points.Select(P))); }
             else Put(r.Layer, [new PathD(r.Points.Select(P))]);
-        foreach (var pad in doc.Pads)
+        // A non-plated hole's pad carries no copper.
+        foreach (var pad in doc.Pads.Where(p => p.IsPlated || p.HoleSize.Raw == 0))
         {
             // A multi-layer pad has its top size on the top layer, its bottom size on the bottom
             // layer and its middle size on the inner ones; a single-layer pad uses its top size.
@@ -62,17 +63,16 @@ public static class AltiumBoardImporter
                         : i == count - 1 ? PadPaths(pad, pad.SizeBottom, pad.ShapeBottom) : PadPaths(pad, pad.SizeMiddle, pad.ShapeMiddle));
         }
 
-        // ---- vias and holes: a via spans its layers; a plated pad hole runs through the board ----
+        // A via spans its layers and has its land on each; a plated pad hole runs through the board.
         var vias = new List<(PointD at, double diameter, int from, int to)>();
         foreach (var v in doc.Vias)
         {
             // A layer missing from the copper layers is taken as the outer layer on its side.
-            int from = ids.IndexOf(v.StartLayer), to = ids.IndexOf(v.EndLayer);
-            if (from < 0) from = 0;
-            if (to < 0) to = count - 1;
+            int from = Math.Max(0, ids.IndexOf(v.StartLayer)), to = ids.IndexOf(v.EndLayer) is >= 0 and var e ? e : count - 1;
             if (from > to) (from, to) = (to, from);
-            vias.Add((P(v.Location), Mm(v.HoleSize), from, to));
-            for (int i = from; i <= to; i++) Put(ids[i], [PcbGeometry.Circle(P(v.Location).x, P(v.Location).y, Mm(v.Diameter) / 2, 32)]);
+            var at = P(v.Location);
+            vias.Add((at, Mm(v.HoleSize), from, to));
+            for (int i = from; i <= to; i++) Put(ids[i], [PcbGeometry.Circle(at.x, at.y, Mm(v.Diameter) / 2, 32)]);
         }
         var unplated = new List<(PointD at, double diameter)>();
         foreach (var pad in doc.Pads.Where(p => p.HoleSize.Raw > 0))
@@ -88,13 +88,12 @@ public static class AltiumBoardImporter
             if (merged.Count > 0) copperByLayer[names[i]] = merged;
         }
 
-        // ---- board outline ----------------------------------------------------------------------
         var board = doc.BoardOutline.Count >= 3 ? PcbGeometry.BoardRegion([new PathD(doc.BoardOutline.Select(P))]) : [];
         if (board.Count == 0)
         {
             board = PcbGeometry.FallbackBoard([], copperByLayer.Select(u => new CopperItem { Layer = u.Key, Paths = u.Value }),
                 vias.Select(v => v.at).ToList());
-            warnings.Add(board.Count > 0 ? PcbGeometry.FallbackBoardWarning("the copper (the board file has no outline)", board)
+            warnings.Add(board.Count > 0 ? PcbGeometry.FallbackBoardWarning("the board file", board)
                 : "No board shape: the dielectric is missing");
         }
         PcbGeometry.ClipToBoard(copperByLayer, board, warnings);
@@ -105,14 +104,14 @@ public static class AltiumBoardImporter
         PathsD Translated(PathsD p) => Clipper.TranslatePaths(p, -ox, -oy);
         warnings.Add($"Coordinates: x = Altium x − {PcbGeometry.Num(ox)} mm, y = Altium y − {PcbGeometry.Num(oy)} mm (board corner at 0, 0)");
 
-        // ---- stack: the board's from the first copper layer to the last, else 1.6 mm of FR-4 ----
+        // The stack: the board's from its first copper layer to its last, else 1.6 mm of FR-4.
         project.Stackup.Clear();
         if (first >= 0)
         {
             int metal = 0, dielectric = 0;
             foreach (var l in stack.Skip(first).Take(last - first + 1))
                 project.Stackup.Add(l.IsDielectric
-                    ? new StackLayer { Name = l.Name.Length > 0 ? l.Name : $"Dielectric{dielectric + 1}", Kind = StackKind.Dielectric,
+                    ? new StackLayer { Name = l.Name.Length > 0 ? l.Name : $"Dielectric{++dielectric}", Kind = StackKind.Dielectric,
                         Thickness = PcbGeometry.Num(Math.Round(Mm(l.Thickness), 4)), EpsilonR = PcbGeometry.Num(l.DielectricConstant),
                         LossTangent = PcbGeometry.Num(l.LossTangent) }
                     : new StackLayer { Name = names[metal++], Kind = StackKind.Metal });
@@ -146,9 +145,9 @@ public static class AltiumBoardImporter
         PcbGeometry.DropViasOutside(project, Translated(board), warnings);
         PcbGeometry.AddHoles(project, unplated.Select(h => PcbGeometry.Circle(h.at.x, h.at.y, h.diameter / 2, 32)), ox, oy);
 
-        // ---- feed: a pad on the antenna's feed -------------------------------------------------
-        // Lower score is better: 0 for a pad named as a feed pin, 1 for a non-ground pad of an
-        // AE/ANT part, 2 for a pad on a feed-like net; anything else is not a candidate.
+        // The feed: a pad on the antenna's feed. Lower score is better: 0 for a pad named as a feed
+        // pin, 1 for a non-ground pad of an AE/ANT part, 2 for a pad on a feed-like net; anything
+        // else is not a candidate.
         var candidates = new List<(string label, string layer, PointD at, int score)>();
         foreach (var pad in doc.Pads)
         {

@@ -1,7 +1,7 @@
 // Stand-in for OriginalCircuit's Altium library (not served by any registry here). It reads a board
 // in the plain readable text form of PcbLibWriter, one record a line, not Altium's binary format.
 using System.Globalization;
-using System.Text;
+using System.Text.RegularExpressions;
 using OriginalCircuit.Altium.Models.Pcb;
 using OriginalCircuit.Eda.Models.Pcb;
 using OriginalCircuit.Eda.Primitives;
@@ -20,7 +20,7 @@ public sealed class PcbDocReader
 {
     public PcbDocument Read(Stream stream)
     {
-        using var r = new StreamReader(stream, Encoding.UTF8, leaveOpen: true);
+        using var r = new StreamReader(stream, leaveOpen: true);
         if (r.ReadLine()?.StartsWith("PcbDoc", StringComparison.Ordinal) != true)
             throw new InvalidDataException("Not a board in the stand-in's text form: the first line is not \"PcbDoc\"");
         var doc = new PcbDocument();
@@ -85,31 +85,16 @@ public sealed class PcbDocReader
 
     private static (string kind, Dictionary<string, string> values) Parse(string line)
     {
+        // key=value or key="text", where the writer escapes '\' and '"' in text with a backslash.
+        var m = Regex.Match(line, @"^(\S+)(?:\s+([^\s=]+)=(""(?:[^""\\]|\\.)*""|[^\s""]*))*$");
+        if (!m.Success) throw new InvalidDataException("not a record of key=value fields");
         var values = new Dictionary<string, string>();
-        int i = line.IndexOf(' ');
-        string kind = i < 0 ? line : line[..i];
-        while (i >= 0 && i < line.Length)
+        for (int i = 0; i < m.Groups[2].Captures.Count; i++)
         {
-            while (i < line.Length && line[i] == ' ') i++;
-            if (i == line.Length) break;
-            int eq = line.IndexOf('=', i);
-            if (eq < 0) throw new InvalidDataException($"\"{line[i..]}\" is not key=value");
-            var value = new StringBuilder();
-            int j = eq + 1;
-            if (j < line.Length && line[j] == '"')
-            {
-                // The writer escapes '\' and '"' in quoted names with a backslash.
-                for (j++; j < line.Length && line[j] != '"'; j++)
-                    value.Append(line[j] == '\\' && j + 1 < line.Length ? line[++j] : line[j]);
-                if (j == line.Length) throw new InvalidDataException($"a quoted value has no end");
-                j++;
-            }
-            else
-                for (; j < line.Length && line[j] != ' '; j++) value.Append(line[j]);
-            values[line[i..eq]] = value.ToString();
-            i = j;
+            var v = m.Groups[3].Captures[i].Value;
+            values[m.Groups[2].Captures[i].Value] = v.StartsWith('"') ? Regex.Replace(v[1..^1], @"\\(.)", "$1") : v;
         }
-        return (kind, values);
+        return (m.Groups[1].Value, values);
     }
 
     private static string Get(Dictionary<string, string> v, string key) =>
