@@ -63,7 +63,8 @@ internal static class OpenEmsInput
         }
         foreach (var l in model.Layers)
         {
-            if (l.Kind == StackKind.Metal) { zs.Add(SheetZ(model, l)); continue; }
+            // Metal is a sheet at its layer's bottom, where the builder puts feed and via ends too.
+            if (l.Kind == StackKind.Metal) { zs.Add(l.Z); continue; }
             var n = Math.Max(1, s.SubstrateCells);
             for (var i = 0; i <= n; i++) zs.Add(l.ZBottom + l.Thickness * i / n);
         }
@@ -98,7 +99,7 @@ internal static class OpenEmsInput
         }
         foreach (var l in model.MetalLayers)
         {
-            var z = SheetZ(model, l);
+            var z = l.Z;
             props.Add(Prop("Metal", "metal_" + l.MetalIndex, model.On(l.Name).Select(sh => sh.IsAxisRect
                 ? Box(10, sh.Bounds.MinX, sh.Bounds.MinY, z, sh.Bounds.MaxX, sh.Bounds.MaxY, z)
                 : new XElement("Polygon", A("Priority", 10), A("Elevation", z), A("NormDir", 2), Vertices(sh.Polygon)))));
@@ -133,7 +134,7 @@ internal static class OpenEmsInput
             double x0 = xs.Min(), x1 = xs.Max(), y0 = ys.Min(), y1 = ys.Max();
             foreach (var l in model.MetalLayers)
             {
-                var k = Array.IndexOf(gz, Snap(gz, SheetZ(model, l)));
+                var k = Array.IndexOf(gz, Snap(gz, l.Z));
                 foreach (var (side, z) in new[] { ("hi", gz[Math.Min(k + 1, gz.Length - 1)]), ("lo", gz[Math.Max(k - 1, 0)]) })
                     props.Add(Dump(CurrentDump(l.MetalIndex, side), 11, s.FarFieldFrequencyHz, Box(0, x0, y0, z, x1, y1, z)));
             }
@@ -189,16 +190,6 @@ internal static class OpenEmsInput
             foreach (var (t, v) in samples) sum += v * Complex.FromPolarCoordinates(1, -2 * Math.PI * hz * t);
             return sum;
         }).ToArray();
-    }
-
-    /// <summary>
-    /// Where a metal layer's sheet lies: on the face it shares with the dielectric below it, or, for
-    /// the bottom layer, with the one above.
-    /// </summary>
-    private static double SheetZ(EvaluatedModel model, EvaluatedLayer layer)
-    {
-        var i = model.Layers.IndexOf(layer);
-        return i + 1 < model.Layers.Count && model.Layers[i + 1].Kind == StackKind.Dielectric ? layer.ZBottom : layer.ZTop;
     }
 
     /// <summary>

@@ -1,0 +1,146 @@
+using System.Diagnostics;
+using AntennaCore.Geometry;
+using AntennaCore.Model;
+using AntennaCore.OpenEms;
+using AntennaCore.Remote;
+using AntennaCore.Tuning;
+
+namespace AntennaCore.Tests;
+
+public class OpenEmsTests
+{
+    private static readonly string Exe = OpenEmsRunner.FindOpenEms();
+
+    /// <summary>A probe-fed patch on 1.6 mm FR-4 over a 50 mm ground, meshed coarsely (Quick on a 1.25 mm grid).</summary>
+    private static AntennaProject Patch() => new()
+    {
+        Name = "Patch",
+        Parameters = [new() { Name = "L", Expression = "29.5" }, new() { Name = "W", Expression = "38" }],
+        Shapes =
+        [
+            new() { Name = "Board", Layer = "Board", Length = "50", Width = "50" },
+            new() { Name = "Patch", Layer = "Top", Length = "L", Width = "W" },
+            new() { Name = "Ground", Layer = "Bottom", Length = "50", Width = "50" },
+        ],
+        Feeds = [new() { X = "-9" }],
+        Simulation = new()
+        {
+            FStartGHz = 1.8, FStopGHz = 3, FrequencyPoints = 61, FineResolution = 1.25, MinResolution = 0.2,
+            SubstrateCells = 3, AirMargin = 10, EndCriteriaDb = -20, MaxTimesteps = 20000,
+            FarField = false, CurrentDistribution = false,
+        },
+    };
+
+    private static string Temp() => Directory.CreateTempSubdirectory("openems-test").FullName;
+
+    private sealed class Sync<T>(Action<T> report) : IProgress<T>
+    {
+        public void Report(T value) { lock (this) report(value); }
+    }
+
+    /// <summary>The transmission-line model's resonance of a patch on 1.6 mm, εr 4.4 (mm in, Hz out).</summary>
+    private static double PatchHz(double l, double w)
+    {
+        const double h = 1.6, er = 4.4;
+        var eff = (er + 1) / 2 + (er - 1) / 2 / Math.Sqrt(1 + 12 * h / w);
+        var dl = 0.412 * h * (eff + 0.3) * (w / h + 0.264) / ((eff - 0.258) * (w / h + 0.8));
+        return 299_792_458.0 / (2 * (l + 2 * dl) * 1e-3 * Math.Sqrt(eff));
+    }
+
+    [Fact]
+    public async Task A_patch_resonates_where_its_length_puts_it()
+    {
+        var project = Patch();
+        project.Simulation.ApplyQuick();
+        var lines = new List<string>();
+        var fractions = new List<double>();
+        var progress = new Sync<SimulationProgress>(p =>
+        {
+            if (p.LogLine != null) lines.Add(p.LogLine);
+            if (p.State?.Phase == SimulationPhase.Running) fractions.Add(p.State.Fraction);
+        });
+        var run = await new OpenEmsRunner(Exe).RunAsync(GeometryBuilder.Build(project).Model!, project.Simulation,
+            Temp(), progress, CancellationToken.None);
+
+        var (hz, db, low, high) = run.Results.Resonance(-10);
+        Assert.InRange(hz / PatchHz(29.5, 38), 0.9, 1.05);
+        Assert.True(db < -10 && low <= hz && high >= hz, $"S11 {db:0.0} dB at {hz / 1e9:0.000} GHz");
+        Assert.Equal(50, run.Results.Z0);
+        Assert.Equal(61, run.Results.Zin.Length);
+        Assert.Equal("multithreaded", run.Engine);
+        Assert.Contains(lines, l => l.Contains("FDTD simulation size"));
+        Assert.True(fractions.Count >= 2 && fractions[^1] > 0.5);
+        Assert.True(File.Exists(Path.Combine(run.Directory, "openEMS.log")));
+    }
+
+    [Fact]
+    public async Task Tuning_moves_the_resonance_toward_the_target()
+    {
+        var project = Patch();
+        var settings = new TuneSettings
+        {
+            LengthParameter = "L", LengthMin = 20, LengthMax = 35, TargetHz = 2.45e9, Tolerance = 0.01, MaxRuns = 2,
+        };
+        var evaluator = ProjectTuning.Evaluator(project, Exe, Temp(), s => s.ApplyQuick());
+        var outcome = await new AntennaTuner(settings, evaluator).RunAsync(new Dictionary<string, double> { ["L"] = 29.5 });
+
+        Assert.Equal(2, outcome.Samples.Count);
+        var (start, next) = (outcome.Samples[0], outcome.Samples[1]);
+        Assert.True(start.Offset(2.45e9) < -0.03 && next.Values["L"] < 29.5, outcome.Message);
+        Assert.True(Math.Abs(next.Offset(2.45e9)) < Math.Abs(start.Offset(2.45e9)) / 2);
+        Assert.Same(next, outcome.Best);
+        Assert.Equal("29.5", project.Parameters[0].Expression);
+        Assert.False(project.Simulation.IsQuick);
+    }
+
+    [Fact]
+    public async Task Failed_and_cancelled_runs_end_with_an_error_and_no_process_left()
+    {
+        var project = Patch();
+        var model = GeometryBuilder.Build(project).Model!;
+        var missing = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            new OpenEmsRunner("/nonexistent/openEMS").RunAsync(model, project.Simulation, Temp(), null, CancellationToken.None));
+        Assert.Contains("openEMS could not be started (/nonexistent/openEMS)", missing.Message);
+
+        // An input openEMS refuses fails with openEMS's own words.
+        var dir = Temp();
+        File.WriteAllText(Path.Combine(dir, "antenna.xml"), "<openEMS><FDTD/></openEMS>");
+        var bundle = RemoteGpuFiles.PackInput(dir, new RemoteJobSpec(), Path.Combine(dir, "Input.h5"));
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            new OpenEmsSimulator(Exe, Path.Combine(dir, "work")).SimulateHdf5Async(bundle, Path.Combine(dir, "Result.h5"), null, CancellationToken.None));
+        Assert.Contains("No ContinuousStructure found", refused.Message);
+
+        var cancelled = Temp();
+        using var cts = new CancellationTokenSource();
+        var progress = new Sync<SimulationProgress>(p => { if (p.LogLine?.Contains("Running FDTD engine") == true) cts.Cancel(); });
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            new OpenEmsRunner(Exe).RunAsync(model, project.Simulation, cancelled, progress, cts.Token));
+        Assert.DoesNotContain(Process.GetProcessesByName("openEMS"),
+            p => new DirectoryInfo($"/proc/{p.Id}/cwd").LinkTarget == cancelled);
+    }
+
+    [Fact]
+    public async Task A_remote_job_bundle_runs_into_a_result_bundle()
+    {
+        var project = Patch();
+        project.Simulation.ApplyFastEstimate();
+        (project.Simulation.MaxTimesteps, project.Simulation.FarField, project.Simulation.CurrentDistribution) = (300, true, true);
+        var model = GeometryBuilder.Build(project).Model!;
+        var dir = Temp();
+        OpenEmsInput.Write(model, project.Simulation, dir);
+        var spec = new RemoteJobSpec { Name = "patch", Project = project, Simulation = project.Simulation };
+        var input = RemoteGpuFiles.PackInput(dir, spec, Path.Combine(dir, "Input.h5"));
+
+        var engine = await new OpenEmsSimulator(Exe, Path.Combine(dir, "work"))
+            .SimulateHdf5Async(input, Path.Combine(dir, "Result.h5"), null, CancellationToken.None);
+        var back = Path.Combine(dir, "back");
+        var result = RemoteGpuFiles.UnpackResult(Path.Combine(dir, "Result.h5"), back, 1L << 30);
+
+        Assert.Equal(GpuEngine.Choose(Exe, true, true), (false, engine));
+        Assert.Equal(engine, result.Engine);
+        Assert.True(result.Seconds > 0);
+        foreach (var name in new[] { "port_ut_1", "port_it_1", "current_0_hi.h5", "current_1_lo.h5", "openEMS.log" })
+            Assert.True(File.Exists(Path.Combine(back, name)), name);
+        Assert.Equal(61, OpenEmsInput.ReadPort(back, model, project.Simulation).Zin.Length);
+    }
+}
