@@ -133,11 +133,10 @@ public sealed partial class OpenEmsSimulator(string exe, string workDir)
             throw new InvalidOperationException($"openEMS could not be started ({Exe}): {ex.Message}", ex);
         }
         progress?.Report(new SimulationProgress { State = new(SimulationPhase.Running, 0) });
+        var pumps = Task.WhenAll(Pump(process.StandardOutput, false), Pump(process.StandardError, true));
         try
         {
-            var pumps = Task.WhenAll(Pump(process.StandardOutput, false), Pump(process.StandardError, true));
             await process.WaitForExitAsync(ct);
-            await pumps;
         }
         finally
         {
@@ -146,6 +145,8 @@ public sealed partial class OpenEmsSimulator(string exe, string workDir)
                 try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
                 await process.WaitForExitAsync(CancellationToken.None);
             }
+            // The output is read to its end before the log closes, also after a cancel.
+            await pumps;
         }
         if (process.ExitCode != 0)
             throw new InvalidOperationException($"openEMS failed (exit code {process.ExitCode}): " +
