@@ -37,6 +37,8 @@ internal static class OpenEmsInput
         double fStart = s.FStartGHz * 1e9, fStop = s.FStopGHz * 1e9, f0 = 0.5 * (fStart + fStop);
         var airCell = C0 / fStop / 20 * 1e3;
         var air = s.AirMargin > 0 ? s.AirMargin : s.AutoAirWavelengths * C0 / f0 * 1e3;
+        // FineResolution is the largest cell over the structure, airCell (λ/20 at the top of the
+        // sweep) the largest in the air around it.
         var fine = Math.Min(s.FineResolution, airCell);
 
         var board = model.On("Board").Select(b => b.Polygon).ToList();
@@ -98,17 +100,15 @@ internal static class OpenEmsInput
                 P("P1", h.Position.X, h.Position.Y, zb), P("P2", h.Position.X, h.Position.Y, zt)))));
         }
         foreach (var l in model.MetalLayers)
-        {
-            var z = l.Z;
             props.Add(Prop("Metal", "metal_" + l.MetalIndex, model.On(l.Name).Select(sh => sh.IsAxisRect
-                ? Box(10, sh.Bounds.MinX, sh.Bounds.MinY, z, sh.Bounds.MaxX, sh.Bounds.MaxY, z)
-                : new XElement("Polygon", A("Priority", 10), A("Elevation", z), A("NormDir", 2), Vertices(sh.Polygon)))));
-        }
+                ? Box(10, sh.Bounds.MinX, sh.Bounds.MinY, l.Z, sh.Bounds.MaxX, sh.Bounds.MaxY, l.Z)
+                : new XElement("Polygon", A("Priority", 10), A("Elevation", l.Z), A("NormDir", 2), Vertices(sh.Polygon)))));
         if (model.Vias.Count > 0)
-            // A square of the via's perimeter, on the grid lines through its centre.
-            props.Add(Prop("Metal", "vias", model.Vias.Select(v => Box(10,
-                v.Position.X - v.HalfSide, v.Position.Y - v.HalfSide, Snap(gz, Math.Min(v.Z1, v.Z2)),
-                v.Position.X + v.HalfSide, v.Position.Y + v.HalfSide, Snap(gz, Math.Max(v.Z1, v.Z2))))));
+            // A square of the via's perimeter, centred on grid lines: a via thinner than a cell is
+            // then still the wire along them.
+            props.Add(Prop("Metal", "vias", model.Vias.Select(v => (X: Snap(gx, v.Position.X), Y: Snap(gy, v.Position.Y), v))
+                .Select(c => Box(10, c.X - c.v.HalfSide, c.Y - c.v.HalfSide, Snap(gz, Math.Min(c.v.Z1, c.v.Z2)),
+                    c.X + c.v.HalfSide, c.Y + c.v.HalfSide, Snap(gz, Math.Max(c.v.Z1, c.v.Z2))))));
         for (var i = 0; i < model.Feeds.Count; i++) props.AddRange(Port(model.Feeds[i], i + 1, gx, gy, gz));
 
         if (s.FarField)
