@@ -36,7 +36,7 @@ public static class EagleBoardImporter
             throw new InvalidDataException($"Not an XML {format} board ({e.Message}). Boards saved by Eagle before version 6 are binary: open and save them in a newer Eagle first.", e);
         }
         var brd = doc.Root?.Element("drawing")?.Element("board") ?? throw new InvalidDataException($"The file holds no {format} board");
-        var project = new AntennaProject { Name = name, Description = $"Imported from a {format} board (copper, vias, holes, outline)" };
+        var project = new AntennaProject { Name = name, Description = $"Imported from the {format} board (copper, pads, vias, holes, outline)" };
         project.Feeds.Clear();
         var result = new ImportResult { Project = project };
         var warnings = result.Warnings;
@@ -63,7 +63,10 @@ public static class EagleBoardImporter
         {
             if (layer is < 1 or > 16 || p.Count == 0) return;
             if (!to.TryGetValue(layer, out var list)) to[layer] = list = [];
-            list.AddRange(p);
+            // The layers are merged with the non-zero rule, so every item must wind the same way:
+            // a mirrored part, or a polygon drawn clockwise, would otherwise cut a hole where it
+            // overlaps other copper.
+            list.AddRange(Clipper.Area(p) < 0 ? Clipper.ReversePaths(p) : p);
         }
 
         // Wires, polygons, rectangles, circles and holes, the same in the board's plain drawing,
