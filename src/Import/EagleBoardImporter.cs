@@ -89,7 +89,7 @@ public static class EagleBoardImporter
                 // The pour is bounded by the centre of its outline wire, so it reaches half the
                 // wire width past the vertices.
                 Put((string?)pg.Attribute("pour") == "cutout" ? cutouts : copper, Layer(pg),
-                    Clipper.InflatePaths([path], D(pg, "width") / 2, JoinType.Round, EndType.Polygon, 2, 4));
+                    Clipper.InflatePaths([path], D(pg, "width") / 2, JoinType.Round, EndType.Polygon, 2, PcbGeometry.Precision));
             }
             foreach (var r in c.Elements("rectangle"))
             {
@@ -107,8 +107,7 @@ public static class EagleBoardImporter
             foreach (var h in c.Elements("hole")) unplated.Add((tf(P(h, "x", "y")), D(h, "drill")));
         }
 
-        var board = brd.Element("plain");
-        if (board != null) Items(board, p => p, false);
+        if (brd.Element("plain") is { } plain) Items(plain, p => p, false);
         var nets = new Dictionary<(string, string), string>();
         foreach (var s in brd.Element("signals")?.Elements("signal") ?? [])
         {
@@ -181,7 +180,7 @@ public static class EagleBoardImporter
         for (int i = 0; i < count; i++)
             if (copper.TryGetValue(numbers[i], out var paths))
             {
-                var merged = Clipper.Union(paths, [], FillRule.NonZero, 4);
+                var merged = Clipper.Union(paths, [], FillRule.NonZero, PcbGeometry.Precision);
                 copperByLayer[names[i]] = cutouts.TryGetValue(numbers[i], out var cut) ? PcbGeometry.Difference(merged, cut) : merged;
             }
 
@@ -299,7 +298,7 @@ public static class EagleBoardImporter
 
     /// <summary>A line of the given width with round ends and joins.</summary>
     private static PathsD Stroke(PathD line, double width) =>
-        Clipper.InflatePaths([line], width / 2, JoinType.Round, EndType.Round, 2, 4);
+        Clipper.InflatePaths([line], width / 2, JoinType.Round, EndType.Round, 2, PcbGeometry.Precision);
 
     /// <summary>A pad or via of diameter d about its hole: round, square, octagon, or oblong
     /// ("long" centred on the hole, "offset" with the hole in one end) of the given elongation in %.</summary>
@@ -321,7 +320,7 @@ public static class EagleBoardImporter
         if (r <= 0) return [PcbGeometry.Rect(0, 0, dx, dy, 0)];
         // At full roundness the inner rectangle has no area left to grow, so its centre line is
         // stroked instead.
-        return w > 1e-6 && h > 1e-6 ? Clipper.InflatePaths([PcbGeometry.Rect(0, 0, w, h, 0)], r, JoinType.Round, EndType.Polygon, 2, 4)
+        return w > 1e-6 && h > 1e-6 ? Clipper.InflatePaths([PcbGeometry.Rect(0, 0, w, h, 0)], r, JoinType.Round, EndType.Polygon, 2, PcbGeometry.Precision)
             : Stroke([new(-w / 2, -h / 2), new(w / 2, h / 2)], 2 * r);
     }
 
