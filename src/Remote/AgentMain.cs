@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.Text.Json;
 using System.Xml.Linq;
 using AntennaCore.Model;
+using AntennaCore.OpenEms;
 
 namespace AntennaCore.Remote;
 
@@ -43,7 +44,7 @@ public static class AgentMain
         string work = Path.Combine(Path.GetDirectoryName(result)!, "openEMS");
         var spec = JsonSerializer.Deserialize<RemoteJobSpec>(
             File.ReadAllText(Path.Combine(work, RemoteGpuFiles.SpecFile)), AntennaProject.JsonOptions)!;
-        var planes = Directory.GetFiles(work, "*_E_*.h5").Select(Path.GetFileName).Order().ToList();
+        var planes = Directory.GetFiles(work, OpenEmsInput.NearField + "_E_*.h5").Select(Path.GetFileName).Order().ToList();
         if (!spec.Simulation.FarField || planes.Count == 0) return;
 
         var sim = spec.Simulation;
@@ -59,7 +60,7 @@ public static class AgentMain
             planes.Select(e => new XElement("Planes",
                 new XAttribute("E_Field", e!),
                 new XAttribute("H_Field", e!.Replace("_E_", "_H_")))));
-        xml.Save(Path.Combine(work, "nf2ff.xml"));
+        File.WriteAllText(Path.Combine(work, "nf2ff.xml"), xml.ToString());
 
         // nf2ff comes with openEMS and lies beside it (nf2ff.exe beside openEMS.exe).
         var start = new ProcessStartInfo(

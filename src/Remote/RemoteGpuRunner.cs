@@ -1,3 +1,4 @@
+using System.Xml.Linq;
 using AntennaCore.Geometry;
 using AntennaCore.Model;
 using AntennaCore.OpenEms;
@@ -22,9 +23,71 @@ public sealed class RemoteGpuRunner(string server, string key)
     }
 
     /// <summary>Runs the model on the server's agents and reads the result back as the local runner does.</summary>
-    public Task<OpenEmsRun> RunAsync(EvaluatedModel model, SimulationSettings settings, string dir, string name,
-        IProgress<SimulationProgress>? progress, CancellationToken ct, AntennaProject project) =>
-        throw new NotImplementedException("issue 5: remote GPU");
+    public async Task<OpenEmsRun> RunAsync(EvaluatedModel model, SimulationSettings settings, string dir, string name,
+        IProgress<SimulationProgress>? progress, CancellationToken ct, AntennaProject project)
+    {
+        void Report(SimulationPhase phase) => progress?.Report(new SimulationProgress { State = State(phase) });
+        Report(SimulationPhase.Preparing);
+        var grid = XDocument.Load(OpenEmsInput.Write(model, settings, dir)).Descendants("RectilinearGrid").Single();
+        var spec = new RemoteJobSpec
+        {
+            Name = name, Project = project, Simulation = settings,
+            CellCount = grid.Elements().Aggregate(1L, (n, lines) => n * (lines.Value.Split(',').Length - 1)),
+        };
+        string input = RemoteGpuFiles.PackInput(dir, spec, Path.Combine(dir, "Input.h5"));
+
+        using var api = new RemoteGpuApi(_server, _key);
+        Report(SimulationPhase.Uploading);
+        var (token, chunk) = await api.CreateJobAsync(name, new FileInfo(input).Length, ct);
+        try
+        {
+            await api.UploadInputAsync(token, input, chunk, null, ct);
+            await api.SubmitAsync(token, ct);
+            long logFrom = 0;
+            SimulationPhase? shown = null;
+            string? load = null;
+            RemoteJobStatus status;
+            while ((status = await api.StatusAsync(token, logFrom, ct)).Status != "done")
+            {
+                logFrom = Follow(status);
+                if (status.Status is "failed" or "cancelled")
+                    throw new RemoteGpuException(status.Message is { Length: > 0 } m ? m : "The job " + status.Status + ".");
+                var phase = status.Status == "running" ? SimulationPhase.Running : SimulationPhase.Queued;
+                if (phase != shown) Report((shown = phase).Value);
+                if (status.Progress?.Load is { } l && l != load) progress?.Report(new SimulationProgress { Load = load = l });
+                await Task.Delay(TimeSpan.FromSeconds(1), ct);
+            }
+            Follow(status);
+
+            Report(SimulationPhase.Downloading);
+            long size = status.ResultSize ?? throw new RemoteGpuException("The server holds no result for the job.");
+            if (size > MaxResultBytes)
+                throw new RemoteGpuException($"The result is too large to fetch ({RemoteText.Size(size)}).");
+            string bundle = Path.Combine(dir, "Result.h5");
+            await api.DownloadResultAsync(token, size, bundle, null, ct);
+            var result = RemoteGpuFiles.UnpackResult(bundle, dir, MaxResultBytes);
+            if (result.FarFieldError != null)
+                progress?.Report(new SimulationProgress { LogLine = "Far field not computed: " + result.FarFieldError });
+            var run = new OpenEmsRun { Results = OpenEmsInput.ReadPort(dir, model, settings), Directory = dir, Engine = result.Engine };
+            Report(SimulationPhase.Done);
+            return run;
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            // The server passes the cancel on to the agent, which stops the solver; a job not yet
+            // handed out is dropped from the queue.
+            try { await api.CancelAsync(token, CancellationToken.None); }
+            catch (Exception ex) when (ex is HttpRequestException or RemoteGpuException) { }
+            throw;
+        }
+
+        // The agent's log arrives as whole lines, each ending in a newline.
+        long Follow(RemoteJobStatus status)
+        {
+            foreach (var line in status.Log.Split('\n')[..^1]) progress?.Report(new SimulationProgress { LogLine = line });
+            return status.LogNext;
+        }
+    }
 
     /// <summary>
     /// Progress is all or nothing: 1 once the phase is Done, otherwise 0.

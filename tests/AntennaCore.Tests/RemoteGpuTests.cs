@@ -1,0 +1,135 @@
+using System.Net;
+using System.Net.Sockets;
+using AntennaCore.Geometry;
+using AntennaCore.Model;
+using AntennaCore.OpenEms;
+using AntennaCore.Remote;
+using AntennaCore.Tuning;
+using GpuJobServer;
+
+namespace AntennaCore.Tests;
+
+/// <summary>Each test runs the job server stand-in and one agent on this machine.</summary>
+public sealed class RemoteGpuTests : IDisposable
+{
+    private const string Key = "lwg_0123456789abcdef0123456789abcdef01234567";
+    private readonly string _server;
+    private readonly JobServer _jobs;
+    private readonly CancellationTokenSource _stop = new();
+    private readonly List<string> _ended = [];
+    private readonly Task _agent;
+
+    public RemoteGpuTests()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        _jobs = new JobServer(port, [Key]);
+        _server = $"http://127.0.0.1:{port}";
+        var agent = new RemoteGpuAgent(new AgentSettings { Server = _server, Key = Key, Name = "test" }, OpenEmsRunner.FindOpenEms());
+        agent.JobEnded += (_, status, _, _) => { lock (_ended) _ended.Add(status); };
+        _agent = agent.RunAsync(_stop.Token);
+    }
+
+    public void Dispose()
+    {
+        _stop.Cancel();
+        _agent.Wait();
+        _jobs.Dispose();
+    }
+
+    /// <summary>A small patch on a coarse grid that ends after a few thousand timesteps.</summary>
+    private static AntennaProject Patch() => new()
+    {
+        Name = "Patch",
+        Parameters = [new() { Name = "L", Expression = "29" }],
+        Shapes =
+        [
+            new() { Name = "Board", Layer = "Board", Length = "40", Width = "40" },
+            new() { Name = "Patch", Layer = "Top", Length = "L", Width = "30" },
+            new() { Name = "Ground", Layer = "Bottom", Length = "40", Width = "40" },
+        ],
+        Feeds = [new() { X = "-8" }],
+        Simulation = new()
+        {
+            FStartGHz = 2, FStopGHz = 3, FrequencyPoints = 21, FineResolution = 2, MinResolution = 0.4, SubstrateCells = 2,
+            AirMargin = 8, EndCriteriaDb = -15, MaxTimesteps = 4000, FarField = false, CurrentDistribution = false,
+        },
+    };
+
+    private Task<OpenEmsRun> Run(AntennaProject project, string key = Key, IProgress<SimulationProgress>? progress = null,
+        CancellationToken ct = default) =>
+        new RemoteGpuRunner(_server, key).RunAsync(GeometryBuilder.Build(project).Model!, project.Simulation,
+            Directory.CreateTempSubdirectory("remote-test").FullName, project.Name, progress, ct, project);
+
+    private async Task<string[]> Ended(int count)
+    {
+        for (int i = 0; i < 100 && _ended.Count < count; i++) await Task.Delay(200);
+        lock (_ended) return [.. _ended];
+    }
+
+    private sealed class Sync<T>(Action<T> report) : IProgress<T>
+    {
+        public void Report(T value) { lock (this) report(value); }
+    }
+
+    [Fact]
+    public async Task A_remote_run_gives_the_port_and_the_agent_reports_the_job_done()
+    {
+        var phases = new List<SimulationPhase>();
+        var lines = new List<string>();
+        var run = await Run(Patch(), progress: new Sync<SimulationProgress>(p =>
+        {
+            if (p.State != null) phases.Add(p.State.Phase);
+            if (p.LogLine != null) lines.Add(p.LogLine);
+        }));
+
+        Assert.Equal(21, run.Results.Zin.Length);
+        Assert.All(run.Results.S11dB, db => Assert.InRange(db, -60, 0.5));
+        Assert.Equal("multithreaded", run.Engine);
+        Assert.Equal(["done"], await Ended(1));
+        Assert.Equal([SimulationPhase.Preparing, SimulationPhase.Uploading], phases.Take(2));
+        Assert.Equal([SimulationPhase.Running, SimulationPhase.Downloading, SimulationPhase.Done], phases.TakeLast(3));
+        Assert.Contains(lines, l => l.Contains("FDTD simulation size"));
+    }
+
+    [Fact]
+    public async Task Tuning_through_the_server_completes_its_runs_on_the_agent()
+    {
+        var settings = new TuneSettings { LengthParameter = "L", LengthMin = 24, LengthMax = 34, TargetHz = 2.45e9, MaxRuns = 2 };
+        var evaluator = ProjectTuning.Evaluator(Patch(), ProjectTuning.Remote(_server, Key),
+            Directory.CreateTempSubdirectory("remote-tune").FullName, _ => { });
+        var outcome = await new AntennaTuner(settings, evaluator).RunAsync(new Dictionary<string, double> { ["L"] = 29 });
+
+        Assert.Equal(2, outcome.Samples.Count);
+        Assert.NotEqual(outcome.Samples[0].Values["L"], outcome.Samples[1].Values["L"]);
+        Assert.Equal(["done", "done"], await Ended(2));
+    }
+
+    [Fact]
+    public async Task A_wrong_key_is_not_valid_and_a_cancel_reaches_the_agent()
+    {
+        var wrong = await Assert.ThrowsAsync<RemoteGpuException>(() => Run(Patch(), "lwg_" + new string('f', 40)));
+        Assert.Contains("not valid", wrong.Message);
+
+        var project = Patch();
+        (project.Simulation.MaxTimesteps, project.Simulation.EndCriteriaDb) = (10_000_000, -200);
+        using var cts = new CancellationTokenSource();
+        var progress = new Sync<SimulationProgress>(p => { if (p.LogLine?.Contains("Running FDTD engine") == true) cts.Cancel(); });
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Run(project, progress: progress, ct: cts.Token));
+        Assert.Equal(["cancelled"], await Ended(1));
+    }
+
+    [Fact]
+    public async Task With_the_far_field_on_the_result_holds_nf2ff()
+    {
+        var project = Patch();
+        (project.Simulation.FarField, project.Simulation.FarFieldStepDeg) = (true, 15);
+        var run = await Run(project);
+
+        Assert.True(new FileInfo(Path.Combine(run.Directory, "nf2ff.h5")).Length > 0);
+        Assert.Contains("<Planes", File.ReadAllText(Path.Combine(run.Directory, "nf2ff.xml")));
+        Assert.Equal(["done"], await Ended(1));
+    }
+}
