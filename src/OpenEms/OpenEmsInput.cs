@@ -37,6 +37,8 @@ internal static class OpenEmsInput
         double fStart = s.FStartGHz * 1e9, fStop = s.FStopGHz * 1e9, f0 = 0.5 * (fStart + fStop);
         var airCell = C0 / fStop / 20 * 1e3;
         var air = s.AirMargin > 0 ? s.AirMargin : s.AutoAirWavelengths * C0 / f0 * 1e3;
+        // FineResolution is the largest cell over the structure, airCell (λ/20 at the top of the
+        // sweep) the largest in the air around it.
         var fine = Math.Min(s.FineResolution, airCell);
 
         var board = model.On("Board").Select(b => b.Polygon).ToList();
@@ -63,7 +65,8 @@ internal static class OpenEmsInput
         }
         foreach (var l in model.Layers)
         {
-            if (l.Kind == StackKind.Metal) { zs.Add(SheetZ(model, l)); continue; }
+            // Metal is a sheet at its layer's bottom, where the builder puts feed and via ends too.
+            if (l.Kind == StackKind.Metal) { zs.Add(l.Z); continue; }
             var n = Math.Max(1, s.SubstrateCells);
             for (var i = 0; i <= n; i++) zs.Add(l.ZBottom + l.Thickness * i / n);
         }
@@ -97,17 +100,15 @@ internal static class OpenEmsInput
                 P("P1", h.Position.X, h.Position.Y, zb), P("P2", h.Position.X, h.Position.Y, zt)))));
         }
         foreach (var l in model.MetalLayers)
-        {
-            var z = SheetZ(model, l);
             props.Add(Prop("Metal", "metal_" + l.MetalIndex, model.On(l.Name).Select(sh => sh.IsAxisRect
-                ? Box(10, sh.Bounds.MinX, sh.Bounds.MinY, z, sh.Bounds.MaxX, sh.Bounds.MaxY, z)
-                : new XElement("Polygon", A("Priority", 10), A("Elevation", z), A("NormDir", 2), Vertices(sh.Polygon)))));
-        }
+                ? Box(10, sh.Bounds.MinX, sh.Bounds.MinY, l.Z, sh.Bounds.MaxX, sh.Bounds.MaxY, l.Z)
+                : new XElement("Polygon", A("Priority", 10), A("Elevation", l.Z), A("NormDir", 2), Vertices(sh.Polygon)))));
         if (model.Vias.Count > 0)
-            // A square of the via's perimeter, on the grid lines through its centre.
-            props.Add(Prop("Metal", "vias", model.Vias.Select(v => Box(10,
-                v.Position.X - v.HalfSide, v.Position.Y - v.HalfSide, Snap(gz, Math.Min(v.Z1, v.Z2)),
-                v.Position.X + v.HalfSide, v.Position.Y + v.HalfSide, Snap(gz, Math.Max(v.Z1, v.Z2))))));
+            // A square of the via's perimeter, centred on grid lines: a via thinner than a cell is
+            // then still the wire along them.
+            props.Add(Prop("Metal", "vias", model.Vias.Select(v => (X: Snap(gx, v.Position.X), Y: Snap(gy, v.Position.Y), v))
+                .Select(c => Box(10, c.X - c.v.HalfSide, c.Y - c.v.HalfSide, Snap(gz, Math.Min(c.v.Z1, c.v.Z2)),
+                    c.X + c.v.HalfSide, c.Y + c.v.HalfSide, Snap(gz, Math.Max(c.v.Z1, c.v.Z2))))));
         for (var i = 0; i < model.Feeds.Count; i++) props.AddRange(Port(model.Feeds[i], i + 1, gx, gy, gz));
 
         if (s.FarField)
@@ -133,7 +134,7 @@ internal static class OpenEmsInput
             double x0 = xs.Min(), x1 = xs.Max(), y0 = ys.Min(), y1 = ys.Max();
             foreach (var l in model.MetalLayers)
             {
-                var k = Array.IndexOf(gz, Snap(gz, SheetZ(model, l)));
+                var k = Array.IndexOf(gz, Snap(gz, l.Z));
                 foreach (var (side, z) in new[] { ("hi", gz[Math.Min(k + 1, gz.Length - 1)]), ("lo", gz[Math.Max(k - 1, 0)]) })
                     props.Add(Dump(CurrentDump(l.MetalIndex, side), 11, s.FarFieldFrequencyHz, Box(0, x0, y0, z, x1, y1, z)));
             }
@@ -189,16 +190,6 @@ internal static class OpenEmsInput
             foreach (var (t, v) in samples) sum += v * Complex.FromPolarCoordinates(1, -2 * Math.PI * hz * t);
             return sum;
         }).ToArray();
-    }
-
-    /// <summary>
-    /// Where a metal layer's sheet lies: on the face it shares with the dielectric below it, or, for
-    /// the bottom layer, with the one above.
-    /// </summary>
-    private static double SheetZ(EvaluatedModel model, EvaluatedLayer layer)
-    {
-        var i = model.Layers.IndexOf(layer);
-        return i + 1 < model.Layers.Count && model.Layers[i + 1].Kind == StackKind.Dielectric ? layer.ZBottom : layer.ZTop;
     }
 
     /// <summary>
