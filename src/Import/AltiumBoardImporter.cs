@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using AntennaCore.Model;
 using Clipper2Lib;
 using OriginalCircuit.Altium.Models.Pcb;
@@ -64,19 +63,19 @@ public static class AltiumBoardImporter
         }
 
         // A via spans its layers and has its land on each; a plated pad hole runs through the board.
-        var vias = new List<(PointD at, double diameter, int from, int to)>();
+        var vias = new List<(PointD at, double diameter, string from, string to)>();
         foreach (var v in doc.Vias)
         {
             // A layer missing from the copper layers is taken as the outer layer on its side.
             int from = Math.Max(0, ids.IndexOf(v.StartLayer)), to = ids.IndexOf(v.EndLayer) is >= 0 and var e ? e : count - 1;
             if (from > to) (from, to) = (to, from);
             var at = P(v.Location);
-            vias.Add((at, Mm(v.HoleSize), from, to));
+            vias.Add((at, Mm(v.HoleSize), names[from], names[to]));
             for (int i = from; i <= to; i++) Put(ids[i], [PcbGeometry.Circle(at.x, at.y, Mm(v.Diameter) / 2, 32)]);
         }
         var unplated = new List<(PointD at, double diameter)>();
         foreach (var pad in doc.Pads.Where(p => p.HoleSize.Raw > 0))
-            if (pad.IsPlated) vias.Add((P(pad.Location), Mm(pad.HoleSize), 0, count - 1));
+            if (pad.IsPlated) vias.Add((P(pad.Location), Mm(pad.HoleSize), names[0], names[^1]));
             else unplated.Add((P(pad.Location), Mm(pad.HoleSize)));
         if (unplated.Count > 0) warnings.Add($"{unplated.Count} non-plated hole(s): shown in 3D, but not cut out of the dielectric in the simulation");
 
@@ -101,13 +100,12 @@ public static class AltiumBoardImporter
         // The board's corner becomes 0, 0, as in the other importers.
         var corner = Clipper.GetBounds(board.Count > 0 ? board : new PathsD(copperByLayer.Values.SelectMany(p => p)));
         double ox = corner.left, oy = corner.top;
-        PathsD Translated(PathsD p) => Clipper.TranslatePaths(p, -ox, -oy);
         warnings.Add($"Coordinates: x = Altium x − {PcbGeometry.Num(ox)} mm, y = Altium y − {PcbGeometry.Num(oy)} mm (board corner at 0, 0)");
 
         // The stack: the board's from its first copper layer to its last, else 1.6 mm of FR-4.
-        project.Stackup.Clear();
         if (first >= 0)
         {
+            project.Stackup.Clear();
             int metal = 0, dielectric = 0;
             foreach (var l in stack.Skip(first).Take(last - first + 1))
                 project.Stackup.Add(l.IsDielectric
@@ -116,67 +114,20 @@ public static class AltiumBoardImporter
                         LossTangent = PcbGeometry.Num(l.LossTangent) }
                     : new StackLayer { Name = names[metal++], Kind = StackKind.Metal });
         }
-        else
-        {
-            warnings.Add("No layer stack in the board file: 1.6 mm of FR-4 (εr 4.4, tanδ 0.02) split evenly between the copper layers. Set the real stackup.");
-            for (int i = 0; i < count; i++)
-            {
-                project.Stackup.Add(new StackLayer { Name = names[i], Kind = StackKind.Metal });
-                if (i < count - 1)
-                    project.Stackup.Add(new StackLayer { Name = $"Dielectric{i + 1}", Kind = StackKind.Dielectric,
-                        Thickness = PcbGeometry.Num(Math.Round(1.6 / (count - 1), 4)), EpsilonR = "4.4", LossTangent = "0.02" });
-            }
-        }
+        else PcbGeometry.SetStackup(result, names, null, "", "No layer stack in the board file");
 
-        if (board.Count > 0) PcbGeometry.AddShapes(project, "Board", Translated(board), "Board");
-        var translatedByLayer = new Dictionary<string, PathsD>();
-        foreach (var (n, paths) in copperByLayer)
-        {
-            translatedByLayer[n] = Translated(paths);
-            PcbGeometry.AddShapes(project, n, translatedByLayer[n], n);
-        }
-        int j = 0;
-        foreach (var v in vias)
-            project.Vias.Add(new ViaDef
-            {
-                Name = $"Via{++j}", X = PcbGeometry.Num(v.at.x - ox), Y = PcbGeometry.Num(v.at.y - oy),
-                FromLayer = names[v.from], ToLayer = names[v.to], Diameter = PcbGeometry.Num(v.diameter),
-            });
-        PcbGeometry.DropViasOutside(project, Translated(board), warnings);
-        PcbGeometry.AddHoles(project, unplated.Select(h => PcbGeometry.Circle(h.at.x, h.at.y, h.diameter / 2, 32)), ox, oy);
-
-        // The feed: a pad on the antenna's feed. Lower score is better: 0 for a pad named as a feed
-        // pin, 1 for a non-ground pad of an AE/ANT part, 2 for a pad on a feed-like net; anything
-        // else is not a candidate.
+        // The feed: a pad on the antenna's feed.
         var candidates = new List<(string label, string layer, PointD at, int score)>();
         foreach (var pad in doc.Pads)
         {
             int layer = pad.Layer == MultiLayer ? 0 : ids.IndexOf(pad.Layer);
             if (layer < 0) continue;
-            int score = PcbGeometry.IsFeedPadName(pad.Designator) ? 0
-                : Regex.IsMatch(pad.Component, @"^(AE|ANT)\d", RegexOptions.IgnoreCase)
-                  && !Regex.IsMatch(pad.Net, @"^/?(GND|AGND|DGND|VSS|0V)\b", RegexOptions.IgnoreCase) ? 1
-                : pad.Net.Length > 0 && PcbGeometry.IsFeedPadName(pad.Net.TrimStart('/')) ? 2 : -1;
+            int score = PcbGeometry.FeedScore(pad.Designator, pad.Component, pad.Net);
             if (score < 0) continue;
             string label = (pad.Component.Length > 0 ? pad.Component + "." : "pad ") + pad.Designator + (pad.Net.Length > 0 ? " (net " + pad.Net + ")" : "");
             candidates.Add((label, names[layer], P(pad.Location), score));
         }
-        PcbGeometry.RegisterFeedAtPoint(result, names, translatedByLayer);
-        if (candidates.Count > 0)
-        {
-            // Best first, so feed 0, the one placed, is the best-scoring pad.
-            var ordered = candidates.OrderBy(p => p.score).ToList();
-            PcbGeometry.RegisterFeeds(result, ordered.Select(p => (p.label, p.layer, PcbGeometry.Snap(p.at.x - ox), PcbGeometry.Snap(p.at.y - oy))).ToList(),
-                names, translatedByLayer);
-            result.PlaceFeed!(0, warnings);
-            var alternatives = ordered.Where(p => p.score == ordered[0].score).Select(p => p.label).Distinct().ToList();
-            if (alternatives.Count > 1)
-                warnings.Add("Several feed-like pads (" + string.Join(", ", alternatives.Take(8)) + "); the first one is used");
-        }
-        else
-            warnings.Add("No feed pad found (pin named ANT/RF/FEED, on an AE*/ANT* part, or on an ANT/RF net): add the feed port in 'Feeds & vias'");
-
-        project.Simulation = new SimulationSettings { FineResolution = 0.25, FarFieldGHz = 0 };
+        PcbGeometry.Finish(result, names, board, copperByLayer, ox, oy, vias, unplated, candidates);
         return result;
     }
 

@@ -151,11 +151,9 @@ public static class EagleBoardImporter
                 if (smd) Put(copper, layer, placed);
                 else drilled.Add((Tf(at), D(pad, "drill"), placed, 1, 16));
                 nets.TryGetValue((refDes, pin), out var net);
-                // Lower is better, as for the Gerber flashes: a pad named as a feed, then a
-                // non-ground pad of an AE/ANT part, then a pad on a feed-like signal.
-                int score = PcbGeometry.IsFeedPadName(pin) ? 0
-                    : Regex.IsMatch(refDes, @"^(AE|ANT)\d", RegexOptions.IgnoreCase) && !IsGround(net) ? 1
-                    : net != null && PcbGeometry.IsFeedPadName(net) ? 2 : -1;
+                // Eagle's names are not hierarchical: a signal starting with "/" is taken as it
+                // stands, so it is neither ground nor feed-like.
+                int score = PcbGeometry.FeedScore(pin, refDes, net is ['/', ..] ? null : net);
                 if (score >= 0) candidates.Add((refDes + "." + pin + (net != null ? " (net " + net + ")" : ""), layer, Tf(at), score));
             }
         }
@@ -200,7 +198,6 @@ public static class EagleBoardImporter
 
         var corner = Clipper.GetBounds(region.Count > 0 ? region : new PathsD(copperByLayer.Values.SelectMany(p => p)));
         double ox = corner.left, oy = corner.top;
-        PathsD Translated(PathsD p) => Clipper.TranslatePaths(p, -ox, -oy);
         warnings.Add($"Coordinates: x = {format} x − {PcbGeometry.Num(ox)} mm, y = {format} y − {PcbGeometry.Num(oy)} mm (board corner at 0, 0)");
 
         // ---- stackup -----------------------------------------------------------
@@ -211,49 +208,12 @@ public static class EagleBoardImporter
         warnings.Add("Eagle files do not store εr or tanδ: FR-4's 4.4 and 0.02 are used, " + (fromSetup
             ? "with the thicknesses of the file's layer setup (" + PcbGeometry.Num(Math.Round(thickness.Sum(), 4)) + " mm in all)"
             : "with 1.6 mm split evenly between the copper layers") + ". Set the real stackup.");
-        project.Stackup.Clear();
-        for (int i = 0; i < count; i++)
-        {
-            project.Stackup.Add(new StackLayer { Name = names[i], Kind = StackKind.Metal });
-            if (i < count - 1)
-                project.Stackup.Add(new StackLayer { Name = $"Dielectric{i + 1}", Kind = StackKind.Dielectric,
-                    Thickness = PcbGeometry.Num(Math.Round(thickness[i], 4)), EpsilonR = "4.4", LossTangent = "0.02" });
-        }
+        PcbGeometry.AddStackup(project, names, thickness.Select(t => (t, 4.4, (double?)null, false)));
 
-        if (region.Count > 0) PcbGeometry.AddShapes(project, "Board", Translated(region), "Board");
-        var translatedByLayer = new Dictionary<string, PathsD>();
-        foreach (var n in names)
-            if (copperByLayer.TryGetValue(n, out var paths))
-            {
-                translatedByLayer[n] = Translated(paths);
-                PcbGeometry.AddShapes(project, n, translatedByLayer[n], n);
-            }
-
-        int j = 0;
-        foreach (var d in drilled)
-            project.Vias.Add(new ViaDef
-            {
-                Name = $"Via{++j}", X = PcbGeometry.Num(d.at.x - ox), Y = PcbGeometry.Num(d.at.y - oy),
-                FromLayer = names[From(d.from)], ToLayer = names[To(d.to)], Diameter = PcbGeometry.Num(d.drill),
-            });
-        PcbGeometry.DropViasOutside(project, Translated(region), warnings);
-        PcbGeometry.AddHoles(project, unplated.Select(h => PcbGeometry.Circle(h.at.x, h.at.y, h.diameter / 2, 32)), ox, oy);
-
-        // ---- feed ------------------------------------------------------------
-        PcbGeometry.RegisterFeedAtPoint(result, names, translatedByLayer);
-        var ranked = candidates.OrderBy(c => c.score).ToList();
-        if (ranked.Count > 0)
-        {
-            PcbGeometry.RegisterFeeds(result, ranked.Select(c => (c.label, names[c.layer == 16 ? To(16) : From(c.layer)],
-                PcbGeometry.Snap(c.at.x - ox), PcbGeometry.Snap(c.at.y - oy))).ToList(), names, translatedByLayer);
-            result.PlaceFeed!(0, warnings);
-            var alternatives = ranked.Where(c => c.score == ranked[0].score).Select(c => c.label).Distinct().ToList();
-            if (alternatives.Count > 1)
-                warnings.Add("Several feed-like pads (" + string.Join(", ", alternatives.Take(8)) + "); the first one is used");
-        }
-        else warnings.Add("No feed pad found (pad named ANT/RF/FEED, on an AE*/ANT* part, or on an ANT/RF signal): add the feed port in 'Feeds & vias'");
-
-        project.Simulation = new SimulationSettings { FineResolution = 0.25, FarFieldGHz = 0 };
+        PcbGeometry.Finish(result, names, region, copperByLayer, ox, oy,
+            drilled.Select(d => (d.at, d.drill, names[From(d.from)], names[To(d.to)])), unplated,
+            candidates.Select(c => (c.label, names[c.layer == 16 ? To(16) : From(c.layer)], c.at, c.score)),
+            "No feed pad found (pad named ANT/RF/FEED, on an AE*/ANT* part, or on an ANT/RF signal): add the feed port in 'Feeds & vias'");
         return result;
     }
 
@@ -328,6 +288,4 @@ public static class EagleBoardImporter
     /// and placed on the board by tf.</summary>
     private static PathsD Place(PathsD shape, PointD at, double angle, Func<PointD, PointD> tf) =>
         new(shape.Select(p => new PathD(p.Select(q => Turn(q, angle)).Select(q => tf(new PointD(q.x + at.x, q.y + at.y))))));
-
-    private static bool IsGround(string? net) => net != null && Regex.IsMatch(net, @"^(GND|AGND|DGND|VSS|0V)\b", RegexOptions.IgnoreCase);
 }

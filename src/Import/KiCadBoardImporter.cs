@@ -43,7 +43,7 @@ public static class KiCadBoardImporter
 
         var copper = names.ToDictionary(n => n, _ => new PathsD());
         var outlines = new List<List<PointD>>();
-        var vias = new List<(PointD at, double diameter, int from, int to)>();
+        var vias = new List<(PointD at, double diameter, string from, string to)>();
         var unplated = new List<(PointD at, double diameter)>();
         var candidates = new List<(string label, string layer, PointD at, int score)>();
 
@@ -67,7 +67,7 @@ public static class KiCadBoardImporter
                     int from = span.Min(), to = span.Count > 1 ? span.Max() : count - 1;
                     // The via's ring is copper on each layer it passes, as a Gerber plot shows it.
                     for (int i = from; i <= to; i++) copper[names[i]].AddRange(Place([PcbGeometry.Circle(0, 0, (item["size"]?.D(1) ?? 0) / 2, 32)], vx, vy, 0));
-                    vias.Add((new PointD(vx, -vy), Drill(item), from, to));
+                    vias.Add((new PointD(vx, -vy), Drill(item), names[from], names[to]));
                     break;
                 case "zone":
                     foreach (var fill in item.All("filled_polygon"))
@@ -95,19 +95,11 @@ public static class KiCadBoardImporter
                         var layers = On(pad["layers"]);
                         var shape = Place(PadShape(pad), px, py, pad["at"]?.D(3) ?? 0);
                         foreach (var l in layers) copper[l].AddRange(shape);
-                        if (pad.S(2) == "thru_hole" && Drill(pad) > 0) vias.Add((centre, Drill(pad), 0, count - 1));
+                        if (pad.S(2) == "thru_hole" && Drill(pad) > 0) vias.Add((centre, Drill(pad), names[0], names[^1]));
                         if (layers.Count == 0) continue;
                         string pin = pad.S(1) ?? "", net = pad["net"] is { } ns ? ns.S(ns.Items.Count - 1) ?? "" : "";
                         var pinName = pad["pinfunction"]?.S(1) is { Length: > 0 } pf ? pf : null;
-                        // Lower score is better, as in the Gerber import: a pad named as a feed pin, a
-                        // non-ground pin of an AE/ANT part, a pad on a feed-like net.
-                        int score = (pinName ?? pin) switch
-                        {
-                            var p when PcbGeometry.IsFeedPadName(p) => 0,
-                            _ when refDes != null && Regex.IsMatch(refDes, @"^(AE|ANT)\d", RegexOptions.IgnoreCase) && !IsGround(net) => 1,
-                            _ when net.Length > 0 && PcbGeometry.IsFeedPadName(net.TrimStart('/')) => 2,
-                            _ => -1,
-                        };
+                        int score = PcbGeometry.FeedScore(pinName ?? pin, refDes, net);
                         if (score >= 0)
                             candidates.Add(((refDes ?? "pad") + "." + pin + (pinName != null ? " " + pinName : "") + (net.Length > 0 ? " (net " + net + ")" : ""),
                                 layers[0], centre, score));
@@ -135,70 +127,11 @@ public static class KiCadBoardImporter
         // The board's corner is the lowest x and, since y is negated, KiCad's largest y.
         var final = Clipper.GetBounds(board.Count > 0 ? board : new PathsD(copperByLayer.Values.SelectMany(p => p)));
         double ox = final.left, oy = final.top;
-        PathsD Translated(PathsD p) => Clipper.TranslatePaths(p, -ox, -oy);
         warnings.Add($"Coordinates: x = KiCad x − {PcbGeometry.Num(ox)} mm, y = {PcbGeometry.Num(-oy)} mm − KiCad y (board corner at 0, 0)");
 
-        var dielectrics = Dielectrics(root["setup"]?["stackup"], count);
-        if (dielectrics is null)
-        {
-            double mm = root["general"]?["thickness"]?.D(1) is double th && th > 0 ? th : 1.6;
-            dielectrics = Enumerable.Repeat((mm / (count - 1), 4.4, (double?)null, false), count - 1).ToList();
-            warnings.Add("No physical stackup in the board file: " + PcbGeometry.Num(mm)
-                + " mm of FR-4 (εr 4.4, tanδ 0.02) split evenly between the copper layers. Set the real stackup.");
-        }
-        else
-        {
-            var defaulted = new List<string>();
-            if (dielectrics.Any(d => !d.hasEpsilonR)) defaulted.Add("εr (FR-4's 4.4 is used)");
-            if (dielectrics.Any(d => d.lossTangent is null)) defaulted.Add("tanδ (0.02 is used)");
-            warnings.Add("Stackup from the board's physical stackup" + (defaulted.Count > 0
-                ? ", which does not give every " + string.Join(" or ", defaulted) : "") + ". Check it.");
-        }
-        project.Stackup.Clear();
-        for (int i = 0; i < count; i++)
-        {
-            project.Stackup.Add(new StackLayer { Name = names[i], Kind = StackKind.Metal });
-            if (i < dielectrics.Count)
-                project.Stackup.Add(new StackLayer { Name = $"Dielectric{i + 1}", Kind = StackKind.Dielectric,
-                    Thickness = PcbGeometry.Num(Math.Round(dielectrics[i].thickness, 4)),
-                    EpsilonR = PcbGeometry.Num(Math.Round(dielectrics[i].epsilonR, 4)),
-                    LossTangent = PcbGeometry.Num(Math.Round(dielectrics[i].lossTangent ?? 0.02, 5)) });
-        }
-
-        if (board.Count > 0) PcbGeometry.AddShapes(project, "Board", Translated(board), "Board");
-        var translatedByLayer = new Dictionary<string, PathsD>();
-        foreach (var n in names)
-            if (copperByLayer.TryGetValue(n, out var paths))
-            {
-                translatedByLayer[n] = Translated(paths);
-                PcbGeometry.AddShapes(project, n, translatedByLayer[n], n);
-            }
-        int j = 0;
-        foreach (var v in vias)
-            project.Vias.Add(new ViaDef
-            {
-                Name = $"Via{++j}", X = PcbGeometry.Num(v.at.x - ox), Y = PcbGeometry.Num(v.at.y - oy),
-                FromLayer = names[v.from], ToLayer = names[v.to], Diameter = PcbGeometry.Num(v.diameter),
-            });
-        PcbGeometry.DropViasOutside(project, Translated(board), warnings);
-        PcbGeometry.AddHoles(project, unplated.Select(h => PcbGeometry.Circle(h.at.x, h.at.y, h.diameter / 2, 32)), ox, oy);
-
-        PcbGeometry.RegisterFeedAtPoint(result, names, translatedByLayer);
-        if (candidates.Count > 0)
-        {
-            var ranked = candidates.OrderBy(p => p.score).ToList();
-            PcbGeometry.RegisterFeeds(result, ranked
-                .Select(p => (p.label, p.layer, PcbGeometry.Snap(p.at.x - ox), PcbGeometry.Snap(p.at.y - oy))).ToList(),
-                names, translatedByLayer);
-            result.PlaceFeed!(0, warnings);
-            var alternatives = ranked.Where(p => p.score == ranked[0].score).Select(p => p.label).Distinct().ToList();
-            if (alternatives.Count > 1)
-                warnings.Add("Several feed-like pads (" + string.Join(", ", alternatives.Take(8)) + "); the first one is used");
-        }
-        else
-            warnings.Add("No feed pad found (pin named ANT/RF/FEED, on an AE*/ANT* part, or on an ANT/RF net): add the feed port in 'Feeds & vias'");
-
-        project.Simulation = new SimulationSettings { FineResolution = 0.25, FarFieldGHz = 0 };
+        PcbGeometry.SetStackup(result, names, Dielectrics(root["setup"]?["stackup"], count), "the board's physical stackup",
+            "No physical stackup in the board file", root["general"]?["thickness"]?.D(1) is double th && th > 0 ? th : 1.6);
+        PcbGeometry.Finish(result, names, board, copperByLayer, ox, oy, vias, unplated, candidates);
         return result;
     }
 
@@ -337,7 +270,4 @@ public static class KiCadBoardImporter
     /// </summary>
     private static PathsD Place(PathsD local, double ox, double oy, double deg) =>
         new(local.Select(p => new PathD(p.Select(q => Turn(q.x, q.y, deg)).Select(t => new PointD(ox + t.x, -(oy + t.y))))));
-
-    /// <summary>The optional "/" matches hierarchical net names; \b keeps "GNDA" from matching "GND".</summary>
-    private static bool IsGround(string net) => Regex.IsMatch(net, @"^/?(GND|AGND|DGND|VSS|0V)\b", RegexOptions.IgnoreCase);
 }

@@ -123,6 +123,50 @@ public static class PcbGeometry
     }
 
     /// <summary>
+    /// Sets the stackup with one warning on where it came from: the dielectrics between the metal
+    /// layers, or without them <paramref name="mm"/> of FR-4 split evenly, the warning then starting
+    /// with <paramref name="none"/>.
+    /// </summary>
+    internal static void SetStackup(ImportResult result, List<string> names,
+        List<(double thickness, double epsilonR, double? lossTangent, bool hasEpsilonR)>? dielectrics, string from, string none, double mm = 1.6)
+    {
+        if (dielectrics is null)
+        {
+            dielectrics = Enumerable.Repeat((mm / (names.Count - 1), 4.4, (double?)null, false), names.Count - 1).ToList();
+            result.Warnings.Add(none + ": " + Num(mm) + " mm of FR-4 (εr 4.4, tanδ 0.02) split evenly between the copper layers. Set the real stackup.");
+        }
+        else
+        {
+            // a value missing from the dielectrics is reported once, not once per layer
+            var defaulted = new List<string>();
+            if (dielectrics.Any(d => !d.hasEpsilonR)) defaulted.Add("εr (FR-4's 4.4 is used)");
+            if (dielectrics.Any(d => d.lossTangent is null)) defaulted.Add("tanδ (0.02 is used)");
+            result.Warnings.Add("Stackup from " + from + (defaulted.Count > 0
+                ? ", which does not give every " + string.Join(" or ", defaulted) : "") + ". Check it.");
+        }
+        AddStackup(result.Project, names, dielectrics);
+    }
+
+    /// <summary>
+    /// Replaces the stackup: the metal layers of names with Dielectric1, ... between them, from
+    /// the dielectrics in stack order; a missing tanδ is 0.02.
+    /// </summary>
+    internal static void AddStackup(AntennaProject project, List<string> names,
+        IEnumerable<(double thickness, double epsilonR, double? lossTangent, bool hasEpsilonR)> dielectrics)
+    {
+        project.Stackup.Clear();
+        var d = dielectrics.ToList();
+        for (int i = 0; i < names.Count; i++)
+        {
+            project.Stackup.Add(new StackLayer { Name = names[i], Kind = StackKind.Metal });
+            if (i < d.Count)
+                project.Stackup.Add(new StackLayer { Name = $"Dielectric{i + 1}", Kind = StackKind.Dielectric,
+                    Thickness = Num(Math.Round(d[i].thickness, 4)), EpsilonR = Num(Math.Round(d[i].epsilonR, 4)),
+                    LossTangent = Num(Math.Round(d[i].lossTangent ?? 0.02, 5)) });
+        }
+    }
+
+    /// <summary>
     /// Adds the paths as polygon shapes on the layer. The solver's polygons have no holes, so a
     /// polygon with holes is cut into pieces without them; pieces are numbered when there are several.
     /// </summary>
@@ -205,6 +249,17 @@ public static class PcbGeometry
         Regex.IsMatch(name.Trim(), @"^(ANT(ENNA)?|RF|FEED)[_\-. ]?(IN|OUT|IO|ANT|FEED)?\d*$", RegexOptions.IgnoreCase);
 
     /// <summary>
+    /// A pad's rank as the feed, lower is better: 0 for a pin named as a feed, 1 for a non-ground
+    /// pin of an AE/ANT part, 2 for a pad on a feed-like net; -1 for none of these. The optional
+    /// "/" matches hierarchical net names; \b keeps "GNDA" from matching "GND".
+    /// </summary>
+    internal static int FeedScore(string pin, string? part, string? net) =>
+        IsFeedPadName(pin) ? 0
+        : Regex.IsMatch(part ?? "", @"^(AE|ANT)\d", RegexOptions.IgnoreCase)
+          && !Regex.IsMatch(net ?? "", @"^/?(GND|AGND|DGND|VSS|0V)\b", RegexOptions.IgnoreCase) ? 1
+        : IsFeedPadName((net ?? "").TrimStart('/')) ? 2 : -1;
+
+    /// <summary>
     /// Sets PlaceFeedAt: a feed at a chosen point, on the topmost layer with copper there (the
     /// copper in project coordinates); refused with a warning where no layer has copper.
     /// </summary>
@@ -235,6 +290,50 @@ public static class PcbGeometry
             if (index < 0 || index >= pads.Count || names.IndexOf(pads[index].layer) is var i && i < 0) return false;
             return Place(result, names, i, pads[index].x, pads[index].y, pads[index].name, warnings);
         };
+    }
+
+    /// <summary>
+    /// The end of a board import, everything moved so the corner ox, oy is 0, 0: the board and
+    /// each layer's copper as shapes, the vias (Via1, ...) less those outside the board, the
+    /// non-plated holes, and the feed on the best-scoring candidate pad (ties in their order, a
+    /// warning naming them), or <paramref name="noFeed"/> without one; then the simulation defaults.
+    /// </summary>
+    internal static void Finish(ImportResult result, List<string> names, PathsD board, Dictionary<string, PathsD> copperByLayer, double ox, double oy,
+        IEnumerable<(PointD at, double diameter, string from, string to)> vias, IEnumerable<(PointD at, double diameter)> unplated,
+        IEnumerable<(string label, string layer, PointD at, int score)> candidates,
+        string noFeed = "No feed pad found (pin named ANT/RF/FEED, on an AE*/ANT* part, or on an ANT/RF net): add the feed port in 'Feeds & vias'")
+    {
+        var (project, warnings) = (result.Project, result.Warnings);
+        PathsD Translated(PathsD p) => Clipper.TranslatePaths(p, -ox, -oy);
+        if (board.Count > 0) AddShapes(project, "Board", Translated(board), "Board");
+        var translatedByLayer = new Dictionary<string, PathsD>();
+        foreach (var n in names)
+            if (copperByLayer.TryGetValue(n, out var paths))
+            {
+                translatedByLayer[n] = Translated(paths);
+                AddShapes(project, n, translatedByLayer[n], n);
+            }
+        int j = 0;
+        foreach (var v in vias)
+            project.Vias.Add(new ViaDef
+            {
+                Name = $"Via{++j}", X = Num(v.at.x - ox), Y = Num(v.at.y - oy), FromLayer = v.from, ToLayer = v.to, Diameter = Num(v.diameter),
+            });
+        DropViasOutside(project, Translated(board), warnings);
+        AddHoles(project, unplated.Select(h => Circle(h.at.x, h.at.y, h.diameter / 2, 32)), ox, oy);
+
+        RegisterFeedAtPoint(result, names, translatedByLayer);
+        var ranked = candidates.OrderBy(c => c.score).ToList();
+        if (ranked.Count > 0)
+        {
+            RegisterFeeds(result, ranked.Select(c => (c.label, c.layer, Snap(c.at.x - ox), Snap(c.at.y - oy))).ToList(), names, translatedByLayer);
+            result.PlaceFeed!(0, warnings);
+            var alternatives = ranked.Where(c => c.score == ranked[0].score).Select(c => c.label).Distinct().ToList();
+            if (alternatives.Count > 1)
+                warnings.Add("Several feed-like pads (" + string.Join(", ", alternatives.Take(8)) + "); the first one is used");
+        }
+        else warnings.Add(noFeed);
+        project.Simulation = new SimulationSettings { FineResolution = 0.25, FarFieldGHz = 0 };
     }
 
     /// <summary>
