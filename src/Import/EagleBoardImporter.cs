@@ -151,9 +151,7 @@ public static class EagleBoardImporter
                 if (smd) Put(copper, layer, placed);
                 else drilled.Add((Tf(at), D(pad, "drill"), placed, 1, 16));
                 nets.TryGetValue((refDes, pin), out var net);
-                // Eagle's names are not hierarchical: a signal starting with "/" is taken as it
-                // stands, so it is neither ground nor feed-like.
-                int score = PcbGeometry.FeedScore(pin, refDes, net is ['/', ..] ? null : net);
+                int score = PcbGeometry.FeedScore(pin, refDes, net);
                 if (score >= 0) candidates.Add((refDes + "." + pin + (net != null ? " (net " + net + ")" : ""), layer, Tf(at), score));
             }
         }
