@@ -14,13 +14,13 @@ public static class Online
         (typeof(Online).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ??
             "").Split('+')[0];
 
-    /// <summary>The service's address.</summary>
-    public static string Server { get; set; } =
-        Environment.GetEnvironmentVariable("SELROREN_ONLINE") is { Length: > 0 } url ? url : "https://licensing.example";
+    /// <summary>The service's address; empty (the default without SELROREN_ONLINE): there is no service.</summary>
+    public static string Server { get; set; } = Environment.GetEnvironmentVariable("SELROREN_ONLINE") ?? "";
 
     /// <summary>Sends one message; the service's answer, or null when it could not be sent.</summary>
     public static string? Send(string machineId, string kind, bool licensed, string text)
     {
+        if (Server.Length == 0) return null;
         try
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
