@@ -108,7 +108,7 @@ public sealed class ReferenceTrace
 }
 
 /// <summary>The phases a simulation passes through, locally or on a remote machine.</summary>
-public enum SimulationPhase { Preparing, Uploading, Queued, Running, FarField, Downloading, Done }
+public enum SimulationPhase { Preparing, Uploading, Queued, Running, Downloading, Done }
 
 /// <summary>Where a run is: its phase and the fraction (0 to 1) of it that is done.</summary>
 public sealed record ProgressSnapshot(SimulationPhase Phase, double Fraction);
