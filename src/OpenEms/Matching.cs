@@ -9,10 +9,8 @@ public enum MatchElementKind { SeriesL, SeriesC, ShuntL, ShuntC }
 /// <summary>One part of a matching network: its kind and its value in H or F.</summary>
 public sealed record MatchElement(MatchElementKind Kind, double Value)
 {
-    /// <summary>The part's impedance at angular frequency w.</summary>
-    public Complex Impedance(double w) => Kind is MatchElementKind.SeriesL or MatchElementKind.ShuntL
-        ? new Complex(0, w * Value)
-        : new Complex(0, -1 / (w * Value));
+    /// <summary>True for the inductor kinds (value in H), false for the capacitors (F).</summary>
+    internal static bool IsInductor(MatchElementKind kind) => kind is MatchElementKind.SeriesL or MatchElementKind.ShuntL;
 }
 
 /// <summary>A ladder of parts, listed from the antenna toward the source.</summary>
@@ -22,16 +20,17 @@ public sealed class MatchingNetwork
 
     /// <summary>A text key of the ladder, e.g. "ShuntC 1.2pF | SeriesL 3.3nH".</summary>
     public string ToLadder() => string.Join(" | ", Elements.Select(e =>
-        $"{e.Kind} {Engineering(e.Value)}{(e.Kind is MatchElementKind.SeriesL or MatchElementKind.ShuntL ? "H" : "F")}"));
+        $"{e.Kind} {Engineering(e.Value)}{(MatchElement.IsInductor(e.Kind) ? "H" : "F")}"));
 
     /// <summary>The impedance seen at the source end when the antenna end sees <paramref name="z"/>.</summary>
     public Complex Apply(Complex z, double hz)
     {
         var w = 2 * Math.PI * hz;
         foreach (var e in Elements)
-            z = e.Kind is MatchElementKind.SeriesL or MatchElementKind.SeriesC
-                ? z + e.Impedance(w)
-                : 1 / (1 / z + 1 / e.Impedance(w));
+        {
+            var part = new Complex(0, MatchElement.IsInductor(e.Kind) ? w * e.Value : -1 / (w * e.Value));
+            z = e.Kind is MatchElementKind.SeriesL or MatchElementKind.SeriesC ? z + part : 1 / (1 / z + 1 / part);
+        }
         return z;
     }
 
@@ -61,10 +60,9 @@ public sealed record ComponentPart(double Value);
 /// </summary>
 public sealed class ComponentSeries(IEnumerable<double> inductorsH, IEnumerable<double> capacitorsF)
 {
-    public IReadOnlyList<ComponentPart> Inductors { get; } = inductorsH.Select(v => new ComponentPart(v)).ToList();
-    public IReadOnlyList<ComponentPart> Capacitors { get; } = capacitorsF.Select(v => new ComponentPart(v)).ToList();
+    private readonly List<ComponentPart> inductors = [.. inductorsH.Select(v => new ComponentPart(v))],
+        capacitors = [.. capacitorsF.Select(v => new ComponentPart(v))];
 
     /// <summary>The listed parts that can be the given kind.</summary>
-    public IReadOnlyList<ComponentPart> For(MatchElementKind kind) =>
-        kind is MatchElementKind.SeriesL or MatchElementKind.ShuntL ? Inductors : Capacitors;
+    public IReadOnlyList<ComponentPart> For(MatchElementKind kind) => MatchElement.IsInductor(kind) ? inductors : capacitors;
 }
