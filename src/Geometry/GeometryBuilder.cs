@@ -31,7 +31,7 @@ public sealed class BuildResult
 {
     /// <summary>Null only when nothing could be built.</summary>
     public EvaluatedModel? Model { get; init; }
-    public List<string> Errors { get; } = [];
+    public List<string> Errors { get; init; } = [];
 
     [MemberNotNullWhen(true, nameof(Model))]
     public bool Success => Model is not null && Errors.Count == 0;
@@ -196,9 +196,7 @@ public static class GeometryBuilder
         }
 
         bool any = m.Layers.Count + m.Shapes.Count + m.Feeds.Count + m.Vias.Count + m.Holes.Count + m.Volumes.Count > 0;
-        var result = new BuildResult { Model = any || errors.Count == 0 ? m : null };
-        result.Errors.AddRange(errors);
-        return result;
+        return new BuildResult { Model = any || errors.Count == 0 ? m : null, Errors = errors };
     }
 
     /// <summary>
