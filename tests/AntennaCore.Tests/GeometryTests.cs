@@ -58,8 +58,8 @@ public class GeometryTests
         Assert.True(r.Success, string.Join("\n", r.Errors));
         var m = r.Model;
 
-        Assert.Equal([1.8, 0.2, 0.2, 0, 0], m.Layers.Select(l => l.ZBottom), new DoubleEq());
-        Assert.Equal([1.8, 1.8, 0.2, 0.2, 0], m.Layers.Select(l => l.ZTop), new DoubleEq());
+        Assert.Equal([1.8, 0.2, 0.2, 0, 0], m.Layers.Select(l => Math.Round(l.ZBottom, 9)));
+        Assert.Equal([1.8, 1.8, 0.2, 0.2, 0], m.Layers.Select(l => Math.Round(l.ZTop, 9)));
         Assert.Equal([0, 1, 2], m.MetalLayers.Select(l => l.MetalIndex));
         Assert.Equal(4.4, m.Layers[1].EpsilonR);
 
@@ -116,11 +116,5 @@ public class GeometryTests
         var empty = GeometryBuilder.Build(new AntennaProject { Stackup = [], Feeds = [], Shapes = [new()] });
         Assert.Null(empty.Model);
         Assert.Single(empty.Errors);
-    }
-
-    private sealed class DoubleEq : IEqualityComparer<double>
-    {
-        public bool Equals(double a, double b) => Math.Abs(a - b) < 1e-9;
-        public int GetHashCode(double v) => 0;
     }
 }

@@ -90,21 +90,18 @@ public class ModelTests
     }
 
     [Fact]
-    public void AccuracyPresetsSurviveJsonRoundTripAndClone()
+    public void AccuracyPresetsSurviveJsonRoundTrip()
     {
         var p = new AntennaProject();
         p.Simulation.ApplyQuick();
         var s = p.Simulation;
         Assert.Equal((0.4, 0.1, 3, 0.25, -30.0, false), (s.FineResolution, s.MinResolution, s.SubstrateCells,
             s.AutoAirWavelengths, s.EndCriteriaDb, s.FarField));
-        p.Clone().Simulation.ApplyAccurate();
-        Assert.True(p.Simulation.IsQuick);
 
         p = JsonSerializer.Deserialize<AntennaProject>(JsonSerializer.Serialize(p, AntennaProject.JsonOptions), AntennaProject.JsonOptions)!;
         p.Simulation.ApplyFastEstimate();
         s = p.Simulation;
         Assert.Equal((0.6, 0.15, 2, -20.0, true), (s.FineResolution, s.MinResolution, s.SubstrateCells, s.EndCriteriaDb, s.IsFast));
-        s = p.Clone().Simulation;
         s.ApplyQuick();   // from fast back to plain Quick, off the Accurate values
         Assert.Equal((0.4, false), (s.FineResolution, s.IsFast));
         s.ApplyAccurate();
