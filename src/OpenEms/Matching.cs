@@ -46,7 +46,9 @@ public sealed class MatchingNetwork
     private static string Engineering(double v)
     {
         string[] prefixes = ["f", "p", "n", "µ", "m", ""];
-        var k = Math.Clamp((int)Math.Floor(Math.Log10(Math.Abs(v)) / 3) + 5, 0, prefixes.Length - 1);
+        // The prefix is the one the value has once rounded to three digits: 0.9997e-9 is "1n", not "1E+03p".
+        var k = prefixes.Length - 1;
+        while (k > 0 && Math.Abs(v) < 0.9995 * Math.Pow(1000, k - 5)) k--;
         return (v / Math.Pow(1000, k - 5)).ToString("G3", CultureInfo.InvariantCulture) + prefixes[k];
     }
 }

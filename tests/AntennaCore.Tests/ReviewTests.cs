@@ -57,6 +57,7 @@ public class ReviewTests
         var real = AutoMatch.Propose(antenna, f, new ComponentSeries(e6.Select(v => v * 1e-9), e6.Select(v => v * 1e-13)));
         Assert.Equal(real.OrderBy(p => p.S11dB), real);
         Assert.Equal(("ShuntL 6.8nH | SeriesL 3.3nH", -32.2), (real[0].Network.ToLadder(), Math.Round(real[0].S11dB, 1)));
+        Assert.Equal("ShuntC 1nF", new MatchingNetwork { Elements = { new(MatchElementKind.ShuntC, 0.9997e-9) } }.ToLadder());
     }
 
     /// <summary>An antenna whose resonance goes as 1 / len (2.44 GHz at 30) and whose resistance is 20 m Ω.</summary>
