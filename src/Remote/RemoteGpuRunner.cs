@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Xml.Linq;
 using AntennaCore.Geometry;
 using AntennaCore.Model;
@@ -66,8 +67,9 @@ public sealed class RemoteGpuRunner(string server, string key)
             string bundle = Path.Combine(dir, "Result.h5");
             await api.DownloadResultAsync(token, size, bundle, null, ct);
             var result = RemoteGpuFiles.UnpackResult(bundle, dir, MaxResultBytes);
-            if (result.FarFieldError != null)
-                progress?.Report(new SimulationProgress { LogLine = "Far field not computed: " + result.FarFieldError });
+            // The agent runs nf2ff after result.json is packed, so its error comes in the finish message.
+            if (Finished(status.Message)?.FarFieldError is { } farFieldError)
+                progress?.Report(new SimulationProgress { LogLine = "Far field not computed: " + farFieldError });
             var run = new OpenEmsRun { Results = OpenEmsInput.ReadPort(dir, model, settings), Directory = dir, Engine = result.Engine };
             Report(SimulationPhase.Done);
             return run;
@@ -87,6 +89,13 @@ public sealed class RemoteGpuRunner(string server, string key)
             foreach (var line in status.Log.Split('\n')[..^1]) progress?.Report(new SimulationProgress { LogLine = line });
             return status.LogNext;
         }
+    }
+
+    /// <summary>The result an agent finished its job with, or null when the message is not one.</summary>
+    private static RemoteJobResult? Finished(string message)
+    {
+        try { return JsonSerializer.Deserialize<RemoteJobResult>(message, RemoteGpuApi.JsonOptions); }
+        catch (JsonException) { return null; }
     }
 
     /// <summary>
