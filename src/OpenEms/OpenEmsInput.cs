@@ -28,9 +28,10 @@ internal static class OpenEmsInput
 
     /// <summary>
     /// Writes antenna.xml into dir: the stack, shapes, vias, holes, volumes, one lumped port per feed
-    /// (the first one driven), the grid, and the dumps the settings ask for. Returns its path.
+    /// (the first one driven), the grid, and the dumps the settings ask for. Returns the grid's
+    /// cell count.
     /// </summary>
-    public static string Write(EvaluatedModel model, SimulationSettings s, string dir)
+    public static long Write(EvaluatedModel model, SimulationSettings s, string dir)
     {
         if (model.Feeds.Count == 0)
             throw new InvalidOperationException("The model has no feed: there is nothing to drive it.");
@@ -150,9 +151,8 @@ internal static class OpenEmsInput
         var doc = new XDocument(new XDeclaration("1.0", "UTF-8", "yes"), new XElement("openEMS", fdtd,
             new XElement("ContinuousStructure", A("CoordSystem", 0), new XElement("Properties", props), grid)));
         Directory.CreateDirectory(dir);
-        var path = Path.Combine(dir, InputFile);
-        doc.Save(path);
-        return path;
+        doc.Save(Path.Combine(dir, InputFile));
+        return (gx.Length - 1L) * (gy.Length - 1) * (gz.Length - 1);
     }
 
     /// <summary>

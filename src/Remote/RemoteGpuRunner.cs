@@ -1,5 +1,4 @@
 using System.Text.Json;
-using System.Xml.Linq;
 using AntennaCore.Geometry;
 using AntennaCore.Model;
 using AntennaCore.OpenEms;
@@ -29,11 +28,9 @@ public sealed class RemoteGpuRunner(string server, string key)
     {
         void Report(SimulationPhase phase) => progress?.Report(new SimulationProgress { State = State(phase) });
         Report(SimulationPhase.Preparing);
-        var grid = XDocument.Load(OpenEmsInput.Write(model, settings, dir)).Descendants("RectilinearGrid").Single();
         var spec = new RemoteJobSpec
         {
-            Name = name, Project = project, Simulation = settings,
-            CellCount = grid.Elements().Aggregate(1L, (n, lines) => n * (lines.Value.Split(',').Length - 1)),
+            Name = name, Project = project, Simulation = settings, CellCount = OpenEmsInput.Write(model, settings, dir),
         };
         string input = RemoteGpuFiles.PackInput(dir, spec, Path.Combine(dir, "Input.h5"));
 
