@@ -71,8 +71,6 @@ internal static class OpenEmsInput
             var n = Math.Max(1, s.SubstrateCells);
             for (var i = 0; i <= n; i++) zs.Add(l.ZBottom + l.Thickness * i / n);
         }
-        if (xs.Count == 0 || zs.Count == 0)
-            throw new InvalidOperationException("The model has nothing to mesh.");
 
         var box = new Box3(xs.Min() - air, ys.Min() - air, zs.Min() - air, xs.Max() + air, ys.Max() + air, zs.Max() + air);
         var gx = Axis(xs, box.MinX, box.MaxX, fine, airCell, s);
