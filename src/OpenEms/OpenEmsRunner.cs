@@ -91,7 +91,7 @@ public sealed partial class OpenEmsSimulator(string exe, string workDir)
         };
         psi.ArgumentList.Add(OpenEmsInput.InputFile);
         if (gpu || label == GpuEngine.Multithreaded) psi.ArgumentList.Add("--engine=" + label);
-        if (!gpu && label == GpuEngine.Multithreaded && settings.Threads > 0)
+        if (label == GpuEngine.Multithreaded && settings.Threads > 0)
             psi.ArgumentList.Add("--numThreads=" + settings.Threads.ToString(CultureInfo.InvariantCulture));
 
         using var log = new StreamWriter(Path.Combine(WorkDir, "openEMS.log"));
