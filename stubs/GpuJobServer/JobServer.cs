@@ -91,8 +91,10 @@ public sealed class JobServer : IDisposable
             else if (!auth.StartsWith("Bearer ") || !_keys.Contains(auth[7..])) answer = new(401, new { error = "Unknown key." });
             else lock (_jobs) answer = Act(request.QueryString["action"] ?? "", request.HttpMethod == "POST", request.QueryString, body.ToArray());
         }
-        catch (Exception e) when (e is FormatException or JsonException or ArgumentException or InvalidOperationException or NullReferenceException)
+        catch (Exception e)
         {
+            // Every request gets an answer: a missing field, a bad number or a file that is not
+            // there (a result asked of a job finished without one) would otherwise leave it hanging.
             answer = new(400, new { error = "Bad request: " + e.Message });
         }
         try
