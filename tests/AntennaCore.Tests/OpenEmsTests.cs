@@ -48,7 +48,7 @@ public class OpenEmsTests
     }
 
     [Fact]
-    public async Task A_patch_resonates_where_its_length_puts_it()
+    public async Task APatchResonatesWhereItsLengthPutsIt()
     {
         var project = Patch();
         project.Simulation.ApplyQuick();
@@ -74,7 +74,7 @@ public class OpenEmsTests
     }
 
     [Fact]
-    public async Task Tuning_moves_the_resonance_toward_the_target()
+    public async Task TuningMovesTheResonanceTowardTheTarget()
     {
         var project = Patch();
         var settings = new TuneSettings
@@ -94,7 +94,7 @@ public class OpenEmsTests
     }
 
     [Fact]
-    public async Task Failed_and_cancelled_runs_end_with_an_error_and_no_process_left()
+    public async Task FailedAndCancelledRunsEndWithAnErrorAndNoProcessLeft()
     {
         var project = Patch();
         var model = GeometryBuilder.Build(project).Model!;
@@ -120,7 +120,7 @@ public class OpenEmsTests
     }
 
     [Fact]
-    public async Task A_remote_job_bundle_runs_into_a_result_bundle()
+    public async Task ARemoteJobBundleRunsIntoAResultBundle()
     {
         var project = Patch();
         project.Simulation.ApplyFastEstimate();

@@ -75,7 +75,7 @@ public sealed class RemoteGpuTests : IDisposable
     }
 
     [Fact]
-    public async Task A_remote_run_gives_the_port_and_the_agent_reports_the_job_done()
+    public async Task ARemoteRunGivesThePortAndTheAgentReportsTheJobDone()
     {
         var phases = new List<SimulationPhase>();
         var lines = new List<string>();
@@ -95,7 +95,7 @@ public sealed class RemoteGpuTests : IDisposable
     }
 
     [Fact]
-    public async Task Tuning_through_the_server_completes_its_runs_on_the_agent()
+    public async Task TuningThroughTheServerCompletesItsRunsOnTheAgent()
     {
         var settings = new TuneSettings { LengthParameter = "L", LengthMin = 24, LengthMax = 34, TargetHz = 2.45e9, MaxRuns = 2 };
         var evaluator = ProjectTuning.Evaluator(Patch(), ProjectTuning.Remote(_server, Key),
@@ -108,7 +108,7 @@ public sealed class RemoteGpuTests : IDisposable
     }
 
     [Fact]
-    public async Task A_wrong_key_is_not_valid_and_a_cancel_reaches_the_agent()
+    public async Task AWrongKeyIsNotValidAndACancelReachesTheAgent()
     {
         var wrong = await Assert.ThrowsAsync<RemoteGpuException>(() => Run(Patch(), "lwg_" + new string('f', 40)));
         Assert.Contains("not valid", wrong.Message);
@@ -122,7 +122,7 @@ public sealed class RemoteGpuTests : IDisposable
     }
 
     [Fact]
-    public async Task With_the_far_field_on_the_result_holds_nf2ff()
+    public async Task WithTheFarFieldOnTheResultHoldsNf2ff()
     {
         var project = Patch();
         (project.Simulation.FarField, project.Simulation.FarFieldStepDeg) = (true, 15);
