@@ -12,7 +12,7 @@ public class OpenEmsTests
     private static readonly string Exe = OpenEmsRunner.FindOpenEms();
 
     /// <summary>A probe-fed patch on 1.6 mm FR-4 over a 50 mm ground, meshed coarsely (Quick on a 1.25 mm grid).</summary>
-    private static AntennaProject Patch() => new()
+    internal static AntennaProject Patch() => new()
     {
         Name = "Patch",
         Parameters = [new() { Name = "L", Expression = "29.5" }, new() { Name = "W", Expression = "38" }],
@@ -32,11 +32,6 @@ public class OpenEmsTests
     };
 
     private static string Temp() => Directory.CreateTempSubdirectory("openems-test").FullName;
-
-    private sealed class Sync<T>(Action<T> report) : IProgress<T>
-    {
-        public void Report(T value) { lock (this) report(value); }
-    }
 
     /// <summary>The transmission-line model's resonance of a patch on 1.6 mm, εr 4.4 (mm in, Hz out).</summary>
     private static double PatchHz(double l, double w)
@@ -143,4 +138,10 @@ public class OpenEmsTests
             Assert.True(File.Exists(Path.Combine(back, name)), name);
         Assert.Equal(61, OpenEmsInput.ReadPort(back, model, project.Simulation).Zin.Length);
     }
+}
+
+/// <summary>Progress reported at once on the reporting thread, one report at a time.</summary>
+internal sealed class Sync<T>(Action<T> report) : IProgress<T>
+{
+    public void Report(T value) { lock (this) report(value); }
 }

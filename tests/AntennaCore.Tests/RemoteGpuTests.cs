@@ -39,24 +39,17 @@ public sealed class RemoteGpuTests : IDisposable
         _jobs.Dispose();
     }
 
-    /// <summary>A small patch on a coarse grid that ends after a few thousand timesteps.</summary>
-    private static AntennaProject Patch() => new()
+    /// <summary>The openEMS tests' patch on a coarser grid, ending after a few thousand timesteps.</summary>
+    private static AntennaProject Patch()
     {
-        Name = "Patch",
-        Parameters = [new() { Name = "L", Expression = "29" }],
-        Shapes =
-        [
-            new() { Name = "Board", Layer = "Board", Length = "40", Width = "40" },
-            new() { Name = "Patch", Layer = "Top", Length = "L", Width = "30" },
-            new() { Name = "Ground", Layer = "Bottom", Length = "40", Width = "40" },
-        ],
-        Feeds = [new() { X = "-8" }],
-        Simulation = new()
+        var project = OpenEmsTests.Patch();
+        project.Simulation = new()
         {
             FStartGHz = 2, FStopGHz = 3, FrequencyPoints = 21, FineResolution = 2, MinResolution = 0.4, SubstrateCells = 2,
             AirMargin = 8, EndCriteriaDb = -15, MaxTimesteps = 4000, FarField = false, CurrentDistribution = false,
-        },
-    };
+        };
+        return project;
+    }
 
     private Task<OpenEmsRun> Run(AntennaProject project, string key = Key, IProgress<SimulationProgress>? progress = null,
         CancellationToken ct = default) =>
@@ -67,11 +60,6 @@ public sealed class RemoteGpuTests : IDisposable
     {
         for (int i = 0; i < 100 && _ended.Count < count; i++) await Task.Delay(200);
         lock (_ended) return [.. _ended];
-    }
-
-    private sealed class Sync<T>(Action<T> report) : IProgress<T>
-    {
-        public void Report(T value) { lock (this) report(value); }
     }
 
     [Fact]
@@ -100,7 +88,7 @@ public sealed class RemoteGpuTests : IDisposable
         var settings = new TuneSettings { LengthParameter = "L", LengthMin = 24, LengthMax = 34, TargetHz = 2.45e9, MaxRuns = 2 };
         var evaluator = ProjectTuning.Evaluator(Patch(), ProjectTuning.Remote(_server, Key),
             Directory.CreateTempSubdirectory("remote-tune").FullName, _ => { });
-        var outcome = await new AntennaTuner(settings, evaluator).RunAsync(new Dictionary<string, double> { ["L"] = 29 });
+        var outcome = await new AntennaTuner(settings, evaluator).RunAsync(new Dictionary<string, double> { ["L"] = 29.5 });
 
         Assert.Equal(2, outcome.Samples.Count);
         Assert.NotEqual(outcome.Samples[0].Values["L"], outcome.Samples[1].Values["L"]);
