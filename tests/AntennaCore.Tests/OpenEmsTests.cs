@@ -7,9 +7,12 @@ using AntennaCore.Tuning;
 
 namespace AntennaCore.Tests;
 
-public class OpenEmsTests
+public sealed class OpenEmsTests : IDisposable
 {
     private static readonly string Exe = OpenEmsRunner.FindOpenEms();
+    private readonly string _dir = Directory.CreateTempSubdirectory("openems-test").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
 
     /// <summary>A probe-fed patch on 1.6 mm FR-4 over a 50 mm ground, meshed coarsely (Quick on a 1.25 mm grid).</summary>
     internal static AntennaProject Patch() => new()
@@ -31,7 +34,8 @@ public class OpenEmsTests
         },
     };
 
-    private static string Temp() => Directory.CreateTempSubdirectory("openems-test").FullName;
+    /// <summary>A folder of this test's own, removed with the others when the test ends.</summary>
+    private string Temp(string name) => Directory.CreateDirectory(Path.Combine(_dir, name)).FullName;
 
     /// <summary>The transmission-line model's resonance of a patch on 1.6 mm, εr 4.4 (mm in, Hz out).</summary>
     private static double PatchHz(double l, double w)
@@ -55,7 +59,7 @@ public class OpenEmsTests
             if (p.State?.Phase == SimulationPhase.Running) fractions.Add(p.State.Fraction);
         });
         var run = await new OpenEmsRunner(Exe).RunAsync(GeometryBuilder.Build(project).Model!, project.Simulation,
-            Temp(), progress, CancellationToken.None);
+            Temp("run"), progress, CancellationToken.None);
 
         var (hz, db, low, high) = run.Results.Resonance(-10);
         Assert.InRange(hz / PatchHz(29.5, 38), 0.9, 1.05);
@@ -76,7 +80,7 @@ public class OpenEmsTests
         {
             LengthParameter = "L", LengthMin = 20, LengthMax = 35, TargetHz = 2.45e9, Tolerance = 0.01, MaxRuns = 2,
         };
-        var evaluator = ProjectTuning.Evaluator(project, Exe, Temp(), s => s.ApplyQuick());
+        var evaluator = ProjectTuning.Evaluator(project, Exe, Temp("tune"), s => s.ApplyQuick());
         var outcome = await new AntennaTuner(settings, evaluator).RunAsync(new Dictionary<string, double> { ["L"] = 29.5 });
 
         Assert.Equal(2, outcome.Samples.Count);
@@ -94,18 +98,18 @@ public class OpenEmsTests
         var project = Patch();
         var model = GeometryBuilder.Build(project).Model!;
         var missing = await Assert.ThrowsAsync<InvalidOperationException>(() =>
-            new OpenEmsRunner("/nonexistent/openEMS").RunAsync(model, project.Simulation, Temp(), null, CancellationToken.None));
+            new OpenEmsRunner("/nonexistent/openEMS").RunAsync(model, project.Simulation, Temp("missing"), null, CancellationToken.None));
         Assert.Contains("openEMS could not be started (/nonexistent/openEMS)", missing.Message);
 
         // An input openEMS refuses fails with openEMS's own words.
-        var dir = Temp();
+        var dir = Temp("refused");
         File.WriteAllText(Path.Combine(dir, "antenna.xml"), "<openEMS><FDTD/></openEMS>");
         var bundle = RemoteGpuFiles.PackInput(dir, new RemoteJobSpec(), Path.Combine(dir, "Input.h5"));
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(() =>
             new OpenEmsSimulator(Exe, Path.Combine(dir, "work")).SimulateHdf5Async(bundle, Path.Combine(dir, "Result.h5"), null, CancellationToken.None));
         Assert.Contains("No ContinuousStructure found", refused.Message);
 
-        var cancelled = Temp();
+        var cancelled = Temp("cancelled");
         using var cts = new CancellationTokenSource();
         var progress = new Sync<SimulationProgress>(p => { if (p.LogLine?.Contains("Running FDTD engine") == true) cts.Cancel(); });
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
@@ -121,7 +125,7 @@ public class OpenEmsTests
         project.Simulation.ApplyFastEstimate();
         (project.Simulation.MaxTimesteps, project.Simulation.FarField, project.Simulation.CurrentDistribution) = (300, true, true);
         var model = GeometryBuilder.Build(project).Model!;
-        var dir = Temp();
+        var dir = Temp("bundle");
         OpenEmsInput.Write(model, project.Simulation, dir);
         var spec = new RemoteJobSpec { Name = "patch", Project = project, Simulation = project.Simulation };
         var input = RemoteGpuFiles.PackInput(dir, spec, Path.Combine(dir, "Input.h5"));

@@ -18,6 +18,8 @@ public sealed class RemoteGpuTests : IDisposable
     private readonly CancellationTokenSource _stop = new();
     private readonly List<string> _ended = [];
     private readonly Task _agent;
+    private readonly string _dir = Directory.CreateTempSubdirectory("remote-test").FullName;
+    private int _runs;
 
     public RemoteGpuTests()
     {
@@ -37,6 +39,7 @@ public sealed class RemoteGpuTests : IDisposable
         _stop.Cancel();
         _agent.Wait();
         _jobs.Dispose();
+        Directory.Delete(_dir, true);
     }
 
     /// <summary>The openEMS tests' patch on a coarser grid, ending after a few thousand timesteps.</summary>
@@ -54,7 +57,7 @@ public sealed class RemoteGpuTests : IDisposable
     private Task<OpenEmsRun> Run(AntennaProject project, string key = Key, IProgress<SimulationProgress>? progress = null,
         CancellationToken ct = default) =>
         new RemoteGpuRunner(_server, key).RunAsync(GeometryBuilder.Build(project).Model!, project.Simulation,
-            Directory.CreateTempSubdirectory("remote-test").FullName, project.Name, progress, ct, project);
+            Path.Combine(_dir, "run" + _runs++), project.Name, progress, ct, project);
 
     private async Task<string[]> Ended(int count)
     {
@@ -87,7 +90,7 @@ public sealed class RemoteGpuTests : IDisposable
     {
         var settings = new TuneSettings { LengthParameter = "L", LengthMin = 24, LengthMax = 34, TargetHz = 2.45e9, MaxRuns = 2 };
         var evaluator = ProjectTuning.Evaluator(Patch(), ProjectTuning.Remote(_server, Key),
-            Directory.CreateTempSubdirectory("remote-tune").FullName, _ => { });
+            Path.Combine(_dir, "tune"), _ => { });
         var outcome = await new AntennaTuner(settings, evaluator).RunAsync(new Dictionary<string, double> { ["L"] = 29.5 });
 
         Assert.Equal(2, outcome.Samples.Count);
