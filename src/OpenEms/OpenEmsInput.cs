@@ -47,7 +47,7 @@ internal static class OpenEmsInput
         if (board.Count == 0 && metal.Count > 0)
         {
             // Without an outline the dielectric spans the copper's extent.
-            var b = metal.Select(sh => sh.Bounds).Aggregate((a, c) => a.Union(c));
+            var b = Bounds.Of(metal.SelectMany(sh => sh.Polygon));
             board.Add([new(b.MinX, b.MinY), new(b.MaxX, b.MinY), new(b.MaxX, b.MaxY), new(b.MinX, b.MaxY)]);
         }
 
