@@ -28,9 +28,10 @@ internal static class OpenEmsInput
 
     /// <summary>
     /// Writes antenna.xml into dir: the stack, shapes, vias, holes, volumes, one lumped port per feed
-    /// (the first one driven), the grid, and the dumps the settings ask for. Returns its path.
+    /// (the first one driven), the grid, and the dumps the settings ask for. Returns the grid's
+    /// cell count.
     /// </summary>
-    public static string Write(EvaluatedModel model, SimulationSettings s, string dir)
+    public static long Write(EvaluatedModel model, SimulationSettings s, string dir)
     {
         if (model.Feeds.Count == 0)
             throw new InvalidOperationException("The model has no feed: there is nothing to drive it.");
@@ -46,7 +47,7 @@ internal static class OpenEmsInput
         if (board.Count == 0 && metal.Count > 0)
         {
             // Without an outline the dielectric spans the copper's extent.
-            var b = metal.Select(sh => sh.Bounds).Aggregate((a, c) => a.Union(c));
+            var b = Bounds.Of(metal.SelectMany(sh => sh.Polygon));
             board.Add([new(b.MinX, b.MinY), new(b.MaxX, b.MinY), new(b.MaxX, b.MaxY), new(b.MinX, b.MaxY)]);
         }
 
@@ -70,8 +71,6 @@ internal static class OpenEmsInput
             var n = Math.Max(1, s.SubstrateCells);
             for (var i = 0; i <= n; i++) zs.Add(l.ZBottom + l.Thickness * i / n);
         }
-        if (xs.Count == 0 || zs.Count == 0)
-            throw new InvalidOperationException("The model has nothing to mesh.");
 
         var box = new Box3(xs.Min() - air, ys.Min() - air, zs.Min() - air, xs.Max() + air, ys.Max() + air, zs.Max() + air);
         var gx = Axis(xs, box.MinX, box.MaxX, fine, airCell, s);
@@ -150,9 +149,8 @@ internal static class OpenEmsInput
         var doc = new XDocument(new XDeclaration("1.0", "UTF-8", "yes"), new XElement("openEMS", fdtd,
             new XElement("ContinuousStructure", A("CoordSystem", 0), new XElement("Properties", props), grid)));
         Directory.CreateDirectory(dir);
-        var path = Path.Combine(dir, InputFile);
-        doc.Save(path);
-        return path;
+        doc.Save(Path.Combine(dir, InputFile));
+        return (gx.Length - 1L) * (gy.Length - 1) * (gz.Length - 1);
     }
 
     /// <summary>

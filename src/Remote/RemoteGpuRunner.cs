@@ -1,4 +1,4 @@
-using System.Xml.Linq;
+using System.Text.Json;
 using AntennaCore.Geometry;
 using AntennaCore.Model;
 using AntennaCore.OpenEms;
@@ -28,11 +28,9 @@ public sealed class RemoteGpuRunner(string server, string key)
     {
         void Report(SimulationPhase phase) => progress?.Report(new SimulationProgress { State = State(phase) });
         Report(SimulationPhase.Preparing);
-        var grid = XDocument.Load(OpenEmsInput.Write(model, settings, dir)).Descendants("RectilinearGrid").Single();
         var spec = new RemoteJobSpec
         {
-            Name = name, Project = project, Simulation = settings,
-            CellCount = grid.Elements().Aggregate(1L, (n, lines) => n * (lines.Value.Split(',').Length - 1)),
+            Name = name, Project = project, Simulation = settings, CellCount = OpenEmsInput.Write(model, settings, dir),
         };
         string input = RemoteGpuFiles.PackInput(dir, spec, Path.Combine(dir, "Input.h5"));
 
@@ -66,8 +64,9 @@ public sealed class RemoteGpuRunner(string server, string key)
             string bundle = Path.Combine(dir, "Result.h5");
             await api.DownloadResultAsync(token, size, bundle, null, ct);
             var result = RemoteGpuFiles.UnpackResult(bundle, dir, MaxResultBytes);
-            if (result.FarFieldError != null)
-                progress?.Report(new SimulationProgress { LogLine = "Far field not computed: " + result.FarFieldError });
+            // The agent runs nf2ff after result.json is packed, so its error comes in the finish message.
+            if (Finished(status.Message)?.FarFieldError is { } farFieldError)
+                progress?.Report(new SimulationProgress { LogLine = "Far field not computed: " + farFieldError });
             var run = new OpenEmsRun { Results = OpenEmsInput.ReadPort(dir, model, settings), Directory = dir, Engine = result.Engine };
             Report(SimulationPhase.Done);
             return run;
@@ -87,6 +86,13 @@ public sealed class RemoteGpuRunner(string server, string key)
             foreach (var line in status.Log.Split('\n')[..^1]) progress?.Report(new SimulationProgress { LogLine = line });
             return status.LogNext;
         }
+    }
+
+    /// <summary>The result an agent finished its job with, or null when the message is not one.</summary>
+    private static RemoteJobResult? Finished(string message)
+    {
+        try { return JsonSerializer.Deserialize<RemoteJobResult>(message, RemoteGpuApi.JsonOptions); }
+        catch (JsonException) { return null; }
     }
 
     /// <summary>

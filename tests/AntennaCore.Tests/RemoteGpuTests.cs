@@ -18,6 +18,8 @@ public sealed class RemoteGpuTests : IDisposable
     private readonly CancellationTokenSource _stop = new();
     private readonly List<string> _ended = [];
     private readonly Task _agent;
+    private readonly string _dir = Directory.CreateTempSubdirectory("remote-test").FullName;
+    private int _runs;
 
     public RemoteGpuTests()
     {
@@ -37,31 +39,25 @@ public sealed class RemoteGpuTests : IDisposable
         _stop.Cancel();
         _agent.Wait();
         _jobs.Dispose();
+        Directory.Delete(_dir, true);
     }
 
-    /// <summary>A small patch on a coarse grid that ends after a few thousand timesteps.</summary>
-    private static AntennaProject Patch() => new()
+    /// <summary>The openEMS tests' patch on a coarser grid, ending after a few thousand timesteps.</summary>
+    private static AntennaProject Patch()
     {
-        Name = "Patch",
-        Parameters = [new() { Name = "L", Expression = "29" }],
-        Shapes =
-        [
-            new() { Name = "Board", Layer = "Board", Length = "40", Width = "40" },
-            new() { Name = "Patch", Layer = "Top", Length = "L", Width = "30" },
-            new() { Name = "Ground", Layer = "Bottom", Length = "40", Width = "40" },
-        ],
-        Feeds = [new() { X = "-8" }],
-        Simulation = new()
+        var project = OpenEmsTests.Patch();
+        project.Simulation = new()
         {
             FStartGHz = 2, FStopGHz = 3, FrequencyPoints = 21, FineResolution = 2, MinResolution = 0.4, SubstrateCells = 2,
             AirMargin = 8, EndCriteriaDb = -15, MaxTimesteps = 4000, FarField = false, CurrentDistribution = false,
-        },
-    };
+        };
+        return project;
+    }
 
     private Task<OpenEmsRun> Run(AntennaProject project, string key = Key, IProgress<SimulationProgress>? progress = null,
         CancellationToken ct = default) =>
         new RemoteGpuRunner(_server, key).RunAsync(GeometryBuilder.Build(project).Model!, project.Simulation,
-            Directory.CreateTempSubdirectory("remote-test").FullName, project.Name, progress, ct, project);
+            Path.Combine(_dir, "run" + _runs++), project.Name, progress, ct, project);
 
     private async Task<string[]> Ended(int count)
     {
@@ -69,13 +65,8 @@ public sealed class RemoteGpuTests : IDisposable
         lock (_ended) return [.. _ended];
     }
 
-    private sealed class Sync<T>(Action<T> report) : IProgress<T>
-    {
-        public void Report(T value) { lock (this) report(value); }
-    }
-
     [Fact]
-    public async Task A_remote_run_gives_the_port_and_the_agent_reports_the_job_done()
+    public async Task ARemoteRunGivesThePortAndTheAgentReportsTheJobDone()
     {
         var phases = new List<SimulationPhase>();
         var lines = new List<string>();
@@ -95,12 +86,12 @@ public sealed class RemoteGpuTests : IDisposable
     }
 
     [Fact]
-    public async Task Tuning_through_the_server_completes_its_runs_on_the_agent()
+    public async Task TuningThroughTheServerCompletesItsRunsOnTheAgent()
     {
         var settings = new TuneSettings { LengthParameter = "L", LengthMin = 24, LengthMax = 34, TargetHz = 2.45e9, MaxRuns = 2 };
         var evaluator = ProjectTuning.Evaluator(Patch(), ProjectTuning.Remote(_server, Key),
-            Directory.CreateTempSubdirectory("remote-tune").FullName, _ => { });
-        var outcome = await new AntennaTuner(settings, evaluator).RunAsync(new Dictionary<string, double> { ["L"] = 29 });
+            Path.Combine(_dir, "tune"), _ => { });
+        var outcome = await new AntennaTuner(settings, evaluator).RunAsync(new Dictionary<string, double> { ["L"] = 29.5 });
 
         Assert.Equal(2, outcome.Samples.Count);
         Assert.NotEqual(outcome.Samples[0].Values["L"], outcome.Samples[1].Values["L"]);
@@ -108,7 +99,7 @@ public sealed class RemoteGpuTests : IDisposable
     }
 
     [Fact]
-    public async Task A_wrong_key_is_not_valid_and_a_cancel_reaches_the_agent()
+    public async Task AWrongKeyIsNotValidAndACancelReachesTheAgent()
     {
         var wrong = await Assert.ThrowsAsync<RemoteGpuException>(() => Run(Patch(), "lwg_" + new string('f', 40)));
         Assert.Contains("not valid", wrong.Message);
@@ -122,7 +113,7 @@ public sealed class RemoteGpuTests : IDisposable
     }
 
     [Fact]
-    public async Task With_the_far_field_on_the_result_holds_nf2ff()
+    public async Task WithTheFarFieldOnTheResultHoldsNf2ff()
     {
         var project = Patch();
         (project.Simulation.FarField, project.Simulation.FarFieldStepDeg) = (true, 15);
