@@ -44,7 +44,7 @@ public static class AltiumBoardImporter
         // copper per layer, in board mm
         var drawn = ids.ToDictionary(id => id, _ => new PathsD());
         var cutouts = ids.ToDictionary(id => id, _ => new PathsD());
-        void Put(int layer, PathsD paths) { if (drawn.TryGetValue(layer, out var c)) c.AddRange(paths); }
+        void Put(int layer, PathsD paths) { if (drawn.TryGetValue(layer, out var c)) c.AddRange(PcbGeometry.Positive(paths)); }
         foreach (var t in doc.Tracks) Put(t.Layer, Stroke([P(t.Start), P(t.End)], Mm(t.Width)));
         foreach (var a in doc.Arcs) Put(a.Layer, Stroke(ArcPoints(a), Mm(a.Width)));
         foreach (var r in doc.Regions)

@@ -63,10 +63,7 @@ public static class EagleBoardImporter
         {
             if (layer is < 1 or > 16 || p.Count == 0) return;
             if (!to.TryGetValue(layer, out var list)) to[layer] = list = [];
-            // The layers are merged with the non-zero rule, so every item must wind the same way:
-            // a mirrored part, or a polygon drawn clockwise, would otherwise cut a hole where it
-            // overlaps other copper.
-            list.AddRange(Clipper.Area(p) < 0 ? Clipper.ReversePaths(p) : p);
+            list.AddRange(PcbGeometry.Positive(p));
         }
 
         // Wires, polygons, rectangles, circles and holes, the same in the board's plain drawing,

@@ -266,8 +266,8 @@ public static class KiCadBoardImporter
 
     /// <summary>
     /// Paths given about an origin at KiCad's (ox, oy) turned by deg, in board coordinates: y is
-    /// negated, so the board reads as on screen rather than mirrored.
+    /// negated, so the board reads as on screen rather than mirrored; wound as copper is merged.
     /// </summary>
     private static PathsD Place(PathsD local, double ox, double oy, double deg) =>
-        new(local.Select(p => new PathD(p.Select(q => Turn(q.x, q.y, deg)).Select(t => new PointD(ox + t.x, -(oy + t.y))))));
+        PcbGeometry.Positive(new(local.Select(p => new PathD(p.Select(q => Turn(q.x, q.y, deg)).Select(t => new PointD(ox + t.x, -(oy + t.y)))))));
 }

@@ -215,6 +215,13 @@ public static class PcbGeometry
         }
     }
 
+    /// <summary>
+    /// One copper item wound counter-clockwise (its holes the other way). A layer's items are
+    /// merged with the non-zero rule, so an item wound the other way, such as a region drawn
+    /// clockwise or a mirrored part, would cut a hole where it overlaps other copper.
+    /// </summary>
+    internal static PathsD Positive(PathsD item) => Clipper.Area(item) < 0 ? Clipper.ReversePaths(item) : item;
+
     /// <summary>True when the point lies on or inside the paths (even-odd, so holes are outside).</summary>
     internal static bool Inside(PathsD paths, PointD p)
     {

@@ -61,7 +61,7 @@ public class AltiumTests
             TRACK layer=1 start={P(4100, 2400)} end={P(4900, 2400)} width={R(20)}
             ARC layer=1 center={P(4900, 2600)} radius={R(200)} start=180 end=270 width={R(10)}
             TRACK layer=57 start={P(0, 0)} end={P(9000, 9000)} width={R(10)}
-            REGION layer=32 kind=Copper points={P(4000, 2000)};{P(5000, 2000)};{P(5000, 2800)};{P(4000, 2800)}
+            REGION layer=32 kind=Copper points={P(4000, 2000)};{P(4000, 2800)};{P(5000, 2800)};{P(5000, 2000)}
             PAD designator="1" component="AE1" net="RF" layer=1 location={P(4100, 2400)} size={sq} shape=Rectangular,Rectangular,Rectangular hole=0 plated=False smd=True
             PAD designator="2" component="AE1" net="GND" layer=32 location={P(4100, 2300)} size={sq} shape=Round,Round,Round
             PAD designator="" layer=74 location={P(4900, 2700)} size={sq} shape=Round,Round,Round hole={R(40)} plated=False smd=False
@@ -75,7 +75,8 @@ public class AltiumTests
             var p = result.Project;
             Assert.Equal(["Top", "Core", "Bottom"], p.Stackup.Select(l => l.Name));
             Assert.Equal(("1.016", "3.66", "0.004"), (p.Stackup[1].Thickness, p.Stackup[1].EpsilonR, p.Stackup[1].LossTangent));
-            // Track, arc, pad and via land join on Top; the mechanical track is not copper.
+            // Track, arc, pad and via land join on Top, and the clockwise region with the via land
+            // and pad on Bottom; the mechanical track is not copper.
             Assert.Equal([("Board", "Board"), ("Top", "Top"), ("Bottom", "Bottom")], p.Shapes.Select(s => (s.Name, s.Layer)));
             var via = Assert.Single(p.Vias);
             Assert.Equal(("15.24", "10.16", "Top", "Bottom", "0.3048"), (via.X, via.Y, via.FromLayer, via.ToLayer, via.Diameter));

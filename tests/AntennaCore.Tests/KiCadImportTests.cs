@@ -50,7 +50,7 @@ public class KiCadImportTests
               (via (at 130 75) (size 0.8) (drill 0.4) (layers "F.Cu" "B.Cu") (net 1))
               (zone (net 1) (net_name "GND") (layer "B.Cu")
                 (polygon (pts (xy 100 50) (xy 140 50) (xy 140 80) (xy 100 80)))
-                (filled_polygon (layer "B.Cu") (pts (xy 100 50) (xy 140 50) (xy 140 80) (xy 100 80))))
+                (filled_polygon (layer "B.Cu") (pts (xy 100 50) (xy 100 80) (xy 140 80) (xy 140 50))))
             )
             """);
         var r = PcbImporter.ImportFile(path);
@@ -65,6 +65,7 @@ public class KiCadImportTests
         Assert.Equal([(0, 40, 0, 30)], Bounds(r, "Board"));
         Assert.Contains((18, 22, 18, 30), Bounds(r, "Top"));
         Assert.Contains((29.6, 30.4, 4.6, 5.4), Bounds(r, "Top"));          // the via's ring
+        // The zone's fill is wound against the via's ring, which still merges into it.
         Assert.Equal([(0, 40, 0, 30)], Bounds(r, "Bottom"));
 
         var via = Assert.Single(p.Vias);
