@@ -77,29 +77,18 @@ public static class AltiumBoardImporter
         foreach (var pad in doc.Pads.Where(p => p.HoleSize.Raw > 0))
             if (pad.IsPlated) vias.Add((P(pad.Location), Mm(pad.HoleSize), names[0], names[^1]));
             else unplated.Add((P(pad.Location), Mm(pad.HoleSize)));
-        if (unplated.Count > 0) warnings.Add($"{unplated.Count} non-plated hole(s): shown in 3D, but not cut out of the dielectric in the simulation");
 
         var copperByLayer = new Dictionary<string, PathsD>();
         for (int i = 0; i < count; i++)
         {
-            var merged = Clipper.Union(drawn[ids[i]], [], FillRule.NonZero, 4);
+            var merged = Clipper.Union(drawn[ids[i]], [], FillRule.NonZero, PcbGeometry.Precision);
             if (cutouts[ids[i]].Count > 0) merged = PcbGeometry.Difference(merged, cutouts[ids[i]]);
             if (merged.Count > 0) copperByLayer[names[i]] = merged;
         }
 
-        var board = doc.BoardOutline.Count >= 3 ? PcbGeometry.BoardRegion([new PathD(doc.BoardOutline.Select(P))]) : [];
-        if (board.Count == 0)
-        {
-            board = PcbGeometry.FallbackBoard([], copperByLayer.Select(u => new CopperItem { Layer = u.Key, Paths = u.Value }),
-                vias.Select(v => v.at).ToList());
-            warnings.Add(board.Count > 0 ? PcbGeometry.FallbackBoardWarning("the board file", board)
-                : "No board shape: the dielectric is missing");
-        }
-        PcbGeometry.ClipToBoard(copperByLayer, board, warnings);
-
         // The board's corner becomes 0, 0, as in the other importers.
-        var corner = Clipper.GetBounds(board.Count > 0 ? board : new PathsD(copperByLayer.Values.SelectMany(p => p)));
-        double ox = corner.left, oy = corner.top;
+        var (board, ox, oy) = PcbGeometry.Board(warnings, doc.BoardOutline.Count > 0 ? [[.. doc.BoardOutline.Select(P), P(doc.BoardOutline[0])]] : [],
+            copperByLayer, vias.Select(v => v.at), unplated.Count, "the board outline", "the board file");
         warnings.Add($"Coordinates: x = Altium x − {PcbGeometry.Num(ox)} mm, y = Altium y − {PcbGeometry.Num(oy)} mm (board corner at 0, 0)");
 
         // The stack: the board's from its first copper layer to its last, else 1.6 mm of FR-4.

@@ -177,22 +177,8 @@ public static class EagleBoardImporter
                 copperByLayer[names[i]] = cutouts.TryGetValue(numbers[i], out var cut) ? PcbGeometry.Difference(merged, cut) : merged;
             }
 
-        // ---- board outline ---------------------------------------------------
-        var platedHoles = drilled.Select(d => d.at).ToList();
-        var (closed, open) = PcbGeometry.ChainOutline(outlines);
-        var region = PcbGeometry.BoardRegion(closed);
-        if (region.Count > 0 && open > 0) warnings.Add($"{open} open line(s) on the Dimension layer were left out");
-        if (region.Count == 0)
-        {
-            region = PcbGeometry.FallbackBoard(outlines, copperByLayer.Select(u => new CopperItem { Layer = u.Key, Paths = u.Value }), platedHoles);
-            warnings.Add(region.Count > 0 ? PcbGeometry.FallbackBoardWarning(outlines.Count > 0 ? "the Dimension layer" : "any layer (nothing on the Dimension layer)", region)
-                : "No board shape: the dielectric is missing");
-        }
-        if (unplated.Count > 0) warnings.Add($"{unplated.Count} non-plated hole(s): shown in 3D, but not cut out of the dielectric in the simulation");
-        PcbGeometry.ClipToBoard(copperByLayer, region, warnings);
-
-        var corner = Clipper.GetBounds(region.Count > 0 ? region : new PathsD(copperByLayer.Values.SelectMany(p => p)));
-        double ox = corner.left, oy = corner.top;
+        var (region, ox, oy) = PcbGeometry.Board(warnings, outlines, copperByLayer, drilled.Select(d => d.at), unplated.Count,
+            "the Dimension layer", "any layer (nothing on the Dimension layer)");
         warnings.Add($"Coordinates: x = {format} x − {PcbGeometry.Num(ox)} mm, y = {format} y − {PcbGeometry.Num(oy)} mm (board corner at 0, 0)");
 
         // ---- stackup -----------------------------------------------------------

@@ -110,23 +110,9 @@ public static class KiCadBoardImporter
         var copperByLayer = new Dictionary<string, PathsD>();
         foreach (var (n, paths) in copper)
             if (Clipper.Union(paths, new PathsD(), FillRule.NonZero, PcbGeometry.Precision) is { Count: > 0 } merged) copperByLayer[n] = merged;
-        var platedHoles = vias.Select(v => v.at).ToList();
-
-        var (closed, open) = PcbGeometry.ChainOutline(outlines);
-        var board = PcbGeometry.BoardRegion(closed);
-        if (board.Count > 0 && open > 0) warnings.Add($"{open} open line(s) on Edge.Cuts were left out");
-        if (board.Count == 0)
-        {
-            board = PcbGeometry.FallbackBoard(outlines, copperByLayer.Select(u => new CopperItem { Layer = u.Key, Paths = u.Value }), platedHoles);
-            warnings.Add(board.Count > 0 ? PcbGeometry.FallbackBoardWarning(outlines.Count > 0 ? "the Edge.Cuts layer" : "the copper (nothing on Edge.Cuts)", board)
-                : "No board shape: the dielectric is missing");
-        }
-        if (unplated.Count > 0) warnings.Add($"{unplated.Count} non-plated hole(s): shown in 3D, but not cut out of the dielectric in the simulation");
-        PcbGeometry.ClipToBoard(copperByLayer, board, warnings);
-
         // The board's corner is the lowest x and, since y is negated, KiCad's largest y.
-        var final = Clipper.GetBounds(board.Count > 0 ? board : new PathsD(copperByLayer.Values.SelectMany(p => p)));
-        double ox = final.left, oy = final.top;
+        var (board, ox, oy) = PcbGeometry.Board(warnings, outlines, copperByLayer, vias.Select(v => v.at), unplated.Count,
+            "the Edge.Cuts layer", "the copper (nothing on Edge.Cuts)");
         warnings.Add($"Coordinates: x = KiCad x − {PcbGeometry.Num(ox)} mm, y = {PcbGeometry.Num(-oy)} mm − KiCad y (board corner at 0, 0)");
 
         PcbGeometry.SetStackup(result, names, Dielectrics(root["setup"]?["stackup"], count), "the board's physical stackup",

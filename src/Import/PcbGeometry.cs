@@ -123,6 +123,30 @@ public static class PcbGeometry
     }
 
     /// <summary>
+    /// The board of a board file from the outline strokes drawn on <paramref name="layer"/>: their
+    /// closed chains, else the rectangle of <see cref="FallbackBoard"/> (<paramref name="nothing"/>
+    /// says where it looked when nothing is drawn there), each with its warnings; then the
+    /// non-plated holes' warning and the copper cut to the board. Gives the board and its corner
+    /// (the copper's without a board), which becomes 0, 0.
+    /// </summary>
+    internal static (PathsD board, double ox, double oy) Board(List<string> warnings, List<List<PointD>> outlines,
+        Dictionary<string, PathsD> copperByLayer, IEnumerable<PointD> platedHoles, int unplated, string layer, string nothing)
+    {
+        var (closed, open) = ChainOutline(outlines);
+        var board = BoardRegion(closed);
+        if (board.Count > 0 && open > 0) warnings.Add($"{open} open line(s) on {layer} were left out");
+        if (board.Count == 0)
+        {
+            board = FallbackBoard(outlines, copperByLayer.Select(u => new CopperItem { Layer = u.Key, Paths = u.Value }), platedHoles.ToList());
+            warnings.Add(board.Count > 0 ? FallbackBoardWarning(outlines.Count > 0 ? layer : nothing, board) : "No board shape: the dielectric is missing");
+        }
+        if (unplated > 0) warnings.Add($"{unplated} non-plated hole(s): shown in 3D, but not cut out of the dielectric in the simulation");
+        ClipToBoard(copperByLayer, board, warnings);
+        var corner = Clipper.GetBounds(board.Count > 0 ? board : new PathsD(copperByLayer.Values.SelectMany(p => p)));
+        return (board, corner.left, corner.top);
+    }
+
+    /// <summary>
     /// Sets the stackup with one warning on where it came from: the dielectrics between the metal
     /// layers, or without them <paramref name="mm"/> of FR-4 split evenly, the warning then starting
     /// with <paramref name="none"/>.
