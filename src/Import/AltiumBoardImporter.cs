@@ -45,8 +45,8 @@ public static class AltiumBoardImporter
         var drawn = ids.ToDictionary(id => id, _ => new PathsD());
         var cutouts = ids.ToDictionary(id => id, _ => new PathsD());
         void Put(int layer, PathsD paths) { if (drawn.TryGetValue(layer, out var c)) c.AddRange(PcbGeometry.Positive(paths)); }
-        foreach (var t in doc.Tracks) Put(t.Layer, Stroke([P(t.Start), P(t.End)], Mm(t.Width)));
-        foreach (var a in doc.Arcs) Put(a.Layer, Stroke(ArcPoints(a), Mm(a.Width)));
+        foreach (var t in doc.Tracks) Put(t.Layer, PcbGeometry.Grow([P(t.Start), P(t.End)], Mm(t.Width) / 2));
+        foreach (var a in doc.Arcs) Put(a.Layer, PcbGeometry.Grow(ArcPoints(a), Mm(a.Width) / 2));
         foreach (var r in doc.Regions)
             if (r.RegionKind == RegionKind.Cutout) { if (cutouts.TryGetValue(r.Layer, out var c)) c.Add(new PathD(r.Points.Select(P))); }
             else Put(r.Layer, [new PathD(r.Points.Select(P))]);
@@ -125,20 +125,11 @@ public static class AltiumBoardImporter
 
     private static PointD P(CoordPoint p) => new(Mm(p.X), Mm(p.Y));
 
-    /// <summary>A line of the given width with round ends, as tracks and arcs are drawn.</summary>
-    private static PathsD Stroke(PathD line, double width) =>
-        Clipper.InflatePaths([line], width / 2, JoinType.Round, EndType.Round, precision: 4);
-
-    /// <summary>The arc's centre line, counter-clockwise from its start angle to its end angle, in steps of at most 5°.</summary>
+    /// <summary>The arc's centre line, counter-clockwise from its start angle to its end angle.</summary>
     private static PathD ArcPoints(PcbArc a)
     {
         double sweep = ((a.EndAngle - a.StartAngle) % 360 + 360) % 360;
-        if (sweep == 0) sweep = 360;
-        int n = (int)Math.Ceiling(sweep / 5);
-        var c = P(a.Center);
-        double r = Mm(a.Radius);
-        return new PathD(Enumerable.Range(0, n + 1).Select(i => (a.StartAngle + sweep * i / n) * Math.PI / 180)
-            .Select(t => new PointD(c.x + r * Math.Cos(t), c.y + r * Math.Sin(t))));
+        return PcbGeometry.Arc(P(a.Center), Mm(a.Radius), a.StartAngle * Math.PI / 180, (sweep == 0 ? 360 : sweep) * Math.PI / 180);
     }
 
     /// <summary>
@@ -153,6 +144,6 @@ public static class AltiumBoardImporter
         double half = Math.Abs(w - h) / 2, t = pad.Rotation * Math.PI / 180 + (w >= h ? 0 : Math.PI / 2);
         if (half == 0) return [PcbGeometry.Circle(c.x, c.y, w / 2, 32)];
         var d = new PointD(half * Math.Cos(t), half * Math.Sin(t));
-        return Stroke([new PointD(c.x - d.x, c.y - d.y), new PointD(c.x + d.x, c.y + d.y)], Math.Min(w, h));
+        return PcbGeometry.Grow([new PointD(c.x - d.x, c.y - d.y), new PointD(c.x + d.x, c.y + d.y)], Math.Min(w, h) / 2);
     }
 }

@@ -77,7 +77,7 @@ public static class EagleBoardImporter
             {
                 var pts = Arc(P(w, "x1", "y1"), P(w, "x2", "y2"), D(w, "curve"));
                 if (Layer(w) == Dimension) outlines.Add([.. T(pts)]);
-                else if (D(w, "width") > 0) Put(copper, Layer(w), Stroke(T(pts), D(w, "width")));
+                else if (D(w, "width") > 0) Put(copper, Layer(w), PcbGeometry.Grow(T(pts), D(w, "width") / 2));
             }
             foreach (var pg in c.Elements("polygon"))
             {
@@ -86,7 +86,7 @@ public static class EagleBoardImporter
                 // The pour is bounded by the centre of its outline wire, so it reaches half the
                 // wire width past the vertices.
                 Put((string?)pg.Attribute("pour") == "cutout" ? cutouts : copper, Layer(pg),
-                    Clipper.InflatePaths([path], D(pg, "width") / 2, JoinType.Round, EndType.Polygon, 2, PcbGeometry.Precision));
+                    PcbGeometry.Grow(path, D(pg, "width") / 2, EndType.Polygon));
             }
             foreach (var r in c.Elements("rectangle"))
             {
@@ -134,7 +134,7 @@ public static class EagleBoardImporter
             var origin = P(el, "x", "y");
             // A mirrored part is turned first and then flipped left to right, so seen from the top
             // it turns clockwise as its angle grows.
-            PointD Tf(PointD p) { var q = Turn(p, angle); return new PointD(origin.x + (mirror ? -q.x : q.x), origin.y + q.y); }
+            PointD Tf(PointD p) { var q = PcbGeometry.Turn(p, angle); return new PointD(origin.x + (mirror ? -q.x : q.x), origin.y + q.y); }
             Items(package, Tf, mirror);
             foreach (var pad in package.Elements("pad").Concat(package.Elements("smd")))
             {
@@ -218,28 +218,18 @@ public static class EagleBoardImporter
         return (m.Success && m.Value.Contains('M'), m.Success ? double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) : 0);
     }
 
-    private static PointD Turn(PointD p, double deg)
-    {
-        double a = deg * Math.PI / 180, c = Math.Cos(a), s = Math.Sin(a);
-        return new PointD(p.x * c - p.y * s, p.x * s + p.y * c);
-    }
-
     /// <summary>The points from a to b: a straight line, or an arc turning counter-clockwise by
     /// <paramref name="curve"/> degrees (clockwise when negative), as Eagle's curve attribute says.</summary>
-    private static List<PointD> Arc(PointD a, PointD b, double curve)
+    private static PathD Arc(PointD a, PointD b, double curve)
     {
         double dx = b.x - a.x, dy = b.y - a.y, c = Math.Sqrt(dx * dx + dy * dy), t = curve * Math.PI / 180;
         if (curve == 0 || c == 0) return [a, b];
         // The centre lies on the chord's left for a counter-clockwise arc under 180°.
         double h = c / 2 / Math.Tan(t / 2), cx = (a.x + b.x) / 2 - dy / c * h, cy = (a.y + b.y) / 2 + dx / c * h;
-        double r = Math.Sqrt((a.x - cx) * (a.x - cx) + (a.y - cy) * (a.y - cy)), start = Math.Atan2(a.y - cy, a.x - cx);
-        int n = Math.Max(2, (int)Math.Ceiling(Math.Abs(curve) / 5));
-        return [.. Enumerable.Range(0, n + 1).Select(i => i == n ? b : new PointD(cx + r * Math.Cos(start + t * i / n), cy + r * Math.Sin(start + t * i / n)))];
+        var arc = PcbGeometry.Arc(new(cx, cy), Math.Sqrt((a.x - cx) * (a.x - cx) + (a.y - cy) * (a.y - cy)), Math.Atan2(a.y - cy, a.x - cx), t);
+        arc[^1] = b;
+        return arc;
     }
-
-    /// <summary>A line of the given width with round ends and joins.</summary>
-    private static PathsD Stroke(PathD line, double width) =>
-        Clipper.InflatePaths([line], width / 2, JoinType.Round, EndType.Round, 2, PcbGeometry.Precision);
 
     /// <summary>A pad or via of diameter d about its hole: round, square, octagon, or oblong
     /// ("long" centred on the hole, "offset" with the hole in one end) of the given elongation in %.</summary>
@@ -247,9 +237,9 @@ public static class EagleBoardImporter
     {
         "square" => [PcbGeometry.Rect(0, 0, d, d, 0)],
         // flat sides face the axes, d across them
-        "octagon" => [new PathD(Enumerable.Range(0, 8).Select(i => Turn(new PointD(d / 2 / Math.Cos(Math.PI / 8), 0), 22.5 + 45 * i)))],
-        "long" => Stroke([new(-d * elongation / 200, 0), new(d * elongation / 200, 0)], d),
-        "offset" => Stroke([new(0, 0), new(d * elongation / 100, 0)], d),
+        "octagon" => [new PathD(Enumerable.Range(0, 8).Select(i => PcbGeometry.Turn(new PointD(d / 2 / Math.Cos(Math.PI / 8), 0), 22.5 + 45 * i)))],
+        "long" => PcbGeometry.Grow([new(-d * elongation / 200, 0), new(d * elongation / 200, 0)], d / 2),
+        "offset" => PcbGeometry.Grow([new(0, 0), new(d * elongation / 100, 0)], d / 2),
         _ => [PcbGeometry.Circle(0, 0, d / 2, 32)],
     };
 
@@ -261,12 +251,12 @@ public static class EagleBoardImporter
         if (r <= 0) return [PcbGeometry.Rect(0, 0, dx, dy, 0)];
         // At full roundness the inner rectangle has no area left to grow, so its centre line is
         // stroked instead.
-        return w > 1e-6 && h > 1e-6 ? Clipper.InflatePaths([PcbGeometry.Rect(0, 0, w, h, 0)], r, JoinType.Round, EndType.Polygon, 2, PcbGeometry.Precision)
-            : Stroke([new(-w / 2, -h / 2), new(w / 2, h / 2)], 2 * r);
+        return w > 1e-6 && h > 1e-6 ? PcbGeometry.Grow(PcbGeometry.Rect(0, 0, w, h, 0), r, EndType.Polygon)
+            : PcbGeometry.Grow([new(-w / 2, -h / 2), new(w / 2, h / 2)], r);
     }
 
     /// <summary>A shape about the origin turned by its own angle, moved to <paramref name="at"/>
     /// and placed on the board by tf.</summary>
     private static PathsD Place(PathsD shape, PointD at, double angle, Func<PointD, PointD> tf) =>
-        new(shape.Select(p => new PathD(p.Select(q => Turn(q, angle)).Select(q => tf(new PointD(q.x + at.x, q.y + at.y))))));
+        new(shape.Select(p => new PathD(p.Select(q => PcbGeometry.Turn(q, angle)).Select(q => tf(new PointD(q.x + at.x, q.y + at.y))))));
 }

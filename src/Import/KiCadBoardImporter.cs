@@ -88,7 +88,7 @@ public static class KiCadBoardImporter
                     {
                         // The pad's position is in the footprint's frame, but its angle is already the
                         // board's (it includes the footprint's turn).
-                        var t = Turn(pad["at"]?.D(1) ?? 0, pad["at"]?.D(2) ?? 0, fa);
+                        var t = PcbGeometry.Turn(new(pad["at"]?.D(1) ?? 0, pad["at"]?.D(2) ?? 0), -fa);
                         double px = fx + t.x, py = fy + t.y;
                         var centre = new PointD(px, -py);
                         if (pad.S(2) == "np_thru_hole") { unplated.Add((centre, Drill(pad))); continue; }
@@ -187,8 +187,8 @@ public static class KiCadBoardImporter
         bool closed = Kind(g) is "circle" or "rect" or "poly";
         // Polygons are filled unless they say otherwise; older files write (fill solid), newer (fill yes).
         if (closed && (g["fill"]?.S(1) is { } f ? f is "solid" or "yes" : Kind(g) == "poly"))
-            return half > 0 ? Clipper.InflatePaths([path], half, JoinType.Round, EndType.Polygon, 2, PcbGeometry.Precision) : [path];
-        return half > 0 ? Clipper.InflatePaths([path], half, JoinType.Round, closed ? EndType.Joined : EndType.Round, 2, PcbGeometry.Precision) : [];
+            return half > 0 ? PcbGeometry.Grow(path, half, EndType.Polygon) : [path];
+        return half > 0 ? PcbGeometry.Grow(path, half, closed ? EndType.Joined : EndType.Round) : [];
     }
 
     /// <summary>
@@ -225,7 +225,7 @@ public static class KiCadBoardImporter
         return path;
     }
 
-    /// <summary>The arc from a through m to b, in steps of at most 5.625°; a straight line when the three are in line.</summary>
+    /// <summary>The arc from a through m to b; a straight line when the three are in line.</summary>
     private static PathD Arc(PointD a, PointD m, PointD b)
     {
         double d = 2 * (a.x * (m.y - b.y) + m.x * (b.y - a.y) + b.x * (a.y - m.y));
@@ -233,27 +233,21 @@ public static class KiCadBoardImporter
         double a2 = a.x * a.x + a.y * a.y, m2 = m.x * m.x + m.y * m.y, b2 = b.x * b.x + b.y * b.y;
         double cx = (a2 * (m.y - b.y) + m2 * (b.y - a.y) + b2 * (a.y - m.y)) / d;
         double cy = (a2 * (b.x - m.x) + m2 * (a.x - b.x) + b2 * (m.x - a.x)) / d;
-        double r = Math.Sqrt((a.x - cx) * (a.x - cx) + (a.y - cy) * (a.y - cy)), t0 = Math.Atan2(a.y - cy, a.x - cx);
+        double t0 = Math.Atan2(a.y - cy, a.x - cx);
         double Sweep(PointD p) => (Math.Atan2(p.y - cy, p.x - cx) - t0 + 4 * Math.PI) % (2 * Math.PI);
         // The arc runs the way that passes m.
-        double sweep = Sweep(m) < Sweep(b) ? Sweep(b) : Sweep(b) - 2 * Math.PI;
-        int n = Math.Max(2, (int)Math.Ceiling(Math.Abs(sweep) / (Math.PI / 32)));
-        var path = new PathD(Enumerable.Range(0, n).Select(i => new PointD(cx + r * Math.Cos(t0 + sweep * i / n), cy + r * Math.Sin(t0 + sweep * i / n))));
-        path.Add(b);
+        var path = PcbGeometry.Arc(new(cx, cy), Math.Sqrt((a.x - cx) * (a.x - cx) + (a.y - cy) * (a.y - cy)), t0,
+            Sweep(m) < Sweep(b) ? Sweep(b) : Sweep(b) - 2 * Math.PI);
+        path[^1] = b;
         return path;
-    }
-
-    /// <summary>A point turned by deg the way KiCad turns: counter-clockwise as seen on screen, where y grows downward.</summary>
-    private static PointD Turn(double x, double y, double deg)
-    {
-        double a = deg * Math.PI / 180, c = Math.Cos(a), s = Math.Sin(a);
-        return new PointD(x * c + y * s, y * c - x * s);
     }
 
     /// <summary>
     /// Paths given about an origin at KiCad's (ox, oy) turned by deg, in board coordinates: y is
     /// negated, so the board reads as on screen rather than mirrored; wound as copper is merged.
+    /// KiCad turns counter-clockwise as seen on screen, where y grows downward: clockwise in its
+    /// own numbers, hence −deg.
     /// </summary>
     private static PathsD Place(PathsD local, double ox, double oy, double deg) =>
-        PcbGeometry.Positive(new(local.Select(p => new PathD(p.Select(q => Turn(q.x, q.y, deg)).Select(t => new PointD(ox + t.x, -(oy + t.y)))))));
+        PcbGeometry.Positive(new(local.Select(p => new PathD(p.Select(q => PcbGeometry.Turn(q, -deg)).Select(t => new PointD(ox + t.x, -(oy + t.y)))))));
 }

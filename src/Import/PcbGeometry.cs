@@ -39,6 +39,30 @@ public static class PcbGeometry
     public static PathD Circle(double cx, double cy, double r, int n) =>
         new(Enumerable.Range(0, n).Select(i => new PointD(cx + r * Math.Cos(2 * Math.PI * i / n), cy + r * Math.Sin(2 * Math.PI * i / n))));
 
+    /// <summary>p turned by deg degrees (counter-clockwise) about the origin.</summary>
+    internal static PointD Turn(PointD p, double deg)
+    {
+        double a = deg * Math.PI / 180, c = Math.Cos(a), s = Math.Sin(a);
+        return new PointD(p.x * c - p.y * s, p.x * s + p.y * c);
+    }
+
+    /// <summary>
+    /// The arc about c of radius r from angle a0 turning by sweep (radians, counter-clockwise when
+    /// positive), both ends included, in steps of at most 5°.
+    /// </summary>
+    internal static PathD Arc(PointD c, double r, double a0, double sweep)
+    {
+        int n = Math.Max(2, (int)Math.Ceiling(Math.Abs(sweep) / (Math.PI / 36)));
+        return new(Enumerable.Range(0, n + 1).Select(i => new PointD(c.x + r * Math.Cos(a0 + sweep * i / n), c.y + r * Math.Sin(a0 + sweep * i / n))));
+    }
+
+    /// <summary>
+    /// The path grown by <paramref name="by"/> on each side, round at its corners: a line of width
+    /// 2 × by with round ends, a ring along a closed path (Joined) or a grown filled outline (Polygon).
+    /// </summary>
+    internal static PathsD Grow(PathD path, double by, EndType end = EndType.Round) =>
+        Clipper.InflatePaths([path], by, JoinType.Round, end, 2, Precision);
+
     /// <summary>Invariant number text with at most 6 decimals; -0 prints as "0".</summary>
     public static string Num(double v) => (Math.Round(v, 6) + 0).ToString("0.######", CultureInfo.InvariantCulture);
 
