@@ -38,9 +38,8 @@ public sealed class GerberJob
 
     /// <summary>
     /// The dielectrics between <paramref name="copperCount"/> copper layers, top first, or null
-    /// when the job's stack does not have that many copper layers. Several dielectric sheets
-    /// between two copper layers are one: their thicknesses add up, εr is that of the sheets in
-    /// series and tanδ the thickness-weighted mean.
+    /// when the job's stack does not have that many copper layers or a gap between them is empty.
+    /// Several dielectric sheets between two copper layers are one (PcbGeometry.Series).
     /// </summary>
     public List<(double thickness, double epsilonR, double? lossTangent, bool hasEpsilonR)>? Dielectrics(int copperCount)
     {
@@ -48,15 +47,9 @@ public sealed class GerberJob
         if (coppers.Count != copperCount) return null;
         var list = new List<(double, double, double?, bool)>();
         for (int k = 1; k < coppers.Count; k++)
-        {
-            var sheets = Stackup.Skip(coppers[k - 1] + 1).Take(coppers[k] - coppers[k - 1] - 1).ToList();
-            double t = sheets.Sum(s => s.thickness);
-            if (sheets.Count == 0 || t <= 0) return null;
-            bool hasEr = sheets.All(s => s.epsilonR is > 0);
-            double er = hasEr ? t / sheets.Sum(s => s.thickness / s.epsilonR!.Value) : 4.4;
-            double? tan = sheets.All(s => s.lossTangent is not null) ? sheets.Sum(s => s.thickness * s.lossTangent!.Value) / t : null;
-            list.Add((t, er, tan, hasEr));
-        }
+            if (PcbGeometry.Series([.. Stackup.Skip(coppers[k - 1] + 1).Take(coppers[k] - coppers[k - 1] - 1).Select(s => (s.thickness, s.epsilonR, s.lossTangent))]) is { } d)
+                list.Add(d);
+            else return null;
         return list;
     }
 

@@ -139,15 +139,8 @@ public static class KiCadBoardImporter
                     else if (gaps[^1].Count == 0) continue;
                     else if (item.Head == "epsilon_r") gaps[^1][^1] = gaps[^1][^1] with { er = item.D(1) };
                     else if (item.Head == "loss_tangent") gaps[^1][^1] = gaps[^1][^1] with { tan = item.D(1) };
-        if (gaps.Count != count || gaps.Take(count - 1).Any(g => !(g.Sum(s => s.t) > 0))) return null;
-        // Sub-layers lie in series for the field across the board, so their εr combine as
-        // capacitors do: the thickness over the sum of thickness / εr.
-        return gaps.Take(count - 1).Select(g =>
-        {
-            double t = g.Sum(s => s.t);
-            return (t, t / g.Sum(s => s.t / (s.er ?? 4.4)),
-                g.All(s => s.tan != null) ? g.Sum(s => s.t * s.tan!.Value) / t : (double?)null, g.All(s => s.er != null));
-        }).ToList();
+        var list = gaps.Take(count - 1).Select(PcbGeometry.Series).ToList();
+        return gaps.Count == count && list.All(d => d is not null) ? [.. list.Select(d => d!.Value)] : null;
     }
 
     /// <summary>The drill of a via or pad: its first number, so "(drill oval 1 2)" gives 1.</summary>

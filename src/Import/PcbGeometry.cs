@@ -171,6 +171,18 @@ public static class PcbGeometry
     }
 
     /// <summary>
+    /// The dielectric sheets between two copper layers as one, or null without thickness: εr of the
+    /// sheets in series as capacitors add (4.4 for a sheet without), tanδ weighted by thickness.
+    /// </summary>
+    internal static (double thickness, double epsilonR, double? lossTangent, bool hasEpsilonR)? Series(List<(double t, double? er, double? tan)> sheets)
+    {
+        double t = sheets.Sum(s => s.t);
+        if (!(t > 0)) return null;
+        return (t, t / sheets.Sum(s => s.t / (s.er is > 0 ? s.er.Value : 4.4)),
+            sheets.All(s => s.tan != null) ? sheets.Sum(s => s.t * s.tan!.Value) / t : null, sheets.All(s => s.er is > 0));
+    }
+
+    /// <summary>
     /// Sets the stackup with one warning on where it came from: the dielectrics between the metal
     /// layers, or without them <paramref name="mm"/> of FR-4 split evenly, the warning then starting
     /// with <paramref name="none"/>.
