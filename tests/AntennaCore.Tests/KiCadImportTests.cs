@@ -4,11 +4,15 @@ using AntennaCore.Model;
 
 namespace AntennaCore.Tests;
 
-public class KiCadImportTests
+public class KiCadImportTests : IDisposable
 {
-    private static string Write(string text, string ext = ".kicad_pcb")
+    private readonly string dir = Directory.CreateTempSubdirectory("kicad").FullName;
+
+    public void Dispose() => Directory.Delete(dir, true);
+
+    private string Write(string text)
     {
-        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "board" + ext);
+        var path = Path.Combine(dir, "board.kicad_pcb");
         File.WriteAllText(path, text);
         return path;
     }
