@@ -41,7 +41,7 @@ public static class ExcellonReader
         double Coord(string v) => GerberReader.Number(v, !trailingKept, intDigits, dec) * scale;
         static bool? Plating(string s) =>
             Regex.IsMatch(s, @"NonPlated|NON_PLATED|NPTH", RegexOptions.IgnoreCase) ? false
-            : Regex.IsMatch(s, @"\bPlated|PLATED|PTH", RegexOptions.IgnoreCase) ? true : null;
+            : Regex.IsMatch(s, @"PLATED|PTH", RegexOptions.IgnoreCase) ? true : null;
 
         foreach (var raw in text.Split('\n'))
         {

@@ -42,7 +42,7 @@ public static class PanelDetector
             var c = g.Select(s => Along(s.at)).Order().ToList();
             for (int i = 0; i < c.Count; i++)
                 for (int j = i + 1; j < c.Count; j++)
-                    if (c[j] - c[i] > 1) counts[(long)Math.Round((c[j] - c[i]) * 100)] = counts.GetValueOrDefault((long)Math.Round((c[j] - c[i]) * 100)) + 1;
+                    if (c[j] - c[i] > 1 && (long)Math.Round((c[j] - c[i]) * 100) is var k) counts[k] = counts.GetValueOrDefault(k) + 1;
         }
         double lo = alongX ? b.left : b.top, hi = alongX ? b.right : b.bottom;
         foreach (var (key, count) in counts.Where(k => k.Value >= 0.45 * shapes.Count).OrderByDescending(k => k.Value).ThenBy(k => k.Key).Take(5))

@@ -72,7 +72,6 @@ public sealed class PcbDocReader
                     Rotation = v.ContainsKey("rotation") ? Dbl(v, "rotation") : 0,
                     HoleSize = v.ContainsKey("hole") ? C(v, "hole") : default,
                     IsPlated = v.GetValueOrDefault("plated") is { } pl && bool.Parse(pl),
-                    IsSurfaceMount = v.GetValueOrDefault("smd") is { } smd && bool.Parse(smd),
                 });
                 break;
             case "VIA":
