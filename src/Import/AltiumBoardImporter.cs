@@ -44,9 +44,9 @@ public static class AltiumBoardImporter
         // copper per layer, in board mm
         var drawn = ids.ToDictionary(id => id, _ => new PathsD());
         var cutouts = ids.ToDictionary(id => id, _ => new PathsD());
-        void Put(int layer, PathsD paths) { if (drawn.TryGetValue(layer, out var c)) c.AddRange(paths); }
-        foreach (var t in doc.Tracks) Put(t.Layer, Stroke([P(t.Start), P(t.End)], Mm(t.Width)));
-        foreach (var a in doc.Arcs) Put(a.Layer, Stroke(ArcPoints(a), Mm(a.Width)));
+        void Put(int layer, PathsD paths) { if (drawn.TryGetValue(layer, out var c)) c.AddRange(PcbGeometry.Positive(paths)); }
+        foreach (var t in doc.Tracks) Put(t.Layer, PcbGeometry.Grow([P(t.Start), P(t.End)], Mm(t.Width) / 2));
+        foreach (var a in doc.Arcs) Put(a.Layer, PcbGeometry.Grow(ArcPoints(a), Mm(a.Width) / 2));
         foreach (var r in doc.Regions)
             if (r.RegionKind == RegionKind.Cutout) { if (cutouts.TryGetValue(r.Layer, out var c)) c.Add(new PathD(r.Points.Select(P))); }
             else Put(r.Layer, [new PathD(r.Points.Select(P))]);
@@ -77,29 +77,18 @@ public static class AltiumBoardImporter
         foreach (var pad in doc.Pads.Where(p => p.HoleSize.Raw > 0))
             if (pad.IsPlated) vias.Add((P(pad.Location), Mm(pad.HoleSize), names[0], names[^1]));
             else unplated.Add((P(pad.Location), Mm(pad.HoleSize)));
-        if (unplated.Count > 0) warnings.Add($"{unplated.Count} non-plated hole(s): shown in 3D, but not cut out of the dielectric in the simulation");
 
         var copperByLayer = new Dictionary<string, PathsD>();
         for (int i = 0; i < count; i++)
         {
-            var merged = Clipper.Union(drawn[ids[i]], [], FillRule.NonZero, 4);
+            var merged = Clipper.Union(drawn[ids[i]], [], FillRule.NonZero, PcbGeometry.Precision);
             if (cutouts[ids[i]].Count > 0) merged = PcbGeometry.Difference(merged, cutouts[ids[i]]);
             if (merged.Count > 0) copperByLayer[names[i]] = merged;
         }
 
-        var board = doc.BoardOutline.Count >= 3 ? PcbGeometry.BoardRegion([new PathD(doc.BoardOutline.Select(P))]) : [];
-        if (board.Count == 0)
-        {
-            board = PcbGeometry.FallbackBoard([], copperByLayer.Select(u => new CopperItem { Layer = u.Key, Paths = u.Value }),
-                vias.Select(v => v.at).ToList());
-            warnings.Add(board.Count > 0 ? PcbGeometry.FallbackBoardWarning("the board file", board)
-                : "No board shape: the dielectric is missing");
-        }
-        PcbGeometry.ClipToBoard(copperByLayer, board, warnings);
-
         // The board's corner becomes 0, 0, as in the other importers.
-        var corner = Clipper.GetBounds(board.Count > 0 ? board : new PathsD(copperByLayer.Values.SelectMany(p => p)));
-        double ox = corner.left, oy = corner.top;
+        var (board, ox, oy) = PcbGeometry.Board(warnings, doc.BoardOutline.Count > 0 ? [[.. doc.BoardOutline.Select(P), P(doc.BoardOutline[0])]] : [],
+            copperByLayer, vias.Select(v => v.at), unplated.Count, "the board outline", "the board file");
         warnings.Add($"Coordinates: x = Altium x − {PcbGeometry.Num(ox)} mm, y = Altium y − {PcbGeometry.Num(oy)} mm (board corner at 0, 0)");
 
         // The stack: the board's from its first copper layer to its last, else 1.6 mm of FR-4.
@@ -136,20 +125,11 @@ public static class AltiumBoardImporter
 
     private static PointD P(CoordPoint p) => new(Mm(p.X), Mm(p.Y));
 
-    /// <summary>A line of the given width with round ends, as tracks and arcs are drawn.</summary>
-    private static PathsD Stroke(PathD line, double width) =>
-        Clipper.InflatePaths([line], width / 2, JoinType.Round, EndType.Round, precision: 4);
-
-    /// <summary>The arc's centre line, counter-clockwise from its start angle to its end angle, in steps of at most 5°.</summary>
+    /// <summary>The arc's centre line, counter-clockwise from its start angle to its end angle.</summary>
     private static PathD ArcPoints(PcbArc a)
     {
         double sweep = ((a.EndAngle - a.StartAngle) % 360 + 360) % 360;
-        if (sweep == 0) sweep = 360;
-        int n = (int)Math.Ceiling(sweep / 5);
-        var c = P(a.Center);
-        double r = Mm(a.Radius);
-        return new PathD(Enumerable.Range(0, n + 1).Select(i => (a.StartAngle + sweep * i / n) * Math.PI / 180)
-            .Select(t => new PointD(c.x + r * Math.Cos(t), c.y + r * Math.Sin(t))));
+        return PcbGeometry.Arc(P(a.Center), Mm(a.Radius), a.StartAngle * Math.PI / 180, (sweep == 0 ? 360 : sweep) * Math.PI / 180);
     }
 
     /// <summary>
@@ -164,6 +144,6 @@ public static class AltiumBoardImporter
         double half = Math.Abs(w - h) / 2, t = pad.Rotation * Math.PI / 180 + (w >= h ? 0 : Math.PI / 2);
         if (half == 0) return [PcbGeometry.Circle(c.x, c.y, w / 2, 32)];
         var d = new PointD(half * Math.Cos(t), half * Math.Sin(t));
-        return Stroke([new PointD(c.x - d.x, c.y - d.y), new PointD(c.x + d.x, c.y + d.y)], Math.Min(w, h));
+        return PcbGeometry.Grow([new PointD(c.x - d.x, c.y - d.y), new PointD(c.x + d.x, c.y + d.y)], Math.Min(w, h) / 2);
     }
 }

@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.IO;
 using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
@@ -63,10 +62,7 @@ public static class EagleBoardImporter
         {
             if (layer is < 1 or > 16 || p.Count == 0) return;
             if (!to.TryGetValue(layer, out var list)) to[layer] = list = [];
-            // The layers are merged with the non-zero rule, so every item must wind the same way:
-            // a mirrored part, or a polygon drawn clockwise, would otherwise cut a hole where it
-            // overlaps other copper.
-            list.AddRange(Clipper.Area(p) < 0 ? Clipper.ReversePaths(p) : p);
+            list.AddRange(PcbGeometry.Positive(p));
         }
 
         // Wires, polygons, rectangles, circles and holes, the same in the board's plain drawing,
@@ -80,7 +76,7 @@ public static class EagleBoardImporter
             {
                 var pts = Arc(P(w, "x1", "y1"), P(w, "x2", "y2"), D(w, "curve"));
                 if (Layer(w) == Dimension) outlines.Add([.. T(pts)]);
-                else if (D(w, "width") > 0) Put(copper, Layer(w), Stroke(T(pts), D(w, "width")));
+                else if (D(w, "width") > 0) Put(copper, Layer(w), PcbGeometry.Grow(T(pts), D(w, "width") / 2));
             }
             foreach (var pg in c.Elements("polygon"))
             {
@@ -89,7 +85,7 @@ public static class EagleBoardImporter
                 // The pour is bounded by the centre of its outline wire, so it reaches half the
                 // wire width past the vertices.
                 Put((string?)pg.Attribute("pour") == "cutout" ? cutouts : copper, Layer(pg),
-                    Clipper.InflatePaths([path], D(pg, "width") / 2, JoinType.Round, EndType.Polygon, 2, PcbGeometry.Precision));
+                    PcbGeometry.Grow(path, D(pg, "width") / 2, EndType.Polygon));
             }
             foreach (var r in c.Elements("rectangle"))
             {
@@ -137,7 +133,7 @@ public static class EagleBoardImporter
             var origin = P(el, "x", "y");
             // A mirrored part is turned first and then flipped left to right, so seen from the top
             // it turns clockwise as its angle grows.
-            PointD Tf(PointD p) { var q = Turn(p, angle); return new PointD(origin.x + (mirror ? -q.x : q.x), origin.y + q.y); }
+            PointD Tf(PointD p) { var q = PcbGeometry.Turn(p, angle); return new PointD(origin.x + (mirror ? -q.x : q.x), origin.y + q.y); }
             Items(package, Tf, mirror);
             foreach (var pad in package.Elements("pad").Concat(package.Elements("smd")))
             {
@@ -180,22 +176,8 @@ public static class EagleBoardImporter
                 copperByLayer[names[i]] = cutouts.TryGetValue(numbers[i], out var cut) ? PcbGeometry.Difference(merged, cut) : merged;
             }
 
-        // ---- board outline ---------------------------------------------------
-        var platedHoles = drilled.Select(d => d.at).ToList();
-        var (closed, open) = PcbGeometry.ChainOutline(outlines);
-        var region = PcbGeometry.BoardRegion(closed);
-        if (region.Count > 0 && open > 0) warnings.Add($"{open} open line(s) on the Dimension layer were left out");
-        if (region.Count == 0)
-        {
-            region = PcbGeometry.FallbackBoard(outlines, copperByLayer.Select(u => new CopperItem { Layer = u.Key, Paths = u.Value }), platedHoles);
-            warnings.Add(region.Count > 0 ? PcbGeometry.FallbackBoardWarning(outlines.Count > 0 ? "the Dimension layer" : "any layer (nothing on the Dimension layer)", region)
-                : "No board shape: the dielectric is missing");
-        }
-        if (unplated.Count > 0) warnings.Add($"{unplated.Count} non-plated hole(s): shown in 3D, but not cut out of the dielectric in the simulation");
-        PcbGeometry.ClipToBoard(copperByLayer, region, warnings);
-
-        var corner = Clipper.GetBounds(region.Count > 0 ? region : new PathsD(copperByLayer.Values.SelectMany(p => p)));
-        double ox = corner.left, oy = corner.top;
+        var (region, ox, oy) = PcbGeometry.Board(warnings, outlines, copperByLayer, drilled.Select(d => d.at), unplated.Count,
+            "the Dimension layer", "any layer (nothing on the Dimension layer)");
         warnings.Add($"Coordinates: x = {format} x − {PcbGeometry.Num(ox)} mm, y = {format} y − {PcbGeometry.Num(oy)} mm (board corner at 0, 0)");
 
         // ---- stackup -----------------------------------------------------------
@@ -235,28 +217,18 @@ public static class EagleBoardImporter
         return (m.Success && m.Value.Contains('M'), m.Success ? double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) : 0);
     }
 
-    private static PointD Turn(PointD p, double deg)
-    {
-        double a = deg * Math.PI / 180, c = Math.Cos(a), s = Math.Sin(a);
-        return new PointD(p.x * c - p.y * s, p.x * s + p.y * c);
-    }
-
     /// <summary>The points from a to b: a straight line, or an arc turning counter-clockwise by
     /// <paramref name="curve"/> degrees (clockwise when negative), as Eagle's curve attribute says.</summary>
-    private static List<PointD> Arc(PointD a, PointD b, double curve)
+    private static PathD Arc(PointD a, PointD b, double curve)
     {
         double dx = b.x - a.x, dy = b.y - a.y, c = Math.Sqrt(dx * dx + dy * dy), t = curve * Math.PI / 180;
         if (curve == 0 || c == 0) return [a, b];
         // The centre lies on the chord's left for a counter-clockwise arc under 180°.
         double h = c / 2 / Math.Tan(t / 2), cx = (a.x + b.x) / 2 - dy / c * h, cy = (a.y + b.y) / 2 + dx / c * h;
-        double r = Math.Sqrt((a.x - cx) * (a.x - cx) + (a.y - cy) * (a.y - cy)), start = Math.Atan2(a.y - cy, a.x - cx);
-        int n = Math.Max(2, (int)Math.Ceiling(Math.Abs(curve) / 5));
-        return [.. Enumerable.Range(0, n + 1).Select(i => i == n ? b : new PointD(cx + r * Math.Cos(start + t * i / n), cy + r * Math.Sin(start + t * i / n)))];
+        var arc = PcbGeometry.Arc(new(cx, cy), Math.Sqrt((a.x - cx) * (a.x - cx) + (a.y - cy) * (a.y - cy)), Math.Atan2(a.y - cy, a.x - cx), t);
+        arc[^1] = b;
+        return arc;
     }
-
-    /// <summary>A line of the given width with round ends and joins.</summary>
-    private static PathsD Stroke(PathD line, double width) =>
-        Clipper.InflatePaths([line], width / 2, JoinType.Round, EndType.Round, 2, PcbGeometry.Precision);
 
     /// <summary>A pad or via of diameter d about its hole: round, square, octagon, or oblong
     /// ("long" centred on the hole, "offset" with the hole in one end) of the given elongation in %.</summary>
@@ -264,9 +236,9 @@ public static class EagleBoardImporter
     {
         "square" => [PcbGeometry.Rect(0, 0, d, d, 0)],
         // flat sides face the axes, d across them
-        "octagon" => [new PathD(Enumerable.Range(0, 8).Select(i => Turn(new PointD(d / 2 / Math.Cos(Math.PI / 8), 0), 22.5 + 45 * i)))],
-        "long" => Stroke([new(-d * elongation / 200, 0), new(d * elongation / 200, 0)], d),
-        "offset" => Stroke([new(0, 0), new(d * elongation / 100, 0)], d),
+        "octagon" => [new PathD(Enumerable.Range(0, 8).Select(i => PcbGeometry.Turn(new PointD(d / 2 / Math.Cos(Math.PI / 8), 0), 22.5 + 45 * i)))],
+        "long" => PcbGeometry.Grow([new(-d * elongation / 200, 0), new(d * elongation / 200, 0)], d / 2),
+        "offset" => PcbGeometry.Grow([new(0, 0), new(d * elongation / 100, 0)], d / 2),
         _ => [PcbGeometry.Circle(0, 0, d / 2, 32)],
     };
 
@@ -278,12 +250,12 @@ public static class EagleBoardImporter
         if (r <= 0) return [PcbGeometry.Rect(0, 0, dx, dy, 0)];
         // At full roundness the inner rectangle has no area left to grow, so its centre line is
         // stroked instead.
-        return w > 1e-6 && h > 1e-6 ? Clipper.InflatePaths([PcbGeometry.Rect(0, 0, w, h, 0)], r, JoinType.Round, EndType.Polygon, 2, PcbGeometry.Precision)
-            : Stroke([new(-w / 2, -h / 2), new(w / 2, h / 2)], 2 * r);
+        return w > 1e-6 && h > 1e-6 ? PcbGeometry.Grow(PcbGeometry.Rect(0, 0, w, h, 0), r, EndType.Polygon)
+            : PcbGeometry.Grow([new(-w / 2, -h / 2), new(w / 2, h / 2)], r);
     }
 
     /// <summary>A shape about the origin turned by its own angle, moved to <paramref name="at"/>
     /// and placed on the board by tf.</summary>
     private static PathsD Place(PathsD shape, PointD at, double angle, Func<PointD, PointD> tf) =>
-        new(shape.Select(p => new PathD(p.Select(q => Turn(q, angle)).Select(q => tf(new PointD(q.x + at.x, q.y + at.y))))));
+        new(shape.Select(p => new PathD(p.Select(q => PcbGeometry.Turn(q, angle)).Select(q => tf(new PointD(q.x + at.x, q.y + at.y))))));
 }

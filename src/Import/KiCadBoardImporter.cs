@@ -88,7 +88,7 @@ public static class KiCadBoardImporter
                     {
                         // The pad's position is in the footprint's frame, but its angle is already the
                         // board's (it includes the footprint's turn).
-                        var t = Turn(pad["at"]?.D(1) ?? 0, pad["at"]?.D(2) ?? 0, fa);
+                        var t = PcbGeometry.Turn(new(pad["at"]?.D(1) ?? 0, pad["at"]?.D(2) ?? 0), -fa);
                         double px = fx + t.x, py = fy + t.y;
                         var centre = new PointD(px, -py);
                         if (pad.S(2) == "np_thru_hole") { unplated.Add((centre, Drill(pad))); continue; }
@@ -110,23 +110,9 @@ public static class KiCadBoardImporter
         var copperByLayer = new Dictionary<string, PathsD>();
         foreach (var (n, paths) in copper)
             if (Clipper.Union(paths, new PathsD(), FillRule.NonZero, PcbGeometry.Precision) is { Count: > 0 } merged) copperByLayer[n] = merged;
-        var platedHoles = vias.Select(v => v.at).ToList();
-
-        var (closed, open) = PcbGeometry.ChainOutline(outlines);
-        var board = PcbGeometry.BoardRegion(closed);
-        if (board.Count > 0 && open > 0) warnings.Add($"{open} open line(s) on Edge.Cuts were left out");
-        if (board.Count == 0)
-        {
-            board = PcbGeometry.FallbackBoard(outlines, copperByLayer.Select(u => new CopperItem { Layer = u.Key, Paths = u.Value }), platedHoles);
-            warnings.Add(board.Count > 0 ? PcbGeometry.FallbackBoardWarning(outlines.Count > 0 ? "the Edge.Cuts layer" : "the copper (nothing on Edge.Cuts)", board)
-                : "No board shape: the dielectric is missing");
-        }
-        if (unplated.Count > 0) warnings.Add($"{unplated.Count} non-plated hole(s): shown in 3D, but not cut out of the dielectric in the simulation");
-        PcbGeometry.ClipToBoard(copperByLayer, board, warnings);
-
         // The board's corner is the lowest x and, since y is negated, KiCad's largest y.
-        var final = Clipper.GetBounds(board.Count > 0 ? board : new PathsD(copperByLayer.Values.SelectMany(p => p)));
-        double ox = final.left, oy = final.top;
+        var (board, ox, oy) = PcbGeometry.Board(warnings, outlines, copperByLayer, vias.Select(v => v.at), unplated.Count,
+            "the Edge.Cuts layer", "the copper (nothing on Edge.Cuts)");
         warnings.Add($"Coordinates: x = KiCad x − {PcbGeometry.Num(ox)} mm, y = {PcbGeometry.Num(-oy)} mm − KiCad y (board corner at 0, 0)");
 
         PcbGeometry.SetStackup(result, names, Dielectrics(root["setup"]?["stackup"], count), "the board's physical stackup",
@@ -153,15 +139,8 @@ public static class KiCadBoardImporter
                     else if (gaps[^1].Count == 0) continue;
                     else if (item.Head == "epsilon_r") gaps[^1][^1] = gaps[^1][^1] with { er = item.D(1) };
                     else if (item.Head == "loss_tangent") gaps[^1][^1] = gaps[^1][^1] with { tan = item.D(1) };
-        if (gaps.Count != count || gaps.Take(count - 1).Any(g => !(g.Sum(s => s.t) > 0))) return null;
-        // Sub-layers lie in series for the field across the board, so their εr combine as
-        // capacitors do: the thickness over the sum of thickness / εr.
-        return gaps.Take(count - 1).Select(g =>
-        {
-            double t = g.Sum(s => s.t);
-            return (t, t / g.Sum(s => s.t / (s.er ?? 4.4)),
-                g.All(s => s.tan != null) ? g.Sum(s => s.t * s.tan!.Value) / t : (double?)null, g.All(s => s.er != null));
-        }).ToList();
+        var list = gaps.Take(count - 1).Select(PcbGeometry.Series).ToList();
+        return gaps.Count == count && list.All(d => d is not null) ? [.. list.Select(d => d!.Value)] : null;
     }
 
     /// <summary>The drill of a via or pad: its first number, so "(drill oval 1 2)" gives 1.</summary>
@@ -201,8 +180,8 @@ public static class KiCadBoardImporter
         bool closed = Kind(g) is "circle" or "rect" or "poly";
         // Polygons are filled unless they say otherwise; older files write (fill solid), newer (fill yes).
         if (closed && (g["fill"]?.S(1) is { } f ? f is "solid" or "yes" : Kind(g) == "poly"))
-            return half > 0 ? Clipper.InflatePaths([path], half, JoinType.Round, EndType.Polygon, 2, PcbGeometry.Precision) : [path];
-        return half > 0 ? Clipper.InflatePaths([path], half, JoinType.Round, closed ? EndType.Joined : EndType.Round, 2, PcbGeometry.Precision) : [];
+            return half > 0 ? PcbGeometry.Grow(path, half, EndType.Polygon) : [path];
+        return half > 0 ? PcbGeometry.Grow(path, half, closed ? EndType.Joined : EndType.Round) : [];
     }
 
     /// <summary>
@@ -239,7 +218,7 @@ public static class KiCadBoardImporter
         return path;
     }
 
-    /// <summary>The arc from a through m to b, in steps of at most 5.625°; a straight line when the three are in line.</summary>
+    /// <summary>The arc from a through m to b; a straight line when the three are in line.</summary>
     private static PathD Arc(PointD a, PointD m, PointD b)
     {
         double d = 2 * (a.x * (m.y - b.y) + m.x * (b.y - a.y) + b.x * (a.y - m.y));
@@ -247,27 +226,21 @@ public static class KiCadBoardImporter
         double a2 = a.x * a.x + a.y * a.y, m2 = m.x * m.x + m.y * m.y, b2 = b.x * b.x + b.y * b.y;
         double cx = (a2 * (m.y - b.y) + m2 * (b.y - a.y) + b2 * (a.y - m.y)) / d;
         double cy = (a2 * (b.x - m.x) + m2 * (a.x - b.x) + b2 * (m.x - a.x)) / d;
-        double r = Math.Sqrt((a.x - cx) * (a.x - cx) + (a.y - cy) * (a.y - cy)), t0 = Math.Atan2(a.y - cy, a.x - cx);
+        double t0 = Math.Atan2(a.y - cy, a.x - cx);
         double Sweep(PointD p) => (Math.Atan2(p.y - cy, p.x - cx) - t0 + 4 * Math.PI) % (2 * Math.PI);
         // The arc runs the way that passes m.
-        double sweep = Sweep(m) < Sweep(b) ? Sweep(b) : Sweep(b) - 2 * Math.PI;
-        int n = Math.Max(2, (int)Math.Ceiling(Math.Abs(sweep) / (Math.PI / 32)));
-        var path = new PathD(Enumerable.Range(0, n).Select(i => new PointD(cx + r * Math.Cos(t0 + sweep * i / n), cy + r * Math.Sin(t0 + sweep * i / n))));
-        path.Add(b);
+        var path = PcbGeometry.Arc(new(cx, cy), Math.Sqrt((a.x - cx) * (a.x - cx) + (a.y - cy) * (a.y - cy)), t0,
+            Sweep(m) < Sweep(b) ? Sweep(b) : Sweep(b) - 2 * Math.PI);
+        path[^1] = b;
         return path;
-    }
-
-    /// <summary>A point turned by deg the way KiCad turns: counter-clockwise as seen on screen, where y grows downward.</summary>
-    private static PointD Turn(double x, double y, double deg)
-    {
-        double a = deg * Math.PI / 180, c = Math.Cos(a), s = Math.Sin(a);
-        return new PointD(x * c + y * s, y * c - x * s);
     }
 
     /// <summary>
     /// Paths given about an origin at KiCad's (ox, oy) turned by deg, in board coordinates: y is
-    /// negated, so the board reads as on screen rather than mirrored.
+    /// negated, so the board reads as on screen rather than mirrored; wound as copper is merged.
+    /// KiCad turns counter-clockwise as seen on screen, where y grows downward: clockwise in its
+    /// own numbers, hence −deg.
     /// </summary>
     private static PathsD Place(PathsD local, double ox, double oy, double deg) =>
-        new(local.Select(p => new PathD(p.Select(q => Turn(q.x, q.y, deg)).Select(t => new PointD(ox + t.x, -(oy + t.y))))));
+        PcbGeometry.Positive(new(local.Select(p => new PathD(p.Select(q => PcbGeometry.Turn(q, -deg)).Select(t => new PointD(ox + t.x, -(oy + t.y)))))));
 }

@@ -39,6 +39,30 @@ public static class PcbGeometry
     public static PathD Circle(double cx, double cy, double r, int n) =>
         new(Enumerable.Range(0, n).Select(i => new PointD(cx + r * Math.Cos(2 * Math.PI * i / n), cy + r * Math.Sin(2 * Math.PI * i / n))));
 
+    /// <summary>p turned by deg degrees (counter-clockwise) about the origin.</summary>
+    internal static PointD Turn(PointD p, double deg)
+    {
+        double a = deg * Math.PI / 180, c = Math.Cos(a), s = Math.Sin(a);
+        return new PointD(p.x * c - p.y * s, p.x * s + p.y * c);
+    }
+
+    /// <summary>
+    /// The arc about c of radius r from angle a0 turning by sweep (radians, counter-clockwise when
+    /// positive), both ends included, in steps of at most 5°.
+    /// </summary>
+    internal static PathD Arc(PointD c, double r, double a0, double sweep)
+    {
+        int n = Math.Max(2, (int)Math.Ceiling(Math.Abs(sweep) / (Math.PI / 36)));
+        return new(Enumerable.Range(0, n + 1).Select(i => new PointD(c.x + r * Math.Cos(a0 + sweep * i / n), c.y + r * Math.Sin(a0 + sweep * i / n))));
+    }
+
+    /// <summary>
+    /// The path grown by <paramref name="by"/> on each side, round at its corners: a line of width
+    /// 2 × by with round ends, a ring along a closed path (Joined) or a grown filled outline (Polygon).
+    /// </summary>
+    internal static PathsD Grow(PathD path, double by, EndType end = EndType.Round) =>
+        Clipper.InflatePaths([path], by, JoinType.Round, end, 2, Precision);
+
     /// <summary>Invariant number text with at most 6 decimals; -0 prints as "0".</summary>
     public static string Num(double v) => (Math.Round(v, 6) + 0).ToString("0.######", CultureInfo.InvariantCulture);
 
@@ -120,6 +144,42 @@ public static class PcbGeometry
             else copperByLayer.Remove(layer);
         }
         if (cut.Count > 0) warnings.Add($"Copper outside the board was cut off ({string.Join(", ", cut)})");
+    }
+
+    /// <summary>
+    /// The board of a board file from the outline strokes drawn on <paramref name="layer"/>: their
+    /// closed chains, else the rectangle of <see cref="FallbackBoard"/> (<paramref name="nothing"/>
+    /// says where it looked when nothing is drawn there), each with its warnings; then the
+    /// non-plated holes' warning and the copper cut to the board. Gives the board and its corner
+    /// (the copper's without a board), which becomes 0, 0.
+    /// </summary>
+    internal static (PathsD board, double ox, double oy) Board(List<string> warnings, List<List<PointD>> outlines,
+        Dictionary<string, PathsD> copperByLayer, IEnumerable<PointD> platedHoles, int unplated, string layer, string nothing)
+    {
+        var (closed, open) = ChainOutline(outlines);
+        var board = BoardRegion(closed);
+        if (board.Count > 0 && open > 0) warnings.Add($"{open} open line(s) on {layer} were left out");
+        if (board.Count == 0)
+        {
+            board = FallbackBoard(outlines, copperByLayer.Select(u => new CopperItem { Layer = u.Key, Paths = u.Value }), platedHoles.ToList());
+            warnings.Add(board.Count > 0 ? FallbackBoardWarning(outlines.Count > 0 ? layer : nothing, board) : "No board shape: the dielectric is missing");
+        }
+        if (unplated > 0) warnings.Add($"{unplated} non-plated hole(s): shown in 3D, but not cut out of the dielectric in the simulation");
+        ClipToBoard(copperByLayer, board, warnings);
+        var corner = Clipper.GetBounds(board.Count > 0 ? board : new PathsD(copperByLayer.Values.SelectMany(p => p)));
+        return (board, corner.left, corner.top);
+    }
+
+    /// <summary>
+    /// The dielectric sheets between two copper layers as one, or null without thickness: εr of the
+    /// sheets in series as capacitors add (4.4 for a sheet without), tanδ weighted by thickness.
+    /// </summary>
+    internal static (double thickness, double epsilonR, double? lossTangent, bool hasEpsilonR)? Series(List<(double t, double? er, double? tan)> sheets)
+    {
+        double t = sheets.Sum(s => s.t);
+        if (!(t > 0)) return null;
+        return (t, t / sheets.Sum(s => s.t / (s.er is > 0 ? s.er.Value : 4.4)),
+            sheets.All(s => s.tan != null) ? sheets.Sum(s => s.t * s.tan!.Value) / t : null, sheets.All(s => s.er is > 0));
     }
 
     /// <summary>
@@ -214,6 +274,13 @@ public static class PcbGeometry
             foreach (var node in Children(tree)) Split(node.Polygon!, new PathsD(Children(node).Select(h => h.Polygon!)), pieces);
         }
     }
+
+    /// <summary>
+    /// One copper item wound counter-clockwise (its holes the other way). A layer's items are
+    /// merged with the non-zero rule, so an item wound the other way, such as a region drawn
+    /// clockwise or a mirrored part, would cut a hole where it overlaps other copper.
+    /// </summary>
+    internal static PathsD Positive(PathsD item) => Clipper.Area(item) < 0 ? Clipper.ReversePaths(item) : item;
 
     /// <summary>True when the point lies on or inside the paths (even-odd, so holes are outside).</summary>
     internal static bool Inside(PathsD paths, PointD p)
