@@ -42,14 +42,18 @@ public sealed class RemoteGpuTests : IDisposable
         Directory.Delete(_dir, true);
     }
 
-    /// <summary>The openEMS tests' patch on a coarser grid, ending after a few thousand timesteps.</summary>
+    /// <summary>
+    /// The openEMS tests' patch on a coarser grid, ending after a few thousand timesteps. The end
+    /// criterion is never reached first: openEMS checks it only now and then as it runs, so a run
+    /// that ends on it stops at a timestep that varies with the machine's load, and so does S11.
+    /// </summary>
     private static AntennaProject Patch()
     {
         var project = OpenEmsTests.Patch();
         project.Simulation = new()
         {
             FStartGHz = 2, FStopGHz = 3, FrequencyPoints = 21, FineResolution = 2, MinResolution = 0.4, SubstrateCells = 2,
-            AirMargin = 8, EndCriteriaDb = -15, MaxTimesteps = 4000, FarField = false, CurrentDistribution = false,
+            AirMargin = 8, EndCriteriaDb = -30, MaxTimesteps = 4000, FarField = false, CurrentDistribution = false,
         };
         return project;
     }
