@@ -102,7 +102,8 @@ public sealed class GerberSet
         var texts = new List<(string name, string text)>();
         foreach (var source in zipsOrFolders)
         {
-            if (source.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) && File.Exists(source))
+            // A missing zip fails in OpenRead as a missing file does, rather than standing for its folder.
+            if (source.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) && !Directory.Exists(source))
             {
                 using var zip = ZipFile.OpenRead(source);
                 foreach (var e in zip.Entries.Where(e => e.Length > 0 && !e.FullName.EndsWith('/')))

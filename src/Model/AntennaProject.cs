@@ -32,6 +32,9 @@ public class AntennaProject
     public List<VolumeDef> Volumes { get; set; } = [];
     public SimulationSettings Simulation { get; set; } = new();
 
+    /// <summary>The results of the last simulation, saved with the project; null when there are none.</summary>
+    public StoredResults? Results { get; set; }
+
     /// <summary>A deep copy, so that tuning can change the copy and leave this project alone.</summary>
     public AntennaProject Clone() =>
         JsonSerializer.Deserialize<AntennaProject>(JsonSerializer.Serialize(this, JsonOptions), JsonOptions)!;

@@ -237,6 +237,7 @@ public static partial class ShapeParameters
     public static void Apply(AntennaProject project, IEnumerable<ProposedParameter> items,
         IEnumerable<ShapeLink>? links = null)
     {
+        var rotations = new List<ProposedParameter>();
         foreach (var item in items)
         {
             project.Parameters.Add(new Parameter
@@ -245,12 +246,15 @@ public static partial class ShapeParameters
                 Expression = item.Value,
                 Description = item.Description
             });
-            // The field now holds the parameter's name, so the shape follows the parameter.
-            Set(item.Shape, item.Field, item.Name);
+            // The field now holds the parameter's name, so the shape follows the parameter. A
+            // rotation waits until the links are written, as they need its angle as a number.
+            if (item.Field == nameof(ShapeDef.Rotation)) rotations.Add(item);
+            else Set(item.Shape, item.Field, item.Name);
         }
         foreach (var link in links ?? [])
             foreach (var (field, expression) in LinkFormulas(link))
                 Set(link.Shape, field, expression);
+        foreach (var item in rotations) Set(item.Shape, item.Field, item.Name);
     }
 
     /// <summary>

@@ -55,6 +55,17 @@ public class ModelTests
         var turned = new ShapeDef { X = "3", Y = "w + 1", Length = "20", Rotation = "-90" };
         Assert.Equal([("X", "3 - 1"), ("Y", "(w + 1) - 10 - (a+b)/2")],
             ShapeParameters.LinkFormulas(new ShapeLink(new ShapeDef { Width = "a+b" }, turned, false, -1, -1)));
+
+        // With Rotation chosen the link still sees the quarter-turn: the width runs along x.
+        var q = new AntennaProject { Feeds = [], Shapes = [new() { Length = "20", Width = "4" },
+            new() { Name = "Rectangle3", X = "11", Y = "1", Length = "4", Width = "2", Rotation = "90" }] };
+        var links = ShapeParameters.FindLinks(q, q.Shapes);
+        ShapeParameters.Apply(q, ShapeParameters.Propose(q, q.Shapes,
+            new HashSet<ShapeDimension> { ShapeDimension.Size, ShapeDimension.Rotation }, links), links);
+        Assert.Equal(("0 + R_L/2 + R3_W/2", "R3_ROT"), (q.Shapes[1].X, q.Shapes[1].Rotation));
+        q.Parameters.Single(x => x.Name == "R3_L").Expression = "6";
+        var built = GeometryBuilder.Build(q).Model!.Shapes;
+        Assert.Equal(built[0].Bounds.MaxX, built[1].Bounds.MinX, 9);
     }
 
     [Fact]
@@ -126,7 +137,9 @@ public class ModelTests
         var reference = new ReferenceTrace { FrequencyHz = [1e9, 2e9], S11dB = [-3, -12], S11 = [0.7, 0.25] };
         Assert.Null(StoredResults.Capture(null, null, null, null, " ", "h", DateTime.Now));
         var stored = StoredResults.Capture(port, ff, cur, reference, " ShuntC 1pF ", "h", DateTime.Now)!;
-        stored = JsonSerializer.Deserialize<StoredResults>(JsonSerializer.Serialize(stored))!;
+        // Through the project document, as they are saved.
+        var json = JsonSerializer.Serialize(new AntennaProject { Results = stored }, AntennaProject.JsonOptions);
+        stored = JsonSerializer.Deserialize<AntennaProject>(json, AntennaProject.JsonOptions)!.Results!;
 
         Assert.Equal("ShuntC 1pF", stored.Matching);
         Assert.Equal(port.Zin, stored.Port!.ToResults().Zin);
