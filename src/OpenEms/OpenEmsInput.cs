@@ -1,14 +1,16 @@
 using System.Globalization;
 using System.Numerics;
 using System.Xml.Linq;
+using PureHDF;
 using AntennaCore.Geometry;
 using AntennaCore.Model;
 
 namespace AntennaCore.OpenEms;
 
 /// <summary>
-/// openEMS's input (antenna.xml) written from an evaluated model, and the port read back from the
-/// probe files openEMS leaves beside it. The local runner and the remote runner share both.
+/// openEMS's input (antenna.xml) written from an evaluated model, and the port, far field and
+/// currents read back from the files openEMS and nf2ff leave beside it. The local runner and the
+/// remote runner share both.
 /// </summary>
 internal static class OpenEmsInput
 {
@@ -26,8 +28,11 @@ internal static class OpenEmsInput
     /// <summary>The H-field dump just above ("hi") or below ("lo") a metal layer's sheet.</summary>
     public static string CurrentDump(int metalIndex, string side) => $"current_{metalIndex}_{side}";
 
+    /// <summary>The far field nf2ff writes from the near-field box.</summary>
+    public const string FarFieldFile = "nf2ff.h5";
+
     /// <summary>
-    /// Writes antenna.xml into dir: the stack, shapes, vias, holes, volumes, one lumped port per feed
+    /// Writes antenna.xml into dir: the stack, shapes, vias, volumes, one lumped port per feed
     /// (the first one driven), the grid, and the dumps the settings ask for. Returns the grid's
     /// cell count.
     /// </summary>
@@ -90,14 +95,6 @@ internal static class OpenEmsInput
                 ? Prop("Metal", "volume_" + v.Name, boxes)
                 : Material("volume_" + v.Name, v.EpsilonR, kappa(v.EpsilonR, v.LossTangent), boxes));
         }
-        if (model.Holes.Count > 0)
-        {
-            // A non-plated hole takes both the dielectric and any copper out of its cylinder.
-            double zb = model.Layers.Min(l => l.ZBottom), zt = model.Layers.Max(l => l.ZTop);
-            props.Add(Material("holes", 1, 0, model.Holes.Select(h => new XElement("Cylinder",
-                A("Priority", 20), A("Radius", h.Diameter / 2),
-                P("P1", h.Position.X, h.Position.Y, zb), P("P2", h.Position.X, h.Position.Y, zt)))));
-        }
         foreach (var l in model.MetalLayers)
             props.Add(Prop("Metal", "metal_" + l.MetalIndex, model.On(l.Name).Select(sh => sh.IsAxisRect
                 ? Box(10, sh.Bounds.MinX, sh.Bounds.MinY, l.Z, sh.Bounds.MaxX, sh.Bounds.MaxY, l.Z)
@@ -140,7 +137,9 @@ internal static class OpenEmsInput
         }
 
         var fdtd = new XElement("FDTD", A("NumberOfTimesteps", s.MaxTimesteps),
-            A("endCriteria", Math.Pow(10, s.EndCriteriaDb / 10)), A("f_max", fStop),
+            // Unrounded: Num's 9 places would write −95 dB and lower as 0, which openEMS replaces with its default.
+            new XAttribute("endCriteria", Math.Pow(10, s.EndCriteriaDb / 10).ToString("R", CultureInfo.InvariantCulture)),
+            A("f_max", fStop),
             new XElement("Excitation", A("Type", 0), A("f0", f0), A("fc", 0.5 * (fStop - fStart))),
             new XElement("BoundaryCond", new[] { "xmin", "xmax", "ymin", "ymax", "zmin", "zmax" }
                 .Select(side => new XAttribute(side, s.Boundary.ToString()))));
@@ -173,6 +172,83 @@ internal static class OpenEmsInput
         };
     }
 
+    /// <summary>
+    /// What a run left in dir: the port, the far field when the settings asked for it and nf2ff
+    /// wrote it, and the currents when the settings asked for them.
+    /// </summary>
+    public static OpenEmsRun ReadRun(string dir, EvaluatedModel model, SimulationSettings s, string engine) => new()
+    {
+        Results = ReadPort(dir, model, s),
+        FarField = s.FarField && File.Exists(Path.Combine(dir, FarFieldFile)) ? ReadFarField(dir) : null,
+        Currents = s.CurrentDistribution ? ReadCurrents(dir, model) : null,
+        Directory = dir,
+        Engine = engine,
+    };
+
+    /// <summary>
+    /// The far field from nf2ff.h5 (angles in radians under /Mesh, each E component as a φ × θ
+    /// grid, the frequency in single precision), with the power that port 1 accepts at its frequency.
+    /// </summary>
+    private static FarFieldResult ReadFarField(string dir)
+    {
+        using var file = H5File.OpenRead(Path.Combine(dir, FarFieldFile));
+        var nf = file.Group("nf2ff");
+        double Attr(string name) => nf.Attribute(name).Read<double[]>()[0];
+        double[] Deg(string name) => file.Dataset("Mesh/" + name).Read<float[]>().Select(r => r * 180 / Math.PI).ToArray();
+        double[] theta = Deg("theta"), phi = Deg("phi");
+        Complex[,] Field(string name)
+        {
+            var re = file.Dataset($"nf2ff/{name}/FD/f0_real").Read<double[]>();
+            var im = file.Dataset($"nf2ff/{name}/FD/f0_imag").Read<double[]>();
+            var e = new Complex[theta.Length, phi.Length];
+            for (var p = 0; p < phi.Length; p++)
+                for (var t = 0; t < theta.Length; t++)
+                    e[t, p] = new Complex(re[p * theta.Length + t], im[p * theta.Length + t]);
+            return e;
+        }
+        double hz = nf.Attribute("Frequency").Read<float[]>()[0];
+        var u = Dft(Path.Combine(dir, PortFile("ut", 1)), [hz])[0];
+        var i = Dft(Path.Combine(dir, PortFile("it", 1)), [hz])[0];
+        return new FarFieldResult
+        {
+            FrequencyHz = hz, ThetaDeg = theta, PhiDeg = phi, ETheta = Field("E_theta"), EPhi = Field("E_phi"),
+            RadiatedPower = Attr("Prad"), Directivity = Attr("Dmax"),
+            AcceptedPower = 0.5 * (u * Complex.Conjugate(i)).Real,
+            Radius = file.Dataset("Mesh/r").Read<float[]>()[0],
+        };
+    }
+
+    /// <summary>
+    /// |J| on each metal layer from the H dumps just above and below it: J = ẑ × (H_hi − H_lo), so
+    /// its magnitude is that of the jump in Hx and Hy. The dumps' mesh is in m, their fields a
+    /// component × z × y × x array.
+    /// </summary>
+    private static SurfaceCurrentResult ReadCurrents(string dir, EvaluatedModel model)
+    {
+        double hz = 0;
+        var layers = model.MetalLayers.Select(l =>
+        {
+            using var hi = H5File.OpenRead(Path.Combine(dir, CurrentDump(l.MetalIndex, "hi") + ".h5"));
+            using var lo = H5File.OpenRead(Path.Combine(dir, CurrentDump(l.MetalIndex, "lo") + ".h5"));
+            hz = hi.Group("FieldData/FD").Attribute("frequency").Read<double[]>()[0];
+            double[] Mm(string axis) => hi.Dataset("Mesh/" + axis).Read<float[]>().Select(v => v * 1e3).ToArray();
+            double[] x = Mm("x"), y = Mm("y");
+            float[] Part(IH5Group f, string part) => f.Dataset("FieldData/FD/f0_" + part).Read<float[]>();
+            float[] hr = Part(hi, "real"), hm = Part(hi, "imag"), lr = Part(lo, "real"), lm = Part(lo, "imag");
+            var j = new double[x.Length, y.Length];
+            for (var a = 0; a < x.Length; a++)
+                for (var b = 0; b < y.Length; b++)
+                    foreach (var c in new[] { 0, 1 })
+                    {
+                        var k = (c * y.Length + b) * x.Length + a;
+                        var jump = new Complex(hr[k] - lr[k], hm[k] - lm[k]).Magnitude;
+                        j[a, b] = Math.Sqrt(j[a, b] * j[a, b] + jump * jump);
+                    }
+            return new CurrentLayer { Layer = l.Name, MetalIndex = l.MetalIndex, Z = l.Z, X = x, Y = y, J = j };
+        }).ToList();
+        return new SurfaceCurrentResult { FrequencyHz = hz, Layers = layers };
+    }
+
     /// <summary>The spectrum of a probe's time signal at the given frequencies (each sample at its own time).</summary>
     private static Complex[] Dft(string file, double[] freq)
     {
@@ -182,11 +258,14 @@ internal static class OpenEmsInput
             .Select(l => l.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries))
             .Select(p => (T: double.Parse(p[0], CultureInfo.InvariantCulture), V: double.Parse(p[1], CultureInfo.InvariantCulture)))
             .ToArray();
+        // Weighed as openEMS weighs its frequency-domain dumps, a one-sided spectrum 2·Δt·Σ x(t)·e^(−jωt),
+        // so that the port's power compares with nf2ff's radiated power.
+        var dt = samples.Length > 1 ? samples[1].T - samples[0].T : 0;
         return freq.Select(hz =>
         {
             var sum = Complex.Zero;
             foreach (var (t, v) in samples) sum += v * Complex.FromPolarCoordinates(1, -2 * Math.PI * hz * t);
-            return sum;
+            return 2 * dt * sum;
         }).ToArray();
     }
 

@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using AntennaCore.Geometry;
 using AntennaCore.Model;
 using AntennaCore.Remote;
@@ -16,6 +17,10 @@ public sealed class OpenEmsRun
     public required string Directory { get; init; }
     /// <summary>Which engine ran it, as GpuEngine labels it.</summary>
     public string Engine { get; init; } = "";
+    /// <summary>The far field; null when the settings did not ask for it or nf2ff could not make it.</summary>
+    public FarFieldResult? FarField { get; init; }
+    /// <summary>The surface currents; null when the settings did not ask for them.</summary>
+    public SurfaceCurrentResult? Currents { get; init; }
 }
 
 /// <summary>
@@ -36,18 +41,26 @@ public sealed class OpenEmsRunner(string exe)
             .FirstOrDefault(File.Exists) ?? "";
 
     /// <summary>
-    /// Writes antenna.xml into dir, runs openEMS there and reads port 1 back. A failed run throws
-    /// with openEMS's message; cancelling ends the openEMS process.
+    /// Writes antenna.xml into dir, runs openEMS there, then nf2ff when the far field is on, and
+    /// reads the results back. A failed run throws with openEMS's message; a failed nf2ff leaves the
+    /// far field out and says why in the log, as a remote run does. Cancelling ends the process.
     /// </summary>
     public async Task<OpenEmsRun> RunAsync(EvaluatedModel model, SimulationSettings settings, string dir,
         IProgress<SimulationProgress>? progress, CancellationToken ct)
     {
         progress?.Report(new SimulationProgress { State = new(SimulationPhase.Preparing, 0) });
         OpenEmsInput.Write(model, settings, dir);
-        var engine = await new OpenEmsSimulator(Exe, dir).RunAsync(settings, UseGpu, progress, ct);
-        var results = OpenEmsInput.ReadPort(dir, model, settings);
+        var simulator = new OpenEmsSimulator(Exe, dir);
+        var engine = await simulator.RunAsync(settings, UseGpu, progress, ct);
+        if (settings.FarField)
+            try { await simulator.FarFieldAsync(settings, ct); }
+            catch (Exception ex) when (ex is InvalidOperationException or Win32Exception)
+            {
+                progress?.Report(new SimulationProgress { LogLine = "Far field not computed: " + ex.Message });
+            }
+        var run = OpenEmsInput.ReadRun(dir, model, settings, engine);
         progress?.Report(new SimulationProgress { State = new(SimulationPhase.Done, 1) });
-        return new OpenEmsRun { Results = results, Directory = dir, Engine = engine };
+        return run;
     }
 }
 
@@ -94,13 +107,29 @@ public sealed partial class OpenEmsSimulator(string exe, string workDir)
         if (label == GpuEngine.Multithreaded && settings.Threads > 0)
             psi.ArgumentList.Add("--numThreads=" + settings.Threads.ToString(CultureInfo.InvariantCulture));
 
+        using var process = new Process { StartInfo = psi };
         using var log = new StreamWriter(Path.Combine(WorkDir, "openEMS.log"));
         var errors = new List<string>();
         var last = "";
         double maxSteps = Math.Max(1, settings.MaxTimesteps);
+        var clock = new Stopwatch();
+        var (wall, cpu) = (TimeSpan.Zero, TimeSpan.Zero);
+        // The load is openEMS's share of the machine's processors since the last report.
+        string? Load()
+        {
+            try
+            {
+                var (nowWall, nowCpu) = (clock.Elapsed, process.TotalProcessorTime);
+                var share = (nowCpu - cpu) / ((nowWall - wall) * Environment.ProcessorCount);
+                (wall, cpu) = (nowWall, nowCpu);
+                return "CPU " + Math.Round(100 * share).ToString(CultureInfo.InvariantCulture) + " %";
+            }
+            catch (InvalidOperationException) { return null; }   // openEMS has ended
+        }
         void Line(string line, bool stderr)
         {
             ProgressSnapshot? state = null;
+            string? load = null;
             lock (log)
             {
                 log.WriteLine(line);
@@ -117,17 +146,17 @@ public sealed partial class OpenEmsSimulator(string exe, string workDir)
                     var energy = Energy().Match(line) is { Success: true } e && settings.EndCriteriaDb < 0
                         ? Parse(e) / -settings.EndCriteriaDb : 0;
                     state = new(SimulationPhase.Running, Math.Clamp(Math.Max(Parse(step) / maxSteps, energy), 0, 1));
+                    load = Load();
                 }
             }
-            progress?.Report(new SimulationProgress { LogLine = line, State = state });
+            progress?.Report(new SimulationProgress { LogLine = line, State = state, Load = load });
         }
         async Task Pump(StreamReader reader, bool stderr)
         {
             while (await reader.ReadLineAsync(CancellationToken.None) is { } line) Line(line, stderr);
         }
 
-        using var process = new Process { StartInfo = psi };
-        try { process.Start(); }
+        try { process.Start(); clock.Start(); }
         catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
         {
             throw new InvalidOperationException($"openEMS could not be started ({Exe}): {ex.Message}", ex);
@@ -152,6 +181,51 @@ public sealed partial class OpenEmsSimulator(string exe, string workDir)
             throw new InvalidOperationException($"openEMS failed (exit code {process.ExitCode}): " +
                 (errors.Count > 0 ? string.Join(" ", errors) : last));
         return label;
+    }
+
+    /// <summary>
+    /// Runs nf2ff on the near field openEMS recorded in WorkDir, into nf2ff.xml and nf2ff.h5 there;
+    /// false when there is no near field. A failure throws with nf2ff's last words.
+    /// </summary>
+    internal async Task<bool> FarFieldAsync(SimulationSettings sim, CancellationToken ct)
+    {
+        var planes = Directory.GetFiles(WorkDir, OpenEmsInput.NearField + "_E_*.h5").Select(Path.GetFileName).Order().ToList();
+        if (planes.Count == 0) return false;
+        // nf2ff takes its angles in radians: θ over 0..180°, φ round the circle without repeating 0°.
+        string Angles(double end, bool closed) => string.Join(",",
+            Enumerable.Range(0, (int)Math.Floor(end / sim.FarFieldStepDeg + 1e-9) + (closed ? 1 : 0))
+                .Select(i => (i * sim.FarFieldStepDeg * Math.PI / 180).ToString("R", CultureInfo.InvariantCulture)));
+        var xml = new XElement("nf2ff",
+            new XAttribute("freq", sim.FarFieldFrequencyHz.ToString("R", CultureInfo.InvariantCulture)),
+            new XAttribute("Outfile", OpenEmsInput.FarFieldFile),
+            new XElement("theta", Angles(180, true)),
+            new XElement("phi", Angles(360, false)),
+            planes.Select(e => new XElement("Planes",
+                new XAttribute("E_Field", e!),
+                new XAttribute("H_Field", e!.Replace("_E_", "_H_")))));
+        File.WriteAllText(Path.Combine(WorkDir, "nf2ff.xml"), xml.ToString());
+        // A far field left from an earlier run would pass for this one's.
+        string farField = Path.Combine(WorkDir, OpenEmsInput.FarFieldFile);
+        File.Delete(farField);
+
+        // nf2ff comes with openEMS and lies beside it (nf2ff.exe beside openEMS.exe).
+        var start = new ProcessStartInfo(
+            Path.Combine(Path.GetDirectoryName(Exe) ?? "", "nf2ff" + Path.GetExtension(Exe)), "nf2ff.xml")
+        {
+            WorkingDirectory = WorkDir,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        using var process = Process.Start(start)!;
+        using var stop = ct.Register(() => { try { process.Kill(true); } catch (InvalidOperationException) { } });
+        var output = process.StandardOutput.ReadToEndAsync();
+        string errors = await process.StandardError.ReadToEndAsync();
+        await process.WaitForExitAsync();
+        ct.ThrowIfCancellationRequested();
+        if (process.ExitCode != 0 || !File.Exists(farField))
+            throw new InvalidOperationException("nf2ff failed: " +
+                string.Join(" ", (errors + await output).Trim().Split('\n').TakeLast(3)));
+        return true;
     }
 
     private static double Parse(Match m) => double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);

@@ -67,7 +67,7 @@ public sealed class RemoteGpuRunner(string server, string key)
             // The agent runs nf2ff after result.json is packed, so its error comes in the finish message.
             if (Finished(status.Message)?.FarFieldError is { } farFieldError)
                 progress?.Report(new SimulationProgress { LogLine = "Far field not computed: " + farFieldError });
-            var run = new OpenEmsRun { Results = OpenEmsInput.ReadPort(dir, model, settings), Directory = dir, Engine = result.Engine };
+            var run = OpenEmsInput.ReadRun(dir, model, settings, result.Engine);
             Report(SimulationPhase.Done);
             return run;
         }

@@ -34,6 +34,29 @@ public sealed class OpenEmsTests : IDisposable
         },
     };
 
+    /// <summary>
+    /// A half-wave dipole of copper in air (one metal layer, no dielectric) fed across a 2 mm gap,
+    /// with a 70 × 20 mm outline so the current dumps reach beyond the arms; far field and currents on.
+    /// </summary>
+    internal static AntennaProject Dipole() => new()
+    {
+        Name = "Dipole",
+        Stackup = [new() { Name = "Top", Kind = StackKind.Metal }],
+        Shapes =
+        [
+            new() { Name = "Board", Layer = "Board", Length = "70", Width = "20" },
+            new() { Name = "Left", X = "-15.5", Length = "29", Width = "2" },
+            new() { Name = "Right", X = "15.5", Length = "29", Width = "2" },
+        ],
+        Feeds = [new() { Mode = FeedMode.Planar, X = "-1", X2 = "1", ToLayer = "Top", Impedance = "73" }],
+        Simulation = new()
+        {
+            FStartGHz = 1.5, FStopGHz = 3.5, FrequencyPoints = 41, FineResolution = 2, MinResolution = 0.5,
+            AirMargin = 20, EndCriteriaDb = -30, MaxTimesteps = 6000, FarFieldStepDeg = 15,
+            FarField = true, CurrentDistribution = true,
+        },
+    };
+
     /// <summary>A folder of this test's own, removed with the others when the test ends.</summary>
     private string Temp(string name) => Directory.CreateDirectory(Path.Combine(_dir, name)).FullName;
 
@@ -70,6 +93,30 @@ public sealed class OpenEmsTests : IDisposable
         Assert.Contains(lines, l => l.Contains("FDTD simulation size"));
         Assert.True(fractions.Count >= 2 && fractions[^1] > 0.5);
         Assert.True(File.Exists(Path.Combine(run.Directory, "openEMS.log")));
+    }
+
+    [Fact]
+    public async Task ADipoleInAirRadiatesWhatItAcceptsAndCarriesItsCurrentOnTheCopper()
+    {
+        var project = Dipole();
+        var run = await new OpenEmsRunner(Exe).RunAsync(GeometryBuilder.Build(project).Model!, project.Simulation,
+            Temp("dipole"), null, CancellationToken.None);
+
+        var ff = run.FarField!;
+        Assert.Equal(2.5e9, ff.FrequencyHz);
+        Assert.Equal((13, 24), (ff.ThetaDeg.Length, ff.PhiDeg.Length));
+        Assert.InRange(ff.Directivity, 1.5, 1.8);
+        Assert.InRange(ff.Efficiency, 0.8, 1.1);
+
+        var top = Assert.Single(run.Currents!.Layers);
+        Assert.Equal(("Top", 2.5e9), (top.Layer, run.Currents.FrequencyHz));
+        double J(double x, double y) => top.J[Array.FindIndex(top.X, v => v >= x), Array.FindIndex(top.Y, v => v >= y - 0.01)];
+        Assert.True(J(-8, 0) > 4 * J(-8, 10), $"|J| {J(-8, 0)} on the arm, {J(-8, 10)} beside it");
+
+        var review = PerformanceReport.Compute(run.Results, ff, 2.45e9, false);
+        Assert.Equal(ff.Efficiency, review.RadiationEfficiency);
+        Assert.NotNull(review.RealizedGainDbi);
+        Assert.DoesNotContain("no far field", review.ToText(project.Name));
     }
 
     [Fact]

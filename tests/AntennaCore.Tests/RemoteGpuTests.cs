@@ -117,14 +117,19 @@ public sealed class RemoteGpuTests : IDisposable
     }
 
     [Fact]
-    public async Task WithTheFarFieldOnTheResultHoldsNf2ff()
+    public async Task WithTheFarFieldOnTheRemoteRunGivesTheLocalFarField()
     {
-        var project = Patch();
-        (project.Simulation.FarField, project.Simulation.FarFieldStepDeg) = (true, 15);
+        var project = OpenEmsTests.Dipole();
         var run = await Run(project);
+        var local = await new OpenEmsRunner(OpenEmsRunner.FindOpenEms()).RunAsync(GeometryBuilder.Build(project).Model!,
+            project.Simulation, Path.Combine(_dir, "local"), null, CancellationToken.None);
 
-        Assert.True(new FileInfo(Path.Combine(run.Directory, "nf2ff.h5")).Length > 0);
         Assert.Contains("<Planes", File.ReadAllText(Path.Combine(run.Directory, "nf2ff.xml")));
+        var (remote, near) = (run.FarField!, local.FarField!);
+        Assert.Equal(near.Directivity, remote.Directivity, 0.02);
+        Assert.Equal(near.Efficiency, remote.Efficiency, 0.02);
+        Assert.Equal(near.PeakGain().Dbi, remote.PeakGain().Dbi, 0.1);
+        Assert.Equal(local.Currents!.Layers[0].J.Length, run.Currents!.Layers[0].J.Length);
         Assert.Equal(["done"], await Ended(1));
     }
 }
