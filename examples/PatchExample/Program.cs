@@ -50,7 +50,7 @@ var run = await new OpenEmsRunner(exe).RunAsync(built.Model, sim, dir, progress,
 Console.WriteLine();
 
 const double design = 2.45e9;
-Console.WriteLine(PerformanceReport.Compute(run.Results, null, design, accuratePreset: false).ToText(project.Name));
+Console.WriteLine(PerformanceReport.Compute(run.Results, run.FarField, design, accuratePreset: false).ToText(project.Name));
 Console.WriteLine("Matching networks at " + PerformanceReport.Ghz(design) + " (from the antenna toward the source):");
 foreach (var m in AutoMatch.Propose(run.Results, design))
     Console.WriteLine($"  {m.Kind}: {m.Network.ToLadder()}  S11 {m.S11dB:0.0} dB");
