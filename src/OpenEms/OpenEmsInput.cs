@@ -226,7 +226,8 @@ internal static class OpenEmsInput
     private static SurfaceCurrentResult ReadCurrents(string dir, EvaluatedModel model)
     {
         double hz = 0;
-        var layers = model.MetalLayers.Select(l =>
+        var layers = new List<CurrentLayer>();
+        foreach (var l in model.MetalLayers)
         {
             using var hi = H5File.OpenRead(Path.Combine(dir, CurrentDump(l.MetalIndex, "hi") + ".h5"));
             using var lo = H5File.OpenRead(Path.Combine(dir, CurrentDump(l.MetalIndex, "lo") + ".h5"));
@@ -235,17 +236,14 @@ internal static class OpenEmsInput
             double[] x = Mm("x"), y = Mm("y");
             float[] Part(IH5Group f, string part) => f.Dataset("FieldData/FD/f0_" + part).Read<float[]>();
             float[] hr = Part(hi, "real"), hm = Part(hi, "imag"), lr = Part(lo, "real"), lm = Part(lo, "imag");
+            // |H_hi − H_lo|² of one component at index k; Hy follows Hx after one x × y plane.
+            double Jump2(int k) => Math.Pow(hr[k] - lr[k], 2) + Math.Pow(hm[k] - lm[k], 2);
             var j = new double[x.Length, y.Length];
             for (var a = 0; a < x.Length; a++)
                 for (var b = 0; b < y.Length; b++)
-                    foreach (var c in new[] { 0, 1 })
-                    {
-                        var k = (c * y.Length + b) * x.Length + a;
-                        var jump = new Complex(hr[k] - lr[k], hm[k] - lm[k]).Magnitude;
-                        j[a, b] = Math.Sqrt(j[a, b] * j[a, b] + jump * jump);
-                    }
-            return new CurrentLayer { Layer = l.Name, MetalIndex = l.MetalIndex, Z = l.Z, X = x, Y = y, J = j };
-        }).ToList();
+                    j[a, b] = Math.Sqrt(Jump2(b * x.Length + a) + Jump2((y.Length + b) * x.Length + a));
+            layers.Add(new CurrentLayer { Layer = l.Name, MetalIndex = l.MetalIndex, Z = l.Z, X = x, Y = y, J = j });
+        }
         return new SurfaceCurrentResult { FrequencyHz = hz, Layers = layers };
     }
 
