@@ -29,7 +29,8 @@ public static class ExpressionEvaluator
 
     /// <summary>
     /// Every function receives at least one argument, but extra ones are ignored except by min and
-    /// max; atan2 and mod read a[1] and fail with one argument.
+    /// max; atan2 and mod read a[1], and with one argument the call is reported as an
+    /// ExpressionException.
     /// </summary>
     internal static readonly Dictionary<string, Func<double[], double>> Functions =
         new(StringComparer.Ordinal)
@@ -176,7 +177,11 @@ public static class ExpressionEvaluator
                     // Reached only with "name()", since a parsed list always has at least one
                     // entry.
                     if (args.Count == 0) throw new ExpressionException($"{name}() needs arguments");
-                    return fn(args.ToArray());
+                    try { return fn(args.ToArray()); }
+                    catch (IndexOutOfRangeException)
+                    {
+                        throw new ExpressionException($"{name}() needs more arguments");
+                    }
                 }
                 if (Constants.TryGetValue(name, out double k)) return k;
                 // Unknown names are handed to the caller, which decides whether to throw, return

@@ -97,9 +97,9 @@ public static class Transform
         // refuses even if it would evaluate.
         if (ExpressionEvaluator.GetVariables(text).Count > 0) return false;
         // The resolver returns NaN, so a name that slipped past GetVariables surfaces as NaN and
-        // is refused below.
+        // is refused below, as is an infinity such as 1/0.
         try { value = ExpressionEvaluator.Evaluate(text, _ => double.NaN); } catch (Exception) { return false; }
-        return !double.IsNaN(value);
+        return double.IsFinite(value);
     }
 
     /// <summary>

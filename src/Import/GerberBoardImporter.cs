@@ -355,8 +355,8 @@ public static class GerberBoardImporter
     }
 
     /// <summary>
-    /// The optional leading "/" matches hierarchical net names; \b keeps names such as "GNDA" from
-    /// matching "GND", while "GND_RF" still matches.
+    /// The optional leading "/" matches hierarchical net names; the look-ahead keeps names such as
+    /// "GNDA" from matching "GND", while "GND_RF" still matches.
     /// </summary>
-    private static bool IsGround(string? net) => net != null && Regex.IsMatch(net, @"^/?(GND|AGND|DGND|VSS|0V)\b", RegexOptions.IgnoreCase);
+    private static bool IsGround(string? net) => net != null && Regex.IsMatch(net, @"^/?(GND|AGND|DGND|VSS|0V)(?![A-Za-z0-9])", RegexOptions.IgnoreCase);
 }

@@ -318,12 +318,13 @@ public static class PcbGeometry
     /// <summary>
     /// A pad's rank as the feed, lower is better: 0 for a pin named as a feed, 1 for a non-ground
     /// pin of an AE/ANT part, 2 for a pad on a feed-like net; -1 for none of these. The optional
-    /// "/" matches hierarchical net names; \b keeps "GNDA" from matching "GND".
+    /// "/" matches hierarchical net names; the look-ahead keeps "GNDA" from matching "GND", while
+    /// "GND_RF" still matches.
     /// </summary>
     internal static int FeedScore(string pin, string? part, string? net) =>
         IsFeedPadName(pin) ? 0
         : Regex.IsMatch(part ?? "", @"^(AE|ANT)\d", RegexOptions.IgnoreCase)
-          && !Regex.IsMatch(net ?? "", @"^/?(GND|AGND|DGND|VSS|0V)\b", RegexOptions.IgnoreCase) ? 1
+          && !Regex.IsMatch(net ?? "", @"^/?(GND|AGND|DGND|VSS|0V)(?![A-Za-z0-9])", RegexOptions.IgnoreCase) ? 1
         : IsFeedPadName((net ?? "").TrimStart('/')) ? 2 : -1;
 
     /// <summary>

@@ -29,9 +29,8 @@ public static class ParameterTable
     public static List<(string Name, double ValueMm)> Parse(string text)
     {
         var rows = new List<(string, double)>();
-        // Stripping CR first lets Windows, Unix and old Mac-style line ends split into the same
-        // rows.
-        foreach (var raw in text.Replace("\r", "").Split('\n'))
+        // Windows, Unix and old Mac-style line ends split into the same rows.
+        foreach (var raw in text.Split(["\r\n", "\r", "\n"], StringSplitOptions.None))
         {
             var m = Row.Match(raw);
             if (!m.Success) continue;

@@ -304,5 +304,5 @@ public static partial class ShapeParameters
     }
 
     private static string Num(double v) =>
-        (Math.Round(v, 2) + 0.0).ToString("0.##", CultureInfo.InvariantCulture);
+        (Math.Round(v, 6) + 0.0).ToString("0.######", CultureInfo.InvariantCulture);
 }

@@ -56,7 +56,7 @@ public sealed class PerformanceReport
     /// This is null whenever there is no far field, because the lifted multiplication propagates
     /// null.
     /// </summary>
-    public double? TotalEfficiency => RadiationEfficiency * MismatchEfficiency;  // the fraction of the generator power that leaves the antenna
+    public double? TotalEfficiency => RadiationEfficiency * PatternMismatchEfficiency;  // the fraction of the generator power that leaves the antenna
     public double? DirectivityDbi { get; private init; }
     public double? PeakGainDbi { get; private init; }     // the IEEE gain (mismatch excluded)
     public double PeakThetaDeg { get; private init; }
@@ -65,7 +65,7 @@ public sealed class PerformanceReport
     public double? RealizedGainDbi => PeakGainDbi + 10.0 * Math.Log10(Math.Max(PatternMismatchEfficiency, 1e-6));
     public double PatternMismatchEfficiency { get; private init; }
     public double? FrontToBackDb { get; private init; }
-    public double? PatternHz { get; private init; }       // the frequency the far field was computed at (the resonance)
+    public double? PatternHz { get; private init; }       // the frequency the far field was computed at
 
     /// <summary>Invariant formatting: report strings never follow the UI culture (decimal comma).</summary>
     private static string F(double v, string format) => v.ToString(format, CultureInfo.InvariantCulture);
@@ -79,9 +79,9 @@ public sealed class PerformanceReport
     public static PerformanceReport Compute(PortResults results, FarFieldResult? farField,
                                             double designHz, bool accuratePreset)
     {
-        // When a far field exists, its frequency replaces the requested design frequency, so every
-        // "at the design frequency" figure below refers to the pattern frequency.
-        double f0 = farField?.FrequencyHz ?? designHz;   // the pattern is at the resonance
+        // The pattern keeps its own frequency (PatternHz); the figures "at the design frequency"
+        // refer to the requested one.
+        double f0 = designHz;
         var band = Bands.FirstOrDefault(b => f0 >= b.LowHz && f0 <= b.HighHz);
         bool knownBand = band != null;
         // Outside every listed band, a ±1 % window is used. At 1 GHz, for example, that is 0.99 to

@@ -86,8 +86,9 @@ public sealed class RemoteGpuAgent
                 // exception.
                 await Wait(TimeSpan.FromSeconds(30), stop);
             }
-            catch (HttpRequestException ex)
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
             {
+                // A request that timed out (stop is not set, see above) counts as a lost connection.
                 // Only the first failure in a row is reported; the back-off grows by 5 s per
                 // failure up to 60 s (1 failure 5 s, 12 or more 60 s).
                 if (failures++ == 0) Say("No connection to the server (" + ex.Message + "): trying again.");
@@ -161,7 +162,10 @@ public sealed class RemoteGpuAgent
                 string text;
                 RemoteProgress p;
                 lock (log) { text = log.ToString(); log.Clear(); p = latest; }
-                bool cancelled = await api.ProgressAsync(job.Token, p, text, ct);
+                bool cancelled;
+                // A failed send puts its lines back in front, so the next send carries them.
+                try { cancelled = await api.ProgressAsync(job.Token, p, text, ct); }
+                catch { lock (log) log.Insert(0, text); throw; }
                 // The first cancel answer counts; cancelledByUser tells the catch below to finish
                 // the job as cancelled rather than leave it.
                 if (cancelled && !jobCts.IsCancellationRequested)
@@ -215,6 +219,9 @@ public sealed class RemoteGpuAgent
                 // finish call.
                 reportCts.Cancel();
                 try { await reporting; } catch (OperationCanceledException) { }
+                // One last send carries the lines that came after the last report.
+                try { await SendProgressAsync(stop); }
+                catch (Exception ex) when (ex is HttpRequestException or RemoteGpuException or OperationCanceledException) { }
             }
 
             Say($"  done on the {engine}, " + RemoteText.Time(watch.Elapsed));

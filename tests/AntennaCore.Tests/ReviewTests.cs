@@ -22,13 +22,15 @@ public class ReviewTests
             ETheta = new Complex[,] { { up, up }, { up / 3, up / 3 }, { up / 10, up / 10 } },
             EPhi = new Complex[3, 2], RadiatedPower = 0.8, AcceptedPower = 1, Directivity = 2.5 };
         var r = PerformanceReport.Compute(Rlc(50, 2.44e9), ff, 2.45e9, accuratePreset: false);
-        Assert.Equal((2.44e9, 2.44e9, 20.0), (r.DesignHz, r.ResonanceHz, Math.Round(r.FrontToBackDb!.Value, 9)));
+        Assert.Equal((2.45e9, 2.44e9, 20.0, 0.8), (r.DesignHz, r.ResonanceHz, Math.Round(r.FrontToBackDb!.Value, 9),
+            Math.Round(r.TotalEfficiency!.Value, 9)));
         Assert.All(r.Scorecard, row => Assert.Equal(Rating.Good, row.Rating));
         var text = r.ToText("Patch");
         Assert.Contains("- 2.4 GHz ISM (BLE, Wi-Fi, Zigbee) is covered.", text);
         Assert.Contains("-10 dB band: 2.320 GHz to 2.570 GHz (250 MHz", text);
         Assert.Contains("Total efficiency (losses and mismatch): 80 %", text);
         Assert.Contains("Realized gain (with mismatch): 3.01 dBi", text);
+        Assert.Contains("Pattern frequency: 2.440 GHz", text);
         Assert.Contains("- Estimate only.", text);
 
         text = PerformanceReport.Compute(Rlc(50, 2.44e9), null, 2.6e9, accuratePreset: true).ToText("Patch");
