@@ -310,15 +310,8 @@ public static class GerberBoardImporter
                 if (!onBoard(fl.At)) continue;              // a panel board's antenna would make two feeds
                 sawNets = true;
                 string label = (fl.RefDes != null ? fl.RefDes + "." + fl.Pin : "pad") + (fl.PinName != null ? " " + fl.PinName : "") + (fl.Net != null ? " (net " + fl.Net + ")" : "");
-                // Lower score is better: 0 for a pad named as a feed pin, 1 for a non-ground pin
-                // of an AE/ANT part, 2 for a feed-like net; anything else is not a candidate.
-                int score = (fl.PinName ?? fl.Pin) switch
-                {
-                    { } p when PcbGeometry.IsFeedPadName(p) => 0,
-                    _ when fl.RefDes != null && Regex.IsMatch(fl.RefDes, @"^(AE|ANT)\d", RegexOptions.IgnoreCase) && !IsGround(fl.Net) => 1,
-                    _ when fl.Net != null && PcbGeometry.IsFeedPadName(fl.Net.TrimStart('/')) => 2,
-                    _ => -1,
-                };
+                // Ranked as the other importers rank pads; anything below 0 is not a candidate.
+                int score = PcbGeometry.FeedScore(fl.PinName ?? fl.Pin ?? "", fl.RefDes, fl.Net);
                 if (score < 0) continue;
                 candidates.Add((label, names[i], fl.At, score));
             }
@@ -353,10 +346,4 @@ public static class GerberBoardImporter
         double x0 = pts.Min(p => p.x), x1 = pts.Max(p => p.x), y0 = pts.Min(p => p.y), y1 = pts.Max(p => p.y);
         return new PathD { new(x0, y0), new(x1, y0), new(x1, y1), new(x0, y1) };
     }
-
-    /// <summary>
-    /// The optional leading "/" matches hierarchical net names; the look-ahead keeps names such as
-    /// "GNDA" from matching "GND", while "GND_RF" still matches.
-    /// </summary>
-    private static bool IsGround(string? net) => net != null && Regex.IsMatch(net, @"^/?(GND|AGND|DGND|VSS|0V)(?![A-Za-z0-9])", RegexOptions.IgnoreCase);
 }
