@@ -1,4 +1,3 @@
-using System.Linq;
 using AntennaCore.Geometry;
 using OriginalCircuit.Altium.Models.Pcb;
 using OriginalCircuit.Altium.Serialization.Writers;
@@ -48,12 +47,12 @@ public static class AltiumFootprintWriter
                 });
 
         int metalCount = g.MetalCount;
-        foreach (var band in model.MetalLayers)
+        foreach (var metal in model.MetalLayers)
         {
             // The last metal is always the bottom layer; inner metals map to the mid layers, and
             // any index past 30 shares Mid30.
-            int layer = LayerNumber(band.MetalIndex, metalCount);
-            foreach (var patch in model.On(band.Name))
+            int layer = LayerNumber(metal.MetalIndex, metalCount);
+            foreach (var patch in model.On(metal.Name))
             {
                 // One region per patch on its layer, with vertices in the export's local
                 // coordinates.
@@ -108,7 +107,7 @@ public static class AltiumFootprintWriter
     public static int LayerNumber(int metalIndex, int metalCount)
         => metalIndex <= 0 ? TopLayer
          : metalIndex >= metalCount - 1 ? BottomLayer
-         : 1 + Math.Min(metalIndex, 30);
+         : TopLayer + Math.Min(metalIndex, 30);
 
     private static CoordPoint Pt(ExportGeometry g, Point2 p)
     {

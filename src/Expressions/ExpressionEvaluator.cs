@@ -60,8 +60,8 @@ public static class ExpressionEvaluator
 
     private sealed class Parser
     {
-        private string _text;
-        private Func<string, double> _resolve;
+        private readonly string _text;
+        private readonly Func<string, double> _resolve;
         private int _pos;
         /// <summary>
         /// Non-zero while inside function arguments, where a comma separates arguments instead of
@@ -125,8 +125,7 @@ public static class ExpressionEvaluator
             // 0.5.
             if (MatchOp('^'))
             {
-                double exp = ParseUnary();
-                return Math.Pow(b, exp);
+                return Math.Pow(b, ParseUnary());
             }
             return b;
         }

@@ -25,12 +25,11 @@ public static class Arrange
         if (gapX < 0 && gapY < 0)
         {
             // They already overlap along both axes: the join that moves the least.
-            var (dx, dy) = new[]
+            return new[]
             {
                 (reference.MinX - moving.MaxX, 0.0), (reference.MaxX - moving.MinX, 0.0),
                 (0.0, reference.MinY - moving.MaxY), (0.0, reference.MaxY - moving.MinY),
             }.MinBy(w => Math.Abs(w.Item1) + Math.Abs(w.Item2));
-            return (dx, dy);
         }
         var rx = (reference.MinX + reference.MaxX) / 2;
         var mx = (moving.MinX + moving.MaxX) / 2;
@@ -47,11 +46,11 @@ public static class Arrange
                 : my > ry ? reference.MaxY - moving.MaxY : reference.MinY - moving.MinY;
             return (dx, dy);
         }
-        var dy2 = my < ry ? reference.MinY - moving.MaxY : reference.MaxY - moving.MinY;
+        var stackDy = my < ry ? reference.MinY - moving.MaxY : reference.MaxY - moving.MinY;
         // The stacking case mirrors the above with the axes swapped.
-        var dx2 = gapX <= 0 ? 0
+        var stackDx = gapX <= 0 ? 0
             : mx > rx ? reference.MaxX - moving.MaxX : reference.MinX - moving.MinX;
-        return (dx2, dy2);
+        return (stackDx, stackDy);
     }
 
     /// <summary>The translation putting the item's edge (or centre) on the reference's.</summary>

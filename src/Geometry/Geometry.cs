@@ -1,5 +1,4 @@
 using AntennaCore.Model;
-using StackKind = AntennaCore.Model.StackKind;
 
 namespace AntennaCore.Geometry;
 
@@ -96,7 +95,7 @@ public class EvaluatedShape
     /// Recomputed from every point on each access; an empty polygon gives the inverted box of
     /// Bounds.Of.
     /// </summary>
-    public Bounds Bounds => Geometry.Bounds.Of(Polygon);
+    public Bounds Bounds => Bounds.Of(Polygon);
 }
 
 /// <summary>A feed: two endpoints plus each end's height and the port impedance, and its mode.</summary>

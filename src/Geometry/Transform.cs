@@ -18,13 +18,14 @@ public static class Transform
         // Refuses before touching anything, so a shape with any expression input is left exactly
         // as it was.
         if (!Read(s, out var v)) return false;
-        double c = degrees * Math.PI / 180, cos = Math.Cos(c), sin = Math.Sin(c);
-        (double, double) t(double x, double y) => (x * cos - y * sin, x * sin + y * cos);
-        (s.X, s.Y) = (Num(cx + t(v.X - cx, v.Y - cy).Item1), Num(cy + t(v.X - cx, v.Y - cy).Item2));
+        double radians = degrees * Math.PI / 180, cos = Math.Cos(radians), sin = Math.Sin(radians);
+        (double X, double Y) Turn(double x, double y) => (x * cos - y * sin, x * sin + y * cos);
+        var (rx, ry) = Turn(v.X - cx, v.Y - cy);
+        (s.X, s.Y) = (Num(cx + rx), Num(cy + ry));
         // Polygon vertices are relative to the shape origin, so they rotate about (0, 0), not
         // about (cx, cy); the stored rotation is then left as is.
         if (s.Kind == ShapeKind.Polygon)
-            s.Points = string.Join("; ", v.Points.Select(p => t(p.X, p.Y)).Select(p => Num(p.Item1) + ", " + Num(p.Item2)));
+            s.Points = string.Join("; ", v.Points.Select(p => Turn(p.X, p.Y)).Select(p => Num(p.X) + ", " + Num(p.Y)));
         else if (s.Kind != ShapeKind.Circle)
             s.Rotation = Angle(v.Rotation + degrees);
         return true;

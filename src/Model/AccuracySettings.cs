@@ -42,5 +42,5 @@ public class AccuracySettings
     /// <summary>
     /// The default matches SimulationSettings.DefaultAutoAirWavelengths; From always overwrites it.
     /// </summary>
-    public double AutoAirWavelengths { get; set; } = 0.5;
+    public double AutoAirWavelengths { get; set; } = SimulationSettings.DefaultAutoAirWavelengths;
 }

@@ -1,14 +1,8 @@
 namespace AntennaCore.Model;
 
 /// <summary>
-/// Re-declaring the positional properties keeps them init-only but lets them carry their own
-/// attributes or docs. The values are identical to those the record generates.
+/// A shape that touches its neighbour <paramref name="To"/>: along x (sharing a vertical edge)
+/// or along y, on the neighbour's high side (Sign 1) or low side (Sign -1), with its centre
+/// <paramref name="Offset"/> mm from the neighbour's along the other axis.
 /// </summary>
-public sealed record ShapeLink(ShapeDef Shape, ShapeDef To, bool AlongX, int Sign, double Offset)
-{
-    public ShapeDef Shape { get; init; } = Shape;
-    public ShapeDef To { get; init; } = To;
-    public bool AlongX { get; init; } = AlongX;
-    public int Sign { get; init; } = Sign;
-    public double Offset { get; init; } = Offset;
-}
+public sealed record ShapeLink(ShapeDef Shape, ShapeDef To, bool AlongX, int Sign, double Offset);

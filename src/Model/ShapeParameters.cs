@@ -14,7 +14,7 @@ public static partial class ShapeParameters
     /// (property name, suffix for proposed parameter names) of the settable fields of a
     /// shape in one dimension.
     /// </summary>
-    private static IEnumerable<(string Display, string Field)> Fields(ShapeKind kind,
+    private static IEnumerable<(string Field, string Suffix)> Fields(ShapeKind kind,
         ShapeDimension d) => (kind, d) switch
         {
             (_, ShapeDimension.Position) => [("X", "X"), ("Y", "Y")],
@@ -87,8 +87,7 @@ public static partial class ShapeParameters
     {
         var m = KindName().Match(s.Name.Trim());
         if (!m.Success) return SafeName(s.Name);
-        // Only the first letter of the kind is kept, so Rectangle2 and Radius-like names share
-        // nothing but R2 keeps the number.
+        // Only the first letter of the kind is kept, with the number: Rectangle2 gives R2.
         return char.ToUpperInvariant(m.Groups["kind"].Value[0]) + m.Groups["n"].Value;
     }
 
@@ -151,17 +150,17 @@ public static partial class ShapeParameters
                 // linked.
                 var overlapY = Math.Min(other.MaxY, own.MaxY) - Math.Max(other.MinY, own.MinY) > 1e-6;
                 var overlapX = Math.Min(other.MaxX, own.MaxX) - Math.Max(other.MinX, own.MinX) > 1e-6;
-                var yA = (other.MinY + other.MaxY) / 2;
-                var yN = (own.MinY + own.MaxY) / 2;
-                var xA = (other.MinX + other.MaxX) / 2;
-                var xN = (own.MinX + own.MaxX) / 2;
+                var otherCenterY = (other.MinY + other.MaxY) / 2;
+                var ownCenterY = (own.MinY + own.MaxY) / 2;
+                var otherCenterX = (other.MinX + other.MaxX) / 2;
+                var ownCenterX = (own.MinX + own.MaxX) / 2;
                 // Sign 1 means the shape sits on the high side of its neighbour; the offset is the
                 // centre distance along the other axis, e.g. centres at y = 3 and y = 1 give 2.
                 ShapeLink? link =
-                      overlapY && Math.Abs(own.MinX - other.MaxX) < 1e-6 ? new ShapeLink(shapes[i], shapes[j], true, 1, yN - yA)
-                    : overlapY && Math.Abs(own.MaxX - other.MinX) < 1e-6 ? new ShapeLink(shapes[i], shapes[j], true, -1, yN - yA)
-                    : overlapX && Math.Abs(own.MinY - other.MaxY) < 1e-6 ? new ShapeLink(shapes[i], shapes[j], false, 1, xN - xA)
-                    : overlapX && Math.Abs(own.MaxY - other.MinY) < 1e-6 ? new ShapeLink(shapes[i], shapes[j], false, -1, xN - xA)
+                      overlapY && Math.Abs(own.MinX - other.MaxX) < 1e-6 ? new ShapeLink(shapes[i], shapes[j], true, 1, ownCenterY - otherCenterY)
+                    : overlapY && Math.Abs(own.MaxX - other.MinX) < 1e-6 ? new ShapeLink(shapes[i], shapes[j], true, -1, ownCenterY - otherCenterY)
+                    : overlapX && Math.Abs(own.MinY - other.MaxY) < 1e-6 ? new ShapeLink(shapes[i], shapes[j], false, 1, ownCenterX - otherCenterX)
+                    : overlapX && Math.Abs(own.MaxY - other.MinY) < 1e-6 ? new ShapeLink(shapes[i], shapes[j], false, -1, ownCenterX - otherCenterX)
                     : null;
                 // Only the first matching neighbour is kept, so each shape gets at most one link
                 // and its X and Y are set once.
@@ -194,19 +193,19 @@ public static partial class ShapeParameters
                                               ShapeDimension.Rotation })
             {
                 if (!dimensions.Contains(dimension)) continue;
-                foreach (var (display, field) in Fields(shape.Kind, dimension))
+                foreach (var (field, suffix) in Fields(shape.Kind, dimension))
                 {
                     if (dimension == ShapeDimension.Position && linked.Contains(shape)) continue;
-                    var value = PlainNumber(shape, display);
+                    var value = PlainNumber(shape, field);
                     if (value is null) continue;
-                    var name = ParameterStem(shape) + "_" + field;
+                    var name = ParameterStem(shape) + "_" + suffix;
                     var candidate = name;
                     var n = 2;
                     while (names.Contains(candidate)) candidate = $"{name}{n++}";
                     // Taken at once so that later proposals in the same call cannot reuse the
                     // name.
                     names.Add(candidate);
-                    proposals.Add(new ProposedParameter(shape, display, candidate, value));
+                    proposals.Add(new ProposedParameter(shape, field, candidate, value));
                 }
             }
 

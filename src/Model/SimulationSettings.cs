@@ -22,7 +22,7 @@ public class SimulationSettings
     public double FarFieldFrequencyHz => (FarFieldGHz > 0 ? FarFieldGHz : 0.5 * (FStartGHz + FStopGHz)) * 1e9;
     /// <summary>The "Accurate" settings captured when the Quick preset is applied, so turning
     /// Quick back off restores Accurate wholesale. Null while the simulation is not in Quick mode.</summary>
-    public AccuracySettings AccurateSettings { get; set; }
+    public AccuracySettings? AccurateSettings { get; set; }
     /// <summary>
     /// Quick mode is derived from the snapshot rather than stored, so it cannot drift out of step
     /// with AccurateSettings after a round trip through JSON.
@@ -120,7 +120,7 @@ public class SimulationSettings
     /// <summary>
     /// The auto air gap, in wavelengths.
     /// </summary>
-    public double AutoAirWavelengths { get; set; } = 0.5;
+    public double AutoAirWavelengths { get; set; } = DefaultAutoAirWavelengths;
     public BoundaryType Boundary { get; set; } = BoundaryType.PML_8;
     public int MaxTimesteps { get; set; } = 300_000;
     public double EndCriteriaDb { get; set; } = -40.0;

@@ -17,9 +17,6 @@ public class VolumeDef
     public string Width { get; set; } = "5";
     public string Z { get; set; } = "0";
     public string Height { get; set; } = "2";
-    /// <summary>
-    /// Empty by default; the shown code gives no other value.
-    /// </summary>
     public string Wall { get; set; } = "";
     public string EpsilonR { get; set; } = "3";
     public string LossTangent { get; set; } = "0.01";
