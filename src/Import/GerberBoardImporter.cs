@@ -1,4 +1,3 @@
-using System.IO;
 using System.Text.RegularExpressions;
 using AntennaCore.Model;
 using Clipper2Lib;
@@ -28,7 +27,7 @@ public static class GerberBoardImporter
     public static string SuggestedName(IReadOnlyList<string> paths)
     {
         // An empty list gets the default name rather than an index error.
-        if (paths.Count == 0) return "Imported Gerber";             // just so the call cannot throw
+        if (paths.Count == 0) return "Imported Gerber";
         var path = Path.GetFullPath(paths[0]);
         if (File.Exists(path) && Path.GetExtension(path).Equals(".zip", StringComparison.OrdinalIgnoreCase))
             return Path.GetFileNameWithoutExtension(path);
@@ -70,7 +69,7 @@ public static class GerberBoardImporter
         var images = new GerberImage[copperFiles.Count];
         // Each task writes only its own slot of images; warnings are gathered afterwards in file
         // order so their order does not depend on thread timing.
-        System.Threading.Tasks.Parallel.For(0, copperFiles.Count, i => images[i] = GerberReader.Read(copperFiles[i].Text, silk: true));
+        Parallel.For(0, copperFiles.Count, i => images[i] = GerberReader.Read(copperFiles[i].Text, paint: true));
         var copperByLayer = new Dictionary<string, PathsD>();
         for (int i = 0; i < copperFiles.Count; i++)
         {
@@ -233,10 +232,10 @@ public static class GerberBoardImporter
         PcbGeometry.ClipToBoard(copperByLayer, board, warnings);
 
         // origin: the corner of the board, or of the copper when there is no board
-        var final = Clipper.GetBounds(board.Count > 0 ? board : new PathsD(copperByLayer.Values.SelectMany(p => p)));
+        var corner = Clipper.GetBounds(board.Count > 0 ? board : new PathsD(copperByLayer.Values.SelectMany(p => p)));
         // Every exported coordinate subtracts this corner, so the board's lower-left in Gerber
         // units becomes 0, 0; e.g. a corner at (112.5, 40) moves a via at (120, 45) to (7.5, 5).
-        double ox = final.left, oy = final.top;
+        double ox = corner.left, oy = corner.top;
         PathsD Translated(PathsD p) => Clipper.TranslatePaths(p, -ox, -oy);
         warnings.Add($"Coordinates: x = Gerber x − {PcbGeometry.Num(ox)} mm, y = Gerber y − {PcbGeometry.Num(oy)} mm (board corner at 0, 0)");
 
@@ -249,8 +248,8 @@ public static class GerberBoardImporter
             double mm = set.Job?.BoardThickness is > 0 ? set.Job.BoardThickness!.Value : 1.6;
             // The thickness is shared by count − 1 gaps; e.g. 1.6 mm over four copper layers gives
             // three dielectrics of about 0.533 mm.
-            double layerThickness = mm / (count - 1), assumedEpsR = 4.4;
-            dielectrics = Enumerable.Repeat((thickness: layerThickness, epsilonR: assumedEpsR,
+            double layerThickness = mm / (count - 1);
+            dielectrics = Enumerable.Repeat((thickness: layerThickness, epsilonR: 4.4,
                 lossTangent: (double?)null, hasEpsilonR: false), count - 1).ToList();
             warnings.Add("Gerber files have no layer stack: " + PcbGeometry.Num(mm)
                 + " mm of FR-4 (εr 4.4, tanδ 0.02) split evenly between the copper layers. Set the real stackup.");
@@ -300,7 +299,7 @@ public static class GerberBoardImporter
         PcbGeometry.AddHoles(project, unplated.Select(h => PcbGeometry.Circle(h.at.x, h.at.y, h.diameter / 2, 32)), ox, oy);
 
         // feed: a pad on the antenna's feed
-        var candidates = new List<(string refDes, string layer, PointD at, int score)>();
+        var candidates = new List<(string label, string layer, PointD at, int score)>();
         bool sawNets = false;
         for (int i = 0; i < copperFiles.Count; i++)
             foreach (var fl in images[i].Flashes)
@@ -323,12 +322,12 @@ public static class GerberBoardImporter
             // Candidates are registered best first, so feed 0, the one placed, is the best-scoring
             // pad; ties keep their order of discovery.
             PcbGeometry.RegisterFeeds(result, candidates.OrderBy(p => p.score)
-                .Select(p => (p.refDes, p.layer, PcbGeometry.Snap(p.at.x - ox), PcbGeometry.Snap(p.at.y - oy))).ToList(),
+                .Select(p => (p.label, p.layer, PcbGeometry.Snap(p.at.x - ox), PcbGeometry.Snap(p.at.y - oy))).ToList(),
                 names, translatedByLayer);
             result.PlaceFeed(0, warnings);
             // Only pads that tie with the chosen score are listed, and at most eight names go into
             // the warning.
-            var alternatives = candidates.Where(p => p.score == best.score).Select(p => p.refDes).Distinct().ToList();
+            var alternatives = candidates.Where(p => p.score == best.score).Select(p => p.label).Distinct().ToList();
             if (alternatives.Count > 1)
                 warnings.Add("Several feed-like pads (" + string.Join(", ", alternatives.Take(8)) + "); the first one is used");
         }

@@ -1,5 +1,4 @@
 using AntennaCore.Model;
-using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 
 namespace AntennaCore.Import;

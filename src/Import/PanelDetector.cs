@@ -51,7 +51,7 @@ public static class PanelDetector
             int n = (int)Math.Ceiling((hi - lo) / d - 1e-6);
             double gap = n * d - (hi - lo);
             if (n < 2 || gap < 0.1) continue;
-            RectD Band(double a0, double a1) => alongX ? new RectD(a0, b.top - 1, a1, b.bottom + 1) : new RectD(b.left - 1, a0, b.right + 1, a1);
+            RectD Band(double start, double end) => alongX ? new RectD(start, b.top - 1, end, b.bottom + 1) : new RectD(b.left - 1, start, b.right + 1, end);
             var gaps = new PathsD(Enumerable.Range(1, n - 1).Select(k => Band(lo + k * d - gap + 0.01, lo + k * d - 0.01).AsPath()));
             var window = new PathsD { Band(lo + d, hi).AsPath() };
             bool Repeats(PathsD c)

@@ -31,8 +31,8 @@ public static class PcbGeometry
     public static PathD Rect(double cx, double cy, double w, double h, double angle)
     {
         double a = angle * Math.PI / 180, c = Math.Cos(a), s = Math.Sin(a);
-        return new PathD(new[] { (-1, -1), (1, -1), (1, 1), (-1, 1) }
-            .Select(p => new PointD(cx + p.Item1 * w / 2 * c - p.Item2 * h / 2 * s, cy + p.Item1 * w / 2 * s + p.Item2 * h / 2 * c)));
+        return new PathD(new (int sx, int sy)[] { (-1, -1), (1, -1), (1, 1), (-1, 1) }
+            .Select(p => new PointD(cx + p.sx * w / 2 * c - p.sy * h / 2 * s, cy + p.sx * w / 2 * s + p.sy * h / 2 * c)));
     }
 
     /// <summary>A circle of radius r about cx, cy as an n-gon whose first vertex lies at angle 0.</summary>
@@ -148,13 +148,13 @@ public static class PcbGeometry
 
     /// <summary>
     /// The board of a board file from the outline strokes drawn on <paramref name="layer"/>: their
-    /// closed chains, else the rectangle of <see cref="FallbackBoard"/> (<paramref name="nothing"/>
+    /// closed chains, else the rectangle of <see cref="FallbackBoard"/> (<paramref name="fallbackSource"/>
     /// says where it looked when nothing is drawn there), each with its warnings; then the
     /// non-plated holes' warning and the copper cut to the board. Gives the board and its corner
     /// (the copper's without a board), which becomes 0, 0.
     /// </summary>
     internal static (PathsD board, double ox, double oy) Board(List<string> warnings, List<List<PointD>> outlines,
-        Dictionary<string, PathsD> copperByLayer, IEnumerable<PointD> platedHoles, int unplated, string layer, string nothing)
+        Dictionary<string, PathsD> copperByLayer, IEnumerable<PointD> platedHoles, int unplatedCount, string layer, string fallbackSource)
     {
         var (closed, open) = ChainOutline(outlines);
         var board = BoardRegion(closed);
@@ -162,9 +162,9 @@ public static class PcbGeometry
         if (board.Count == 0)
         {
             board = FallbackBoard(outlines, copperByLayer.Select(u => new CopperItem { Layer = u.Key, Paths = u.Value }), platedHoles.ToList());
-            warnings.Add(board.Count > 0 ? FallbackBoardWarning(outlines.Count > 0 ? layer : nothing, board) : "No board shape: the dielectric is missing");
+            warnings.Add(board.Count > 0 ? FallbackBoardWarning(outlines.Count > 0 ? layer : fallbackSource, board) : "No board shape: the dielectric is missing");
         }
-        if (unplated > 0) warnings.Add($"{unplated} non-plated hole(s): shown in 3D, but not cut out of the dielectric in the simulation");
+        if (unplatedCount > 0) warnings.Add($"{unplatedCount} non-plated hole(s): shown in 3D, but not cut out of the dielectric in the simulation");
         ClipToBoard(copperByLayer, board, warnings);
         var corner = Clipper.GetBounds(board.Count > 0 ? board : new PathsD(copperByLayer.Values.SelectMany(p => p)));
         return (board, corner.left, corner.top);
@@ -285,8 +285,8 @@ public static class PcbGeometry
     /// <summary>True when the point lies on or inside the paths (even-odd, so holes are outside).</summary>
     internal static bool Inside(PathsD paths, PointD p)
     {
-        var at = paths.Select(path => Clipper.PointInPolygon(p, path, Precision)).ToList();
-        return at.Contains(PointInPolygonResult.IsOn) || at.Count(r => r == PointInPolygonResult.IsInside) % 2 == 1;
+        var results = paths.Select(path => Clipper.PointInPolygon(p, path, Precision)).ToList();
+        return results.Contains(PointInPolygonResult.IsOn) || results.Count(r => r == PointInPolygonResult.IsInside) % 2 == 1;
     }
 
     /// <summary>Removes the vias whose centre lies outside the board (already in project coordinates); no board: none.</summary>

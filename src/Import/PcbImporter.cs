@@ -1,6 +1,3 @@
-using AntennaCore.Geometry;
-using AntennaCore.Model;
-
 namespace AntennaCore.Import;
 
 /// <summary>

@@ -1,7 +1,4 @@
 using System.Diagnostics;
-using System.IO;
-using System.Linq;
-using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
@@ -21,7 +18,7 @@ public sealed record ErrorReport(string Kind, string Message, string Details, Da
     public static ErrorReport From(Exception ex, string kind)
     {
         // An aggregate that holds a single error: report that one, not the wrapper.
-        var cause = (ex is AggregateException { InnerExceptions.Count: 1 } a) ? a.InnerExceptions[0] : ex;
+        var cause = ex is AggregateException { InnerExceptions.Count: 1 } a ? a.InnerExceptions[0] : ex;
         var message = Cut(cause.GetType().Name + ": " + cause.Message, MaxMessage);
         // The header comes first so that, when the cut is made, the version and system survive and
         // the end of the stack is lost.

@@ -8,13 +8,13 @@ namespace AntennaCore.Import;
 /// <param name="At">The flash centre.</param>
 /// <param name="Diameter">The copper diameter.</param>
 /// <param name="Round">True for a round copper area, false for a square one.</param>
-/// <param name="Net">The net emitted via <c>TO.N</c>, or empty when the layer has none.</param>
+/// <param name="Net">The net emitted via <c>TO.N</c>, or null when the layer has none.</param>
 /// <param name="RefDes">The owning component reference, often empty.</param>
 /// <param name="Pin">The pin number, often empty.</param>
 /// <param name="PinName">The pin name, often empty.</param>
 /// <param name="Function">The pad function, such as SMDPad,SMDDef.</param>
 internal sealed record GerberFlash(
-    PointD At, double Diameter, bool Round, string Net, string RefDes, string Pin, string PinName, string Function);
+    PointD At, double Diameter, bool Round, string? Net, string? RefDes, string? Pin, string? PinName, string? Function);
 
 /// <summary>
 /// A decoded Gerber (RS-274X) image: the dark regions, the strokes and the flashes.
