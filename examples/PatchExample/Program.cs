@@ -49,9 +49,9 @@ var progress = new Progress<SimulationProgress>(p =>
 var run = await new OpenEmsRunner(exe).RunAsync(built.Model, sim, dir, progress, CancellationToken.None);
 Console.WriteLine();
 
-const double design = 2.45e9;
-Console.WriteLine(PerformanceReport.Compute(run.Results, run.FarField, design, accuratePreset: false).ToText(project.Name));
-Console.WriteLine("Matching networks at " + PerformanceReport.Ghz(design) + " (from the antenna toward the source):");
-foreach (var m in AutoMatch.Propose(run.Results, design))
+const double designHz = 2.45e9;
+Console.WriteLine(PerformanceReport.Compute(run.Results, run.FarField, designHz, accuratePreset: false).ToText(project.Name));
+Console.WriteLine("Matching networks at " + PerformanceReport.Ghz(designHz) + " (from the antenna toward the source):");
+foreach (var m in AutoMatch.Propose(run.Results, designHz))
     Console.WriteLine($"  {m.Kind}: {m.Network.ToLadder()}  S11 {m.S11dB:0.0} dB");
 return 0;

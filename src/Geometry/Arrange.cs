@@ -25,11 +25,11 @@ public static class Arrange
         if (gapX < 0 && gapY < 0)
         {
             // They already overlap along both axes: the join that moves the least.
-            return new[]
+            return new (double dx, double dy)[]
             {
                 (reference.MinX - moving.MaxX, 0.0), (reference.MaxX - moving.MinX, 0.0),
                 (0.0, reference.MinY - moving.MaxY), (0.0, reference.MaxY - moving.MinY),
-            }.MinBy(w => Math.Abs(w.Item1) + Math.Abs(w.Item2));
+            }.MinBy(w => Math.Abs(w.dx) + Math.Abs(w.dy));
         }
         var rx = (reference.MinX + reference.MaxX) / 2;
         var mx = (moving.MinX + moving.MaxX) / 2;

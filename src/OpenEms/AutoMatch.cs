@@ -153,7 +153,7 @@ public static class AutoMatch
     {
         // S11 at f uses the interpolated impedance, while the band below uses only the simulated
         // points.
-        var S11dB = 20 * Math.Log10(Math.Max(Gamma(net.Apply(ImpedanceAt(antenna, f), f), antenna.Z0), 1e-6));
+        var s11Db = 20 * Math.Log10(Math.Max(Gamma(net.Apply(ImpedanceAt(antenna, f), f), antenna.Z0), 1e-6));
         // Usable band: the run of simulated frequencies around f where the matched
         // port is still within 10 dB
         var matched = net.Apply(antenna).S11dB;
@@ -161,15 +161,15 @@ public static class AutoMatch
         var i = Array.BinarySearch(hz, f);
         // Between samples the next higher sample is used as the centre of the band.
         if (i < 0) i = Math.Clamp(~i, 0, hz.Length - 1);
-        double? band = null, bandHigh = null;
+        double? bandLow = null, bandHigh = null;
         if (matched[i] <= -10)
         {
             int lo = i, hi = i;
             while (lo > 0 && matched[lo - 1] <= -10) lo--;
             while (hi + 1 < hz.Length && matched[hi + 1] <= -10) hi++;
-            (band, bandHigh) = (hz[lo], hz[hi]);
+            (bandLow, bandHigh) = (hz[lo], hz[hi]);
         }
-        return new MatchProposal(net, S11dB, band, bandHigh, Kind(net));
+        return new MatchProposal(net, s11Db, bandLow, bandHigh, Kind(net));
     }
 
     private static string Kind(MatchingNetwork n)

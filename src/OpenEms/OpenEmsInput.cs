@@ -318,17 +318,17 @@ internal static class OpenEmsInput
         foreach (var v in keys.Append(lo).Append(hi).Order())
             if (kept.Count == 0 || v - kept[^1] >= Math.Max(s.MinResolution, 1e-6)) kept.Add(v);
         kept[^1] = hi;
-        double Max(int k) => (kept[k] + kept[k + 1]) / 2 is var mid && mid >= inLo && mid <= inHi ? fine : airCell;
+        double MaxCell(int k) => (kept[k] + kept[k + 1]) / 2 is var mid && mid >= inLo && mid <= inHi ? fine : airCell;
         var lines = new List<double> { kept[0] };
         for (var k = 0; k + 1 < kept.Count; k++)
         {
-            double a = kept[k], b = kept[k + 1], h = Max(k);
+            double a = kept[k], b = kept[k + 1], h = MaxCell(k);
             if (b - a > h * 1.0001)
             {
                 // Each end grows from the cell beside it: the one already laid on the left, the one
                 // the next gap will get on the right.
                 var left = lines.Count > 1 ? Math.Min(a - lines[^2], h) : h;
-                var right = k + 2 < kept.Count ? Math.Min(kept[k + 2] - b, Max(k + 1)) : h;
+                var right = k + 2 < kept.Count ? Math.Min(kept[k + 2] - b, MaxCell(k + 1)) : h;
                 foreach (var cell in Graded(b - a, left, right, h, s.GradingRatio)) lines.Add(lines[^1] + cell);
                 lines[^1] = b;
             }

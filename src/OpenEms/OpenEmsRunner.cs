@@ -269,8 +269,8 @@ public static partial class GpuEngine
             var text = p.StandardOutput.ReadToEndAsync();
             _ = p.StandardError.ReadToEndAsync();
             if (!p.WaitForExit(10_000)) p.Kill(entireProcessTree: true);
-            return EngineLine().Matches(text.Result).Select(m => (m.Groups[1].Value, m.Groups[2].Value.Trim()))
-                .Where(e => e.Item1 != "<type>").ToArray();
+            return EngineLine().Matches(text.Result).Select(m => (Name: m.Groups[1].Value, Text: m.Groups[2].Value.Trim()))
+                .Where(e => e.Name != "<type>").ToArray();
         }
         catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
         {

@@ -98,7 +98,7 @@ public sealed class PerformanceReport
         double mismatch = Math.Min(g0.Magnitude * g0.Magnitude, 0.999999);
 
         // S11 at the design frequency and the worst in the band (in-band samples plus the two edges).
-        var z0 = Interpolate(f, results.Zin, f0);
+        var zDesign = Interpolate(f, results.Zin, f0);
         var inBand = Enumerable.Range(0, f.Length)
                                .Where(k => f[k] >= band.LowHz && f[k] <= band.HighHz)
                                .Select(k => db[k]).ToList();
@@ -113,10 +113,10 @@ public sealed class PerformanceReport
         double worst = inBand.Count > 0 ? inBand.Max() : double.NaN;
 
         // Efficiencies (far field part) and the gain figures.
-        double? rad = null, dir = null, gain = null, fgain = null;
+        double? rad = null, dir = null, gain = null, frontToBack = null;
         // Without a far field, the pattern mismatch falls back to the one at f0. The realized gain
         // is then null anyway, because the peak gain is null.
-        double theta = 0, phi = 0, uMismatch = 1 - mismatch;
+        double theta = 0, phi = 0, patternMismatch = 1 - mismatch;
         if (farField != null)
         {
             rad = farField.Efficiency;
@@ -127,11 +127,11 @@ public sealed class PerformanceReport
             phi = pp;
             // The opposite direction mirrors θ about the horizon and turns φ by half a turn. For
             // example, θ 30°, φ 90° becomes θ 150°, φ 270°. GainAt clamps θ and wraps φ.
-            fgain = pg - GainAt(farField, 180.0 - theta, phi + 180.0);   // the back lobe
+            frontToBack = pg - GainAt(farField, 180.0 - theta, phi + 180.0);   // the back lobe
             var g = Interpolate(f, s, farField.FrequencyHz);
             // The mismatch is taken again at the far field's own frequency, with the same clamp as
             // above, so the realized gain and the total efficiency match the pattern.
-            uMismatch = 1 - Math.Min(g.Magnitude * g.Magnitude, 0.999999);
+            patternMismatch = 1 - Math.Min(g.Magnitude * g.Magnitude, 0.999999);
         }
 
         var report = new PerformanceReport
@@ -145,7 +145,7 @@ public sealed class PerformanceReport
             MatchHighHz = high,
             S11AtDesignDb = 10.0 * Math.Log10(Math.Max(mismatch, 1e-12)),
             VswrAtDesign = (1 + Math.Sqrt(mismatch)) / (1 - Math.Sqrt(mismatch)),
-            ZAtDesign = z0,
+            ZAtDesign = zDesign,
             WorstS11InBandDb = worst,
             MismatchEfficiency = 1.0 - mismatch,
             RadiationEfficiency = rad,
@@ -153,8 +153,8 @@ public sealed class PerformanceReport
             PeakGainDbi = gain,
             PeakThetaDeg = theta,
             PeakPhiDeg = phi,
-            PatternMismatchEfficiency = uMismatch,
-            FrontToBackDb = fgain,
+            PatternMismatchEfficiency = patternMismatch,
+            FrontToBackDb = frontToBack,
             PatternHz = farField?.FrequencyHz
         };
         // The scorecard and the findings read the initialized properties, so they can only be
@@ -300,11 +300,11 @@ public sealed class PerformanceReport
                 + (DirectivityDbi is {} dv ? $"; directivity {F(dv, "0.0")} dBi." : ".")));
 
             // 5) The pattern shape.
-            if (FrontToBackDb is { } ff2b)
+            if (FrontToBackDb is { } f2b)
                 list.Add(new Finding(Rating.Unknown,
-                    ff2b >= 10.0 ? "Directional pattern" : "Wide pattern",
-                    ff2b >= 10.0 ? $"The front-to-back ratio is {F(ff2b, "0")} dB: the antenna radiates mostly to one side."
-                        : $"The gain in the opposite direction is only {F(ff2b, "0")} dB below the peak: the antenna "
+                    f2b >= 10.0 ? "Directional pattern" : "Wide pattern",
+                    f2b >= 10.0 ? $"The front-to-back ratio is {F(f2b, "0")} dB: the antenna radiates mostly to one side."
+                        : $"The gain in the opposite direction is only {F(f2b, "0")} dB below the peak: the antenna "
                         + "covers a wide angle, as usual for a printed IFA or monopole."));
         }
         else

@@ -113,18 +113,15 @@ public sealed class RemoteGpuAgent
 
         var log = new StringBuilder();
         var latest = new RemoteProgress();
-        string report = Name + ": " + job.Name;
-        string input = "";
-        string result = "";
         bool cancelledByUser = false;
 
         try
         {
             Directory.CreateDirectory(dir);
-            input = Path.Combine(dir, "Input.h5");
-            result = Path.Combine(dir, "Result.h5");
+            var input = Path.Combine(dir, "Input.h5");
+            var result = Path.Combine(dir, "Result.h5");
 
-            Say("Job " + report + " (" + RemoteText.Size(job.Size) + ")");
+            Say("Job " + Name + ": " + job.Name + " (" + RemoteText.Size(job.Size) + ")");
             Say("  downloading the job");
             await api.DownloadInputAsync(job, input, stop);
 
@@ -144,9 +141,9 @@ public sealed class RemoteGpuAgent
                     // the server once.
                     if (p.LogLine != null) log.Append(p.LogLine).Append('\n');
                     if (p.State != null || p.Load != null)
-                        latest = new RemoteProgress { State = p.State ?? latest?.State, Load = p.Load ?? latest?.Load };
+                        latest = new RemoteProgress { State = p.State ?? latest.State, Load = p.Load ?? latest.Load };
                 }
-                this.Progress?.Invoke(p);
+                Progress?.Invoke(p);
             });
 
             // Linked to stop so that both program shutdown and a user cancel from the server stop

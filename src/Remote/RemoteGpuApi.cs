@@ -134,9 +134,9 @@ public sealed class RemoteGpuApi : IDisposable
 
         // Confirm the server holds every byte that was sent.
         using var check = await _http.GetAsync(Url(action, $"&job={token}"), ct);
-        var answer2 = await ReadJsonAsync(check, ct);
+        var confirmation = await ReadJsonAsync(check, ct);
         // A missing "received" field counts as -1, so it never matches and shows as 0 arrived.
-        long received = answer2.TryGetProperty("received", out var rx) ? rx.GetInt64() : -1;
+        long received = confirmation.TryGetProperty("received", out var rx) ? rx.GetInt64() : -1;
         if (received != offset)
             throw new RemoteGpuException($"Part of the file was lost on the way ({RemoteText.Size(received < 0 ? 0 : received)} arrived, " +
                 $"{RemoteText.Size(offset)} sent): send it again.");
@@ -171,9 +171,8 @@ public sealed class RemoteGpuApi : IDisposable
         }
 
         await target.FlushAsync(ct);
-        FileInfo info = new(file);
         // A server sending more than the promised size is caught here.
-        if (info.Length != size) throw new IOException("The downloaded file has the wrong size.");
+        if (new FileInfo(file).Length != size) throw new IOException("The downloaded file has the wrong size.");
     }
 
     public Task UploadInputAsync(string token, string file, int chunk, IProgress<long>? sent, CancellationToken ct)
@@ -191,8 +190,8 @@ public sealed class RemoteGpuApi : IDisposable
     public Task DownloadResultAsync(string token, long size, string file, IProgress<long>? received, CancellationToken ct)
         => DownloadFileAsync("result", token, size, 2 * 1024 * 1024, file, received, ct);
 
-    public async Task CancelAsync(string token, CancellationToken ct)
-        => await PostJsonAsync("cancel", "&job=" + token, null, ct);
+    public Task CancelAsync(string token, CancellationToken ct)
+        => PostJsonAsync("cancel", "&job=" + token, null, ct);
 
     public async Task<IReadOnlyList<RemoteAgent>> AgentsAsync(CancellationToken ct)
     {

@@ -29,7 +29,6 @@ public static class RemoteGpuFiles
         @"^(port_[a-z]+_\d+|nf2ff\.h5|nf2ff\.xml|current_\d+_(hi|lo)\.h5|" +
         @"openEMS\.log|result\.json)$",
         RegexOptions.Compiled);
-    private static readonly Regex[] ResultNames = [ResultName];
 
     // Gathers up the model and the settings of a run for a remote machine to read.
     public static string PackInput(string simDir, RemoteJobSpec spec, string zipFile)
@@ -67,7 +66,7 @@ public static class RemoteGpuFiles
             foreach (var file in Directory.GetFiles(simDir))
             {
                 var name = Path.GetFileName(file);
-                if (ResultNames.Any(r => r.IsMatch(name)))
+                if (ResultName.IsMatch(name))
                     zip.CreateEntryFromFile(file, name, CompressionLevel.Fastest);
             }
         }

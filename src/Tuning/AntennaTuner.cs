@@ -9,17 +9,15 @@ namespace AntennaCore.Tuning;
 /// </summary>
 public sealed class AntennaTuner
 {
-    TuneSettings settings;
-    TuneEvaluator evaluate;
-    readonly List<TuneSample> _samples;
-    readonly Dictionary<string, double> _values;
+    readonly TuneSettings settings;
+    readonly TuneEvaluator evaluate;
+    readonly List<TuneSample> _samples = [];
+    readonly Dictionary<string, double> _values = new(StringComparer.Ordinal);
 
     public AntennaTuner(TuneSettings settings, TuneEvaluator evaluate)
     {
         this.settings = settings;
         this.evaluate = evaluate;
-        _samples = [];
-        _values = new(StringComparer.Ordinal);
     }
 
     /// <summary>Every step taken, in order.</summary>
